@@ -1,0 +1,27 @@
+namespace GalteNo.Domain.Translation;
+
+public sealed record CachedTranslation(
+    int ContentId,
+    string SourceLanguage,
+    string TargetLanguage,
+    string TextHash,
+    string SourceText,
+    string Translation,
+    TranslationCacheOrigin Origin,
+    DateTime CreatedAtUtc,
+    DateTime UpdatedAtUtc,
+    string ProviderId,
+    int UsageCount,
+    DateTime? SyncedAtUtc = null);
+
+public enum TranslationCacheOrigin
+{
+    OnDevice,
+    ProviderL2,
+    Imported,
+    /// <summary>
+    /// If origins are stored as numbers, inserting or reordering members would change the meaning
+    /// of existing records.
+    /// </summary>
+    ManualEdit
+}

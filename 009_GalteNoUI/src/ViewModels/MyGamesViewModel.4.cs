@@ -1,0 +1,7 @@
+using CommunityToolkit.Mvvm.ComponentModel;
+
+namespace GalteNo.UI.ViewModels;
+
+public sealed partial class MyGamesViewModel : ObservableObject
+{
+}

@@ -1,0 +1,10 @@
+namespace GalteNo.Installation;
+
+public enum DiskSpaceScenario
+{
+    DownloadOnly,
+
+    DownloadThenExtractKeepBoth,
+
+    DownloadExtractThenDeleteRar,
+}

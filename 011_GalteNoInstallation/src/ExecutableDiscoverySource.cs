@@ -1,0 +1,8 @@
+namespace GalteNo.Installation;
+
+public enum ExecutableDiscoverySource
+{
+    FolderScan,
+    StartMenuShortcut,
+    RegistryUninstallKey,
+}

@@ -1,0 +1,8 @@
+namespace GalteNo.Installation;
+
+public enum GameUninstallRunOutcome
+{
+    NoRegisteredUninstallerFound,
+
+    RanSuccessfully,
+}

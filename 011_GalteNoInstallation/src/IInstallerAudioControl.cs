@@ -1,0 +1,10 @@
+namespace GalteNo.Installation;
+
+public interface IInstallerAudioControl
+{
+    bool IsMuted(string extractedDirectory);
+
+    void SetMuted(string extractedDirectory, bool muted);
+
+    bool HasSound(string extractedDirectory);
+}

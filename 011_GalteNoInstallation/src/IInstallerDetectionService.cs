@@ -1,0 +1,10 @@
+using GalteNo.Common.Results;
+
+namespace GalteNo.Installation;
+
+public interface IInstallerDetectionService
+{
+    Task<Result<InstallerCandidate>> DetectAsync(
+        string extractedDirectory,
+        CancellationToken cancellationToken = default);
+}

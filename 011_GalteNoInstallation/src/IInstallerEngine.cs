@@ -1,0 +1,13 @@
+using GalteNo.Common.Results;
+
+namespace GalteNo.Installation;
+
+public interface IInstallerEngine
+{
+    Task<Result<InstallOutcome>> InstallAsync(
+        InstallerCandidate candidate,
+        string targetInstallDirectory,
+        string extractedDirectory,
+        IProgress<string>? progress,
+        CancellationToken cancellationToken = default);
+}

@@ -1,0 +1,8 @@
+namespace GalteNo.Installation;
+
+public interface ITranslationEnvironmentCheckService
+{
+    bool IsCpuSupported();
+
+    bool IsVcRedistInstalled();
+}

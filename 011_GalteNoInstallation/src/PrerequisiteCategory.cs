@@ -1,0 +1,7 @@
+namespace GalteNo.Installation;
+
+internal enum PrerequisiteCategory
+{
+    VcRedist,
+    DirectX,
+}

@@ -1,0 +1,7 @@
+namespace GalteNo.Installation;
+
+public enum RegisteredUninstallerKind
+{
+    InnoSetupStyleExecutable,
+    Msi,
+}
