@@ -2,16 +2,6 @@ using System.Text.RegularExpressions;
 
 namespace GalteNo.Domain.Translation;
 
-/// <summary>How a glossary term is used when it appears in dialogue.</summary>
-public enum GlossaryKind
-{
-    /// <summary>A proper name — usually kept untranslated, but with its own rendering.</summary>
-    Name,
-
-    /// <summary>A term that has a single agreed translation wherever it occurs.</summary>
-    Interface,
-}
-
 /// <summary>
 /// One named term and the rendering to use for it.
 /// </summary>

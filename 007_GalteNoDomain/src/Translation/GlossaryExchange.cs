@@ -90,13 +90,13 @@ public static class GlossaryExchange
                 && seen.Add(GlossaryText.Key(term)))
             {
                 // IsDefined rejects numeric strings that parse but name no kind, so they also fall
-                // back to Term.
+                // back to Interface.
                 var kind = Enum.TryParse<GlossaryKind>(item.Kind, ignoreCase: true, out var k)
-                    && Enum.IsDefined(k) ? k : GlossaryKind.Term;
+                    && Enum.IsDefined(k) ? k : GlossaryKind.Interface;
                 // Imported entries start with zero uses and count as player-edited, which ranks
                 // them first when duplicates are grouped.
                 parsed.Add(new GlossaryEntry(term, translation, kind,
-                    false, 0, DateTime.UtcNow, UserEdited: true));
+                    true, 0, DateTime.UtcNow));
                 // The cap counts accepted entries, not items read, so skipped items do not use it
                 // up.
                 if (parsed.Count >= MaxEntries)

@@ -5,7 +5,11 @@ namespace GalteNo.Domain.Translation;
 /// </summary>
 public enum GlossaryKind
 {
+    /// <summary>A proper name — usually kept untranslated, but with its own rendering.</summary>
     Name = 0,
+
+    /// <summary>A term that has a single agreed translation wherever it occurs.</summary>
     Interface = 1,
+
     Custom = 2
 }

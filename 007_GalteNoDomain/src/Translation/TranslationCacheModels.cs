@@ -13,15 +13,3 @@ public sealed record CachedTranslation(
     string ProviderId,
     int UsageCount,
     DateTime? SyncedAtUtc = null);
-
-public enum TranslationCacheOrigin
-{
-    OnDevice,
-    ProviderL2,
-    Imported,
-    /// <summary>
-    /// If origins are stored as numbers, inserting or reordering members would change the meaning
-    /// of existing records.
-    /// </summary>
-    ManualEdit
-}

@@ -218,6 +218,7 @@ public sealed record TranslationHotkeys
         TranslationHotkeyAction.CycleTranslator => "تغییر سرویس ترجمه",
         TranslationHotkeyAction.CycleOcr => "تغییر موتور خواندن متن (OCR)",
         TranslationHotkeyAction.CycleTextAlignment => "تغییر چیدمان متن (چپ‌چین، وسط‌چین، راست‌چین)",
+        TranslationHotkeyAction.TextColorMode => "تغییر حالت رنگ متن (خودکار یا ثابت)",
         TranslationHotkeyAction.FontLarger => "بزرگ‌تر کردن فونت",
         TranslationHotkeyAction.FontSmaller => "کوچک‌تر کردن فونت",
         TranslationHotkeyAction.BackgroundMore => "پررنگ‌تر کردن پس‌زمینه",
@@ -350,6 +351,7 @@ public sealed record TranslationHotkeys
             [TranslationHotkeyAction.CycleTranslator] = new(HotkeyGesture.Ctrl | HotkeyGesture.Shift, 0x45),      // E
             [TranslationHotkeyAction.CycleOcr] = new(HotkeyGesture.Ctrl | HotkeyGesture.Shift, 0x4F),             // O
             [TranslationHotkeyAction.CycleTextAlignment] = new(HotkeyGesture.Ctrl | HotkeyGesture.Shift, 0x4C),   // L
+            [TranslationHotkeyAction.TextColorMode] = new(HotkeyGesture.Ctrl | HotkeyGesture.Shift, 0x43),        // C
             [TranslationHotkeyAction.FontLarger] = new(HotkeyGesture.Ctrl | HotkeyGesture.Shift, 0x26),           // Up
             [TranslationHotkeyAction.FontSmaller] = new(HotkeyGesture.Ctrl | HotkeyGesture.Shift, 0x28),          // Down
             [TranslationHotkeyAction.BackgroundMore] = new(HotkeyGesture.Ctrl | HotkeyGesture.Shift, 0x27),       // Right

@@ -24,8 +24,8 @@ public sealed record TranslationSettings(
     double SameTextSimilarity,
     TranslationOcrEngine OcrEngine,
     /// <summary>OCR worker threads; <c>0</c> = auto.</summary>
-    int OcrThreads = DefaultOcrThreads,
-    bool AutoTextStyle = DefaultAutoTextStyle,
+    int OcrThreads = TranslationSettings.DefaultOcrThreads,
+    bool AutoTextStyle = TranslationSettings.DefaultAutoTextStyle,
     /// <summary>Overlay text alignment.</summary>
     TranslationTextAlignment TextAlignment = TranslationTextAlignment.Center,
     /// <summary>Model of the active provider. <c>null</c>/empty = the provider's default.</summary>
