@@ -90,14 +90,14 @@ public static class PersianFormat
         return ShortDate(local);
     }
 
-    /// <summary>Weekday, day, month name and year, e.g. "جمعه ۳۰ اسفند ۱۴۰۲".</summary>
+    /// <summary>Weekday, day, month name and year, e.g. "پنجشنبه ۳۰ اسفند ۱۴۰۳".</summary>
     public static string LongDate(DateTime local)
     {
         var (year, month, day) = ToShamsi(local);
         return $"{DayName(local)} {Number(day)} {MonthName(month)} {Digits(year.ToString(CultureInfo.InvariantCulture))}";
     }
 
-    /// <summary>"۱۴۰۲/۱۲/۳۰".</summary>
+    /// <summary>"۱۴۰۳/۱۲/۳۰".</summary>
     public static string ShortDate(DateTime local)
     {
         var (year, month, day) = ToShamsi(local);
