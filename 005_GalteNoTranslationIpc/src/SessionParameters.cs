@@ -29,7 +29,7 @@ public sealed record SessionParameters(
     int TextAlignment = 0,
     string? OverlayFontFamily = null,
     bool OverlayBold = false,
-    TranslationProviderKind Provider = TranslationProviderKind.OpenAiResponses,
+    TranslationProviderKind Provider = TranslationProviderKind.GoogleFree,
     string? ApiKey = null,
     string? ProviderModel = null,
     string? ProviderBaseUrl = null,
@@ -63,5 +63,5 @@ public sealed record SessionParameters(
         WordMinConfidence: 50,
         MinWordCoverage: 0.5,
         SameTextSimilarity: 0.60,
-        OcrEngine: TranslationOcrEngine.Auto);
+        OcrEngine: TranslationSettings.DefaultOcrEngine);
 }

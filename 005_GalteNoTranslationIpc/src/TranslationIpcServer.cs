@@ -147,9 +147,9 @@ public sealed class TranslationIpcServer : IAsyncDisposable
                 await SendAsync(
                     new IpcMessage { Type = IpcMessageType.Ack, Id = request.Id },
                     cancellationToken).ConfigureAwait(false);
-                // The Ack is sent before the Idle push, so the client's StopSessionAsync completes
-                // first and Idle arrives as an uncorrelated event.
-                await PublishStateAsync(TranslationAgentState.Idle, cancellationToken).ConfigureAwait(false);
+                // The Ack is sent before the Stopped push, so the client's StopSessionAsync completes
+                // first and Stopped arrives as an uncorrelated event.
+                await PublishStateAsync(TranslationAgentState.Stopped, cancellationToken).ConfigureAwait(false);
                 break;
 
             case IpcMessageType.BeginCapture:
@@ -212,21 +212,21 @@ public sealed class TranslationIpcServer : IAsyncDisposable
         var result = await _onStartSession(request.Session, cancellationToken).ConfigureAwait(false);
         if (result.IsFailure)
         {
-            // On failure the error reply goes out first and Failed follows. The Ack and Running
+            // On failure the error reply goes out first and Error follows. The Ack and Ready
             // are not sent.
             await SendErrorAsync(
                 request.Id,
                 result.Error.Code,
                 result.Error.Message,
                 cancellationToken).ConfigureAwait(false);
-            await PublishStateAsync(TranslationAgentState.Failed, cancellationToken).ConfigureAwait(false);
+            await PublishStateAsync(TranslationAgentState.Error, cancellationToken).ConfigureAwait(false);
             return;
         }
 
         await SendAsync(
             new IpcMessage { Type = IpcMessageType.Ack, Id = request.Id },
             cancellationToken).ConfigureAwait(false);
-        await PublishStateAsync(TranslationAgentState.Running, cancellationToken).ConfigureAwait(false);
+        await PublishStateAsync(TranslationAgentState.Ready, cancellationToken).ConfigureAwait(false);
     }
 
     private async Task HandleBeginCaptureAsync(IpcMessage request, CancellationToken cancellationToken)
