@@ -14,12 +14,12 @@ public sealed record DownloadEngineStatus(
     long TotalBytes,
     long CompletedBytes,
     long DownloadSpeedBytesPerSecond,
-    string ErrorMessage);
+    string? ErrorMessage);
 
 /// <summary>
 /// 表示批量状态查询中单个下载任务的结果，可能包含状态快照或错误信息。
 /// </summary>
 public sealed record BatchStatusResult(
     string Gid,
-    DownloadEngineStatus Status,
-    string ErrorMessage);
+    DownloadEngineStatus? Status,
+    string? ErrorMessage);
