@@ -1,4 +1,3 @@
-using System.Net.Http.Json;
 using System.Text.Json;
 using GalteNo.Common.Results;
 
@@ -39,9 +38,11 @@ public sealed class Aria2RpcClient
         var request = new { jsonrpc = "2.0", id = "galteno", method, @params = parameters };
         try
         {
-            // aria2 answers errors with a non-2xx status and a JSON-RPC error body, so the body is read either way.
+            // A buffered body: aria2 does not read chunked requests. Errors come with a non-2xx status
+            // and a JSON-RPC error body, so the body is read either way.
+            using var content = new ByteArrayContent(JsonSerializer.SerializeToUtf8Bytes(request));
             using var response = await _httpClient
-                .PostAsJsonAsync($"http://127.0.0.1:{_processManager.Port}/jsonrpc", request, cancellationToken)
+                .PostAsync($"http://127.0.0.1:{_processManager.Port}/jsonrpc", content, cancellationToken)
                 .ConfigureAwait(false);
             await using var stream = await response.Content.ReadAsStreamAsync(cancellationToken).ConfigureAwait(false);
             using var document = await JsonDocument.ParseAsync(stream, cancellationToken: cancellationToken).ConfigureAwait(false);
