@@ -20,7 +20,7 @@ internal sealed class PublicAccountApiClient : IPublicAccountApiClient
     /// Web defaults mean camelCase property names on write and case-insensitive matching on read.
     /// The DTO records below rely on this.
     /// </summary>
-    private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
+    internal static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
 
     private readonly HttpClient _httpClient;
 
@@ -291,7 +291,8 @@ internal sealed class PublicAccountApiClient : IPublicAccountApiClient
                         ticket.GetProperty("id").GetInt32(),
                         ticket.GetProperty("subject").GetString() ?? string.Empty,
                         StatusName(ticket),
-                        ticket.GetProperty("createdAtUtc").GetDateTime()));
+                        ticket.GetProperty("createdAtUtc").GetDateTime(),
+                        ticket.TryGetProperty("updatedAtUtc", out var updated) && updated.ValueKind == JsonValueKind.String ? updated.GetDateTime() : null));
                 }
             }
 
@@ -505,12 +506,10 @@ internal sealed class PublicAccountApiClient : IPublicAccountApiClient
             // A missing field becomes an empty string, except the avatar, which is resolved
             // against the base address and may be null.
             var body = await response.Content.ReadFromJsonAsync<ProfileResponse>(Json, cancellationToken).ConfigureAwait(false);
-            return Result.Success(new AccountProfileInfo
-            {
-                DisplayName = body?.DisplayName ?? string.Empty,
-                AvatarUrl = ResolveAddress(body?.AvatarUrl),
-                MobileNumber = body?.MobileNumber ?? string.Empty
-            });
+            return Result.Success(new AccountProfileInfo(
+                body?.DisplayName ?? string.Empty,
+                ResolveAddress(body?.AvatarUrl),
+                body?.MobileNumber ?? string.Empty));
         }
         catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
         {
@@ -645,7 +644,7 @@ internal sealed class PublicAccountApiClient : IPublicAccountApiClient
     /// <summary>The envelope the application host uses for refusals: <c>{ "error": "..." }</c>.
     /// The server names the problem in Persian, so the reason is shown as it arrives; the code
     /// only matters when the body is missing or unreadable.</summary>
-    private static async Task<Error> ServerErrorAsync(HttpResponseMessage response, string code, CancellationToken cancellationToken)
+    internal static async Task<Error> ServerErrorAsync(HttpResponseMessage response, string code, CancellationToken cancellationToken)
     {
         string? message = null;
         try
