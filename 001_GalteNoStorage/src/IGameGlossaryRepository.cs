@@ -30,8 +30,8 @@ public interface IGameGlossaryRepository
     /// </summary>
     Task ApproveAsync(int contentId, string term, CancellationToken cancellationToken = default);
 
-    // (added, replaced). Unapproved entries the user brought in never overwrite an approved term.
-    Task<(int Added, int Replaced)> ImportAsync(int contentId, IReadOnlyList<GlossaryEntry> entries,
+    // (added, updated). Unapproved entries the user brought in never overwrite an approved term.
+    Task<(int Added, int Updated)> ImportAsync(int contentId, IReadOnlyList<GlossaryEntry> entries,
         bool asPlayersOwn, CancellationToken cancellationToken = default);
     /// <summary>
     /// Merges otherTerms into keepTerm so that only keepTerm remains.

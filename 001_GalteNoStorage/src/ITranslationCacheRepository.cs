@@ -1,6 +1,5 @@
 using System.Text.Json;
 using Microsoft.EntityFrameworkCore;
-using GalteNo.Common;
 using GalteNo.Domain.Translation;
 
 namespace GalteNo.Storage;

@@ -159,7 +159,7 @@ internal sealed class NotificationRepository : INotificationRepository
     private static AppNotification ToDomain(NotificationEntity e) => new(
         Id: e.Id,
         CreatedAtUtc: DateTime.SpecifyKind(e.CreatedAtUtc, DateTimeKind.Utc),
-        Category: Enum.TryParse<NotificationCategory>(e.Category, out var c) ? c : NotificationCategory.Info,
+        Category: Enum.TryParse<NotificationCategory>(e.Category, out var c) ? c : NotificationCategory.System,
         Severity: Enum.TryParse<NotificationSeverity>(e.Severity, out var s) ? s : NotificationSeverity.Info,
         Title: e.Title,
         Message: e.Message,

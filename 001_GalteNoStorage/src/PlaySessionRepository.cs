@@ -106,7 +106,7 @@ internal sealed class PlaySessionRepository : IPlaySessionRepository
 
     /// <summary>
     /// Stored times come back with an unspecified kind, so each is marked as UTC again. An
-    /// unreadable end reason becomes null and an unreadable launch source becomes Unknown, so a bad
+    /// unreadable end reason becomes null and an unreadable launch source becomes LibraryButton, so a bad
     /// stored value never makes reading fail.
     /// </summary>
     private static PlaySession ToDomain(PlaySessionEntity e) => new(
@@ -117,7 +117,7 @@ internal sealed class PlaySessionRepository : IPlaySessionRepository
         LastSeenAtUtc: DateTime.SpecifyKind(e.LastSeenAtUtc, DateTimeKind.Utc),
         DurationSeconds: e.DurationSeconds,
         EndReason: Enum.TryParse<PlaySessionEndReason>(e.EndReason, out var reason) ? reason : null,
-        LaunchSource: Enum.TryParse<PlayLaunchSource>(e.LaunchSource, out var src) ? src : PlayLaunchSource.Unknown,
+        LaunchSource: Enum.TryParse<PlayLaunchSource>(e.LaunchSource, out var src) ? src : PlayLaunchSource.LibraryButton,
         ProcessId: e.ProcessId,
         ProcessStartTimeUtc: DateTime.SpecifyKind(e.ProcessStartTimeUtc, DateTimeKind.Utc));
 }
