@@ -65,7 +65,7 @@ internal sealed class DesktopShortcutService : IDesktopShortcutService
                 launcherPath,
                 $"--launch-game={game.ContentId}",
                 Path.GetDirectoryName(launcherPath),
-                iconLocation: game.ExecutablePath,
+                iconPath: game.ExecutablePath,
                 _logger);
             if (result.IsSuccess)
             {

@@ -257,7 +257,7 @@ public static class InstallHostEntry
                 prerequisites,
                 new BrowserWatcherService(),
                 logger,
-                knownExitCodes: null,
+                progress: null,
                 cancel.Token,
                 onStarted: process => installerPid = process.Id).GetAwaiter().GetResult();
 

@@ -1,5 +1,4 @@
 using System.Runtime.Intrinsics.X86;
-using GalteNo.Domain.Prerequisites;
 
 namespace GalteNo.Installation;
 

@@ -10,5 +10,7 @@ public enum TranslationAgentStopReason
     MissingDependency,
     EngineInitializationFailed,
     AlreadyRunning,
-    Crashed
+    Crashed,
+    EnginePowerSwitched,
+    DllReloadedIntoLiveClient
 }

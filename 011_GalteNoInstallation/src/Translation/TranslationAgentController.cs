@@ -129,7 +129,7 @@ internal sealed class TranslationAgentController : ITranslationAgentController
                 // The process started but never answered on the pipe, so it is killed rather than
                 // left running without a client.
                 await ForceStopAsync().ConfigureAwait(false);
-                SetState(TranslationAgentState.Failed);
+                SetState(TranslationAgentState.Error);
                 return connected;
             }
 
@@ -144,7 +144,7 @@ internal sealed class TranslationAgentController : ITranslationAgentController
                 // A rejected session leaves a live agent and pipe; both are torn down before
                 // reporting Failed.
                 await ForceStopAsync().ConfigureAwait(false);
-                SetState(TranslationAgentState.Failed);
+                SetState(TranslationAgentState.Error);
                 return session;
             }
 
@@ -225,7 +225,7 @@ internal sealed class TranslationAgentController : ITranslationAgentController
 
     private async Task<Result> ConnectAsync(CancellationToken cancellationToken)
     {
-        SetState(TranslationAgentState.Connecting);
+        SetState(TranslationAgentState.Initializing);
 
         var client = new TranslationIpcClient();
 
@@ -427,9 +427,9 @@ internal sealed class TranslationAgentController : ITranslationAgentController
             exitCode,
             reason);
 
-        SetState(reason is TranslationAgentStopReason.Stopped
+        SetState(reason is TranslationAgentStopReason.Normal
             ? TranslationAgentState.Stopped
-            : TranslationAgentState.Failed);
+            : TranslationAgentState.Error);
 
         Stopped?.Invoke(this, new TranslationAgentStoppedEventArgs(reason, exitCode));
     }
@@ -438,7 +438,7 @@ internal sealed class TranslationAgentController : ITranslationAgentController
     {
         try
         {
-            // -1 stands for an unknown exit code and classifies as RuntimeFailed.
+            // -1 stands for an unknown exit code and classifies as Crashed.
             return _process?.ExitCode ?? -1;
         }
         catch (InvalidOperationException)
@@ -449,15 +449,15 @@ internal sealed class TranslationAgentController : ITranslationAgentController
 
     private static TranslationAgentStopReason Classify(int exitCode)
     {
-        // Any code without a named AgentExitCode value falls through to RuntimeFailed.
+        // Any code without a named AgentExitCode value falls through to Crashed.
         return (AgentExitCode)exitCode switch
         {
-            AgentExitCode.Stopped => TranslationAgentStopReason.Stopped,
-            AgentExitCode.Busy => TranslationAgentStopReason.Busy,
-            AgentExitCode.ConfigInvalid => TranslationAgentStopReason.ConfigInvalid,
-            AgentExitCode.CaptureFailed => TranslationAgentStopReason.CaptureFailed,
-            AgentExitCode.ConnectionLost => TranslationAgentStopReason.ConnectionLost,
-            _ => TranslationAgentStopReason.RuntimeFailed,
+            AgentExitCode.Success => TranslationAgentStopReason.Normal,
+            AgentExitCode.AlreadyRunning => TranslationAgentStopReason.AlreadyRunning,
+            AgentExitCode.CpuNotSupported => TranslationAgentStopReason.CpuNotSupported,
+            AgentExitCode.MissingDependency => TranslationAgentStopReason.MissingDependency,
+            AgentExitCode.EngineInitializationFailed => TranslationAgentStopReason.EngineInitializationFailed,
+            _ => TranslationAgentStopReason.Crashed,
         };
     }
 
@@ -474,10 +474,10 @@ internal sealed class TranslationAgentController : ITranslationAgentController
             SourceLanguage: "eng",
             TargetLanguage: "fas",
             MinIntervalMs: settings.MinIntervalMs,
-            FontSizePx: settings.FontSizePx,
-            TextColorArgb: settings.TextColorArgb,
-            BackgroundColorArgb: settings.BackgroundColorArgb,
-            FontFilePath: overlayFont?.FilePath,
+            OverlayFontSizePx: settings.FontSizePx,
+            OverlayTextColorArgb: settings.TextColorArgb,
+            OverlayBackgroundArgb: settings.BackgroundColorArgb,
+            OverlayFontPath: overlayFont?.FilePath,
             MinConfidence: settings.MinConfidence,
             KeepConfidence: settings.KeepConfidence,
             WordMinConfidence: settings.WordMinConfidence,
@@ -488,19 +488,19 @@ internal sealed class TranslationAgentController : ITranslationAgentController
             OcrThreads: settings.OcrThreads,
             AutoTextStyle: settings.AutoTextStyle,
             TextAlignment: (int)settings.TextAlignment,
-            FontFamilyName: overlayFont?.FamilyName ?? "Vazirmatn",
-            FontBold: overlayFont?.Bold ?? settings.FontWeight == TranslationFontWeight.Bold,
+            OverlayFontFamily: overlayFont?.FamilyName ?? "Vazirmatn",
+            OverlayBold: overlayFont?.Bold ?? settings.FontWeight == TranslationFontWeight.Bold,
             Provider: settings.Provider,
-            ApiKey: settings.Provider == TranslationProviderKind.None ? null : settings.ApiKey,
-            ApiModel: settings.ProviderModel,
-            ApiBaseUrl: settings.ProviderBaseUrl,
+            ApiKey: settings.Provider == TranslationProviderKind.GoogleFree ? null : settings.ApiKey,
+            ProviderModel: settings.ProviderModel,
+            ProviderBaseUrl: settings.ProviderBaseUrl,
             AutoBorderless: settings.AutoBorderless,
-            Areas: captureAreas,
+            CaptureAreas: captureAreas,
             Hotkeys: settings.Hotkeys,
-            ProviderChain: settings.ProviderChoices(),
-            Profiles: areaProfiles,
-            FontScale: settings.FontScale,
-            FeedbackSound: settings.HotkeySound,
+            Providers: settings.ProviderChoices(),
+            AreaProfiles: areaProfiles,
+            OverlayFontScale: settings.FontScale,
+            HotkeySound: settings.HotkeySound,
             StyleBrief: styleBrief);
     }
 }
