@@ -82,7 +82,7 @@ internal sealed class RegisteredUninstallerLocator : IRegisteredUninstallerLocat
     /// counts only when the command's EXE exists on disk and carries Inno Setup's signature in
     /// its version info. Everything else gives null.
     /// </summary>
-    private static RegisteredUninstaller? ClassifyUninstallString(string entryName, string uninstallString, string displayName)
+    internal static RegisteredUninstaller? ClassifyUninstallString(string entryName, string uninstallString, string displayName)
     {
         // This tests shape only: braces at both ends. The key name, braces included, becomes the
         // product code.
