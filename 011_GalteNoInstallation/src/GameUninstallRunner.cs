@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using GalteNo.Common.Results;
-using GalteNo.Installation.Adapters;
 using Microsoft.Extensions.Logging;
 
 namespace GalteNo.Installation;
@@ -62,12 +61,6 @@ internal sealed class GameUninstallRunner : IGameUninstallRunner
         {
             _logger.LogError(ex, "The uninstaller of {DisplayName} could not be started ({ExceptionType}).", uninstaller.DisplayName, ex.GetType().Name);
             return Result.Failure<GameUninstallRunResult>(new Error("Uninstall.LaunchFailed", "اجرای حذف‌کننده‌ی بازی ممکن نشد: " + ex.Message));
-        }
-
-        // An Inno uninstaller hands over to a copy of itself; its relatives are waited for as after an install.
-        if (uninstaller.ExecutablePath is { } path)
-        {
-            await ProcessCompletionWaiter.WaitForRelatedProcessesToExitAsync(path, _logger, cancellationToken).ConfigureAwait(false);
         }
 
         if (Array.IndexOf(SuccessExitCodes, exitCode) < 0)
