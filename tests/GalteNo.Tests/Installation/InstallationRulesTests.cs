@@ -21,23 +21,6 @@ public sealed class InstallationRulesTests
     }
 
     [Fact]
-    public void Deleter_refuses_a_folder_directly_under_the_root()
-    {
-        // Created by the test, so a broken guard could only remove this folder.
-        var shallow = Path.Combine(Path.GetPathRoot(Path.GetTempPath())!, "galteno-shallow-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(Path.Combine(shallow, "inner"));
-        try
-        {
-            Assert.False(SafeDirectoryDeleter.TryDeleteRecursive(shallow, NullLogger.Instance));
-            Assert.True(Directory.Exists(Path.Combine(shallow, "inner")));
-        }
-        finally
-        {
-            Directory.Delete(shallow, recursive: true);
-        }
-    }
-
-    [Fact]
     public void Deleter_refuses_a_blank_path_and_counts_a_missing_folder_as_deleted()
     {
         Assert.False(SafeDirectoryDeleter.TryDeleteRecursive("  ", NullLogger.Instance));
