@@ -2,7 +2,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using GalteNo.AppServices;
 using GalteNo.Common.Results;
-using GalteNo.Common.Errors;
 using GalteNo.Common.Formatting;
 using GalteNo.Domain.Library;
 using GalteNo.Domain.Games;
