@@ -1,5 +1,6 @@
 using System.Text.Json;
 using Microsoft.EntityFrameworkCore;
+using GalteNo.Common;
 using GalteNo.Domain.Translation;
 
 namespace GalteNo.Storage;

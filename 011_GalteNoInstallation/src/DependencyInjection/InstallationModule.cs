@@ -20,6 +20,7 @@ public static class InstallationModule
         services.AddSingleton<IInstallerAdapter, InnoSetupInstallerAdapter>();
         services.AddSingleton<IInstallerAdapter, MsiInstallerAdapter>();
         services.AddSingleton<IInstallerAdapter, GenericFallbackInstallerAdapter>();
+        services.AddSingleton<InstallerProfileRegistry>();
         services.AddSingleton<IInstallerEngine, InstallerEngine>();
         services.AddSingleton<IIsoMountService, PowerShellIsoMountService>();
         services.AddSingleton<IExecutableDiscoveryService, ExecutableDiscoveryService>();
