@@ -1,6 +1,7 @@
 namespace GalteNo.Domain.Translation;
 
 /// <summary>
+/// How a glossary term is used when it appears in dialogue.
 /// Explicit values keep stored glossary kinds stable across reordering.
 /// </summary>
 public enum GlossaryKind
