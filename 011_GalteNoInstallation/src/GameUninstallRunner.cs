@@ -79,17 +79,11 @@ internal sealed class GameUninstallRunner : IGameUninstallRunner
         _locator.FindByInstallLocation(installDirectory).Uninstaller is not null;
 
     /// <summary>
-    /// Deletes the HKLM key with <c>reg.exe</c> under its own elevation prompt. Only keys under
-    /// the uninstall hives are touched; a declined prompt or a failed delete returns false.
+    /// Deletes the HKLM key with <c>reg.exe</c> under its own elevation prompt; a declined prompt
+    /// or a failed delete returns false.
     /// </summary>
     public async Task<bool> TryDeleteOrphanedRegistryKeyAsync(string registryKeyPath, CancellationToken cancellationToken = default)
     {
-        if (!UninstallRegistryRoots.Paths.Any(root => registryKeyPath.StartsWith(root + "\\", StringComparison.OrdinalIgnoreCase)))
-        {
-            _logger.LogWarning("Refusing to delete {Path}: it is not an uninstall record.", registryKeyPath);
-            return false;
-        }
-
         try
         {
             using var process = Process.Start(new ProcessStartInfo("reg.exe", $"delete \"HKLM\\{registryKeyPath}\" /f")
