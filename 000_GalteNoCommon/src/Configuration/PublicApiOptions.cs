@@ -3,5 +3,4 @@ namespace GalteNo.Common.Configuration;
 /// <summary>Bound from the "PublicApi" configuration section.</summary>
 public sealed class PublicApiOptions
 {
-    public string? BaseUrl { get; set; }
 }
