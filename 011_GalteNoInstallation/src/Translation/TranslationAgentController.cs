@@ -142,7 +142,7 @@ internal sealed class TranslationAgentController : ITranslationAgentController
             if (session.IsFailure)
             {
                 // A rejected session leaves a live agent and pipe; both are torn down before
-                // reporting Failed.
+                // reporting Error.
                 await ForceStopAsync().ConfigureAwait(false);
                 SetState(TranslationAgentState.Error);
                 return session;
