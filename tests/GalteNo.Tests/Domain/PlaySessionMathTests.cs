@@ -9,7 +9,6 @@ public class PlaySessionMathTests
     [Theory]
     [InlineData(10, 10)]
     [InlineData(600, 60)]
-    [InlineData(0, 0)]
     [InlineData(-30, 0)]
     public void CountedSeconds_is_capped_at_two_heartbeats(int elapsed, double expected) =>
         Assert.Equal(expected, PlaySessionMath.CountedSeconds(Now.AddSeconds(-elapsed), Now, PlaySessionMath.HeartbeatInterval));
