@@ -73,7 +73,7 @@ public sealed class GameStoreTests
 
         Assert.Empty(await repo.GetOpenAsync());
         Assert.Equal([closed, older], await repo.GetByContentAsync(9));
-        Assert.Equal("Translation", await host.SqlAsync("SELECT LaunchSource FROM PlaySessions WHERE ProcessId = 200"));
+        Assert.Equal("Translation", await host.SqlAsync("SELECT LaunchSource FROM PlaySessions WHERE ProcessId = $pid", ("$pid", 200)));
     }
 
     [Fact]

@@ -38,7 +38,8 @@ public sealed class SettingsStoreTests
         await using var host = await StorageHost.StartAsync();
         var repo = host.Get<INotificationRepository>();
         await repo.AddAsync(Notification(Start));
-        await host.SqlAsync("UPDATE Notifications SET Category = 'Info', Severity = 'Information', Target = 'Library', Action = 'Play'");
+        await host.SqlAsync("UPDATE Notifications SET Category = $category, Severity = $severity, Target = $target, Action = $action",
+            ("$category", "Info"), ("$severity", "Information"), ("$target", "Library"), ("$action", "Play"));
 
         var read = Assert.Single(await repo.GetAllAsync());
         Assert.Equal((NotificationCategory.System, NotificationSeverity.Info, NotificationTarget.None, NotificationAction.None),
