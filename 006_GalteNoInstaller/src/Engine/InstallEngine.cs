@@ -10,15 +10,22 @@ namespace GalteNo.Installer.Engine
         /// <summary>Why the folder can't take the install, or null when it can.</summary>
         public static string? Validate(string folder)
         {
+            const string invalid = "مسیر نصب معتبر نیست؛ یک مسیر کامل مثل D:\\Games انتخاب کنید.";
             if (string.IsNullOrWhiteSpace(folder) || folder.IndexOfAny(Path.GetInvalidPathChars()) >= 0 || !Path.IsPathFullyQualified(folder))
             {
-                return "مسیر نصب معتبر نیست؛ یک مسیر کامل مثل D:\\Games انتخاب کنید.";
+                return invalid;
             }
 
-            string? drive = Path.GetPathRoot(Path.GetFullPath(folder));
-            return drive is null || !new DriveInfo(drive).IsReady
-                ? $"درایو {drive} در دسترس نیست."
-                : null;
+            try
+            {
+                string drive = Path.GetPathRoot(Path.GetFullPath(folder))!;
+                return new DriveInfo(drive).IsReady ? null : $"درایو {drive} در دسترس نیست.";
+            }
+            catch (ArgumentException)
+            {
+                // A network path: DriveInfo takes drive letters only.
+                return invalid;
+            }
         }
 
         /// <summary>

@@ -41,6 +41,9 @@ namespace GalteNo.Installer.Engine
             }
 
             progress.Report(Tuple.Create(0.05, "در حال بستن سکانس…"));
+            // A working directory inside the install folder (inherited from whoever started this)
+            // would keep the folder from being swapped.
+            Directory.SetCurrentDirectory(Path.GetTempPath());
             SystemIntegration.StopAll(target);
             _previousVersion = SystemIntegration.Existing()?.Item2;
             failure = Apply(package, target, _previousVersion, progress, out string version);

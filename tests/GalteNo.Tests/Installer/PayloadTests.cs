@@ -41,6 +41,14 @@ public sealed class PayloadTests : IDisposable
         Assert.Equal(0.85, reports[^1], 3);
     }
 
+    [Fact]
+    public void Install_folder_must_be_a_full_path_on_a_ready_drive()
+    {
+        Assert.Null(InstallEngine.Validate(Path.Combine(_folder.Path, "Lorvedex")));
+        Assert.NotNull(InstallEngine.Validate(Path.Combine("Games", "Lorvedex")));
+        Assert.NotNull(InstallEngine.Validate(" "));
+    }
+
     public void Dispose() => _folder.Dispose();
 }
 
