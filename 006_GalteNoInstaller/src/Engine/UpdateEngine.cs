@@ -178,7 +178,10 @@ namespace GalteNo.Installer.Engine
                     return "بسته‌ی به‌روزرسانی فایلی بیرون از پوشه‌ی برنامه را نام می‌برد.";
                 }
 
-                File.Delete(path);
+                if (File.Exists(path))
+                {
+                    File.Delete(path);
+                }
             }
 
             int done = 0;
