@@ -115,4 +115,25 @@ internal sealed class AccountSignInService : IAccountSignInService
         // expired or rejected tokens.
         return await _session.SignInAsync(verified.Value, cancellationToken).ConfigureAwait(false);
     }
+
+    public async Task<Result<AccountSession>> SignInWithPasswordAsync(string? rawMobile, string? password,
+        CancellationToken cancellationToken = default)
+    {
+        var mobile = SignInInput.NormalizeMobile(rawMobile);
+        if (mobile is null)
+        {
+            return Result.Failure<AccountSession>(new Error("Account.InvalidMobile",
+                "شماره\u200Cی موبایل معتبر نیست."));
+        }
+
+        if (string.IsNullOrWhiteSpace(password))
+        {
+            return Result.Failure<AccountSession>(new Error("Account.InvalidPassword", "رمز عبور را وارد کنید."));
+        }
+
+        var signedIn = await _api.SignInWithPasswordAsync(mobile, password, cancellationToken).ConfigureAwait(false);
+        return signedIn.IsFailure
+            ? Result.Failure<AccountSession>(signedIn.Error)
+            : await _session.SignInAsync(signedIn.Value, cancellationToken).ConfigureAwait(false);
+    }
 }

@@ -1,12 +1,12 @@
 using System.Collections.Generic;
 using System.Linq;
-using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using GalteNo.Common;
 using GalteNo.Common.Formatting;
 using GalteNo.Common.Results;
 using GalteNo.Domain.Content;
+using GalteNo.Domain.Installation;
 using GalteNo.Installation;
 using GalteNo.Storage;
 
@@ -102,7 +102,7 @@ internal sealed class MyGameDetailsService : IMyGameDetailsService
 		int contentId, CancellationToken cancellationToken = default)
 	{
 		IReadOnlyList<LibraryItem> items =
-			await _library.GetLibraryItemsAsync(cancellationToken)
+			await _library.GetLibraryAsync(cancellationToken)
 				.ConfigureAwait(false);
 		LibraryItem? item = items.FirstOrDefault(i => i.ContentId == contentId);
 		if (item is null)
@@ -110,77 +110,62 @@ internal sealed class MyGameDetailsService : IMyGameDetailsService
 			return null;
 		}
 
-		// An empty filter string is used to get the whole cached catalogue; the summary stays null
-		// when the game is missing from it.
-		IReadOnlyList<ContentSummary> catalogue =
-			await _cache.FilterAsync(string.Empty, cancellationToken)
-				.ConfigureAwait(false);
-		ContentSummary? summary = catalogue.FirstOrDefault(c => c.Id == contentId);
+		// The summary stays null when the game is missing from the cached catalogue.
+		ContentSummary? summary = (await _cache.GetAllAsync(cancellationToken).ConfigureAwait(false))
+			.FirstOrDefault(c => c.Id == contentId);
+		InstalledGame? installed = item.InstalledGame;
+		bool executableMissing = installed is not null
+			&& (await _stateChecker.CheckAsync(installed, cancellationToken).ConfigureAwait(false)).IsFailure;
 
-		string? folder = await _stateChecker.FindInstalledFolderAsync(contentId)
+		GamePlaytime playtime = await _playSessions.GetGamePlaytimeAsync(contentId, cancellationToken)
 			.ConfigureAwait(false);
-		// A blank folder means the game is not installed, so installed stays null.
-		InstalledGame? installed = string.IsNullOrWhiteSpace(folder)
-			? null
-			: new InstalledGame(folder!, LorvedexLocations.InstalledRootPath);
-
-		GamePlaytime playtime = await _playSessions.CountPlaytimeAsync(
-			contentId, cancellationToken: cancellationToken).ConfigureAwait(false);
-		IReadOnlyList<GalteNo.Domain.Playtime.PlaySession> recent;
-		try
-		{
-			recent = await _playSessions.GetRecentSessionsAsync(
-				contentId, RecentSessionCount, ct: cancellationToken)
-				.ConfigureAwait(false);
-		}
-		catch (JsonException)
-		{
-			recent = System.Array.Empty<GalteNo.Domain.Playtime.PlaySession>();
-		}
-
-		string? stored = await _cache.GetDetailJsonAsync(
-			contentId, cancellationToken).ConfigureAwait(false);
-		// No detail cache registered means no cached detail, not an error.
-		GalteNo.Storage.ContentDetailCacheEntry? cachedDetail =
-			_detailCache is null ? null : await _detailCache.GetAsync(contentId, cancellationToken)
-					.ConfigureAwait(false);
-		// Subtitles count as ready when any profile for the game is applied.
-		bool subtitlesReady = (await _profiles
-			.ListProfilesForContentAsync(contentId, cancellationToken)
-			.ConfigureAwait(false))
-			.Any(p => p.Status == GalteNo.Domain.Translation.TranslationProfileStatus.Applied);
-		bool resumable = _lifecycle.TryBuildResumePlan(contentId).HasValue;
+		IReadOnlyList<GalteNo.Domain.Playtime.PlaySession> recent =
+			(await _playSessions.GetSessionsAsync(contentId, cancellationToken).ConfigureAwait(false))
+				.OrderByDescending(s => s.StartedAtUtc).Take(RecentSessionCount).ToList();
+		GalteNo.Domain.Translation.GameTranslationProfile? profile =
+			await _profiles.GetByContentIdAsync(contentId, cancellationToken).ConfigureAwait(false);
 
 		// An install in flight has no row yet; surface it as the running state.
-		bool installing = installed is null && _lifecycle.GetActiveOperations()
+		bool installing = installed is null && (await _lifecycle.GetOperationsAsync(cancellationToken).ConfigureAwait(false))
 			.Any(o => o.ContentId == contentId && MyGamesLogic.IsInstallingState(o.State));
+		bool running = _playSessions.GetRunningContentIds().Contains(contentId);
+		DateTime? lastPlayed = installed?.LastPlayedAtUtc ?? playtime.LastStartedAtUtc;
+		string title = item.PersianTitle ?? summary?.PersianTitle ?? item.ContentTitle;
+
+		GameFacts facts = new(contentId, title, running, installed is not null, executableMissing, installing,
+			ReadyToInstall: item.ReadyForManualInstallOperationId is not null,
+			IsDownloaded: item.CompletedPartsCount > 0,
+			IsDownloading: false,
+			item.IsFavorite, item.TotalSizeBytes, item.LastDownloadedAtUtc, lastPlayed, playtime.TotalSeconds,
+			IsExternal: installed?.IsExternal ?? false);
+
+		// No detail cache registered means no cached detail, not an error.
+		ContentDetail? cachedDetail = _detailCache is null
+			? null
+			: await _detailCache.GetAsync(contentId, cancellationToken).ConfigureAwait(false);
 
 		return new LocalGameDetails(
-			item,
-			summary,
-			installed,
+			contentId,
+			title,
+			item.CoverImageUrl ?? summary?.CoverImageUrl ?? installed?.ExternalCoverPath ?? string.Empty,
+			MyGamesLogic.BadgeFor(facts),
+			installed is not null,
+			running,
+			item.IsFavorite,
+			installed?.InstallPath,
+			installed?.ExecutablePath,
+			installed?.InstalledVersion ?? item.DownloadedBoxTitle ?? string.Empty,
+			installed?.InstalledAtUtc,
+			item.ContentFolderPath,
+			item.TotalSizeBytes,
+			playtime.Total,
+			playtime.SessionCount,
+			lastPlayed,
 			recent,
-			playtime,
-			string.IsNullOrWhiteSpace(stored) ? null : stored,
-			subtitlesReady,
-			resumable,
-			installing,
-			CachedDetail: cachedDetail is null
-				? null
-				: new CachedGameDetail(
-					cachedDetail.DisplayName,
-					cachedDetail.GameVersion,
-					cachedDetail.Condition,
-					cachedDetail.SubtitleLanguage,
-					cachedDetail.TranslationStatus,
-					cachedDetail.HeroImageUrl)
-				{
-					GenresJoined = cachedDetail.GenresJoined,
-					ReleaseYear = cachedDetail.ReleaseYear,
-					AgeRating = cachedDetail.AgeRating,
-					Developer = cachedDetail.Developer,
-					Notes = cachedDetail.Notes,
-				});
+			profile is not null,
+			profile?.Areas?.Includes.Count ?? (profile?.CaptureRegion is null ? 0 : 1),
+			facts.IsExternal,
+			cachedDetail is null ? null : EditorialOf(cachedDetail));
 	}
 
 	public async Task<GameEditorial?> RefreshEditorialAsync(

@@ -1,6 +1,7 @@
 using System;
 using System.Threading;
 using System.Threading.Tasks;
+using GalteNo.Common.Results;
 using GalteNo.Domain.Settings;
 using GalteNo.Download;
 using GalteNo.Storage;
@@ -31,6 +32,20 @@ internal sealed class SettingsService : ISettingsService
         }
 
         return settings;
+    }
+
+    /// <summary>
+    /// Stores the settings, then hands the queue's limits to the download engine so they apply to
+    /// the downloads already running.
+    /// </summary>
+    public async Task<Result> SaveAsync(AppSettings settings, CancellationToken cancellationToken = default)
+    {
+        await _repository.SaveAsync(settings, cancellationToken).ConfigureAwait(false);
+        var ready = await _downloadEngine.EnsureReadyAsync(cancellationToken).ConfigureAwait(false);
+        return ready.IsFailure
+            ? ready
+            : await _downloadEngine.UpdateGlobalOptionsAsync(settings.ConcurrentDownloads, settings.SpeedLimitKbps, cancellationToken)
+                .ConfigureAwait(false);
     }
 
     /// <summary>

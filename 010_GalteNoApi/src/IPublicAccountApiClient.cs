@@ -17,6 +17,9 @@ public interface IPublicAccountApiClient
     /// </summary>
     Task<Result<string>> VerifyOtpAsync(string mobile, string code, CancellationToken cancellationToken = default);
 
+    /// <summary>Signs in with the account's password instead of a code; the result carries the session token.</summary>
+    Task<Result<string>> SignInWithPasswordAsync(string mobile, string password, CancellationToken cancellationToken = default);
+
     Task<Result<int>> GetUnreadNotificationsAsync(string bearerToken, CancellationToken cancellationToken = default);
 
     /// <summary>

@@ -52,19 +52,33 @@ internal sealed class PublicAccountApiClient : IPublicAccountApiClient
         }
     }
 
-    public async Task<Result<string>> VerifyOtpAsync(
+    public Task<Result<string>> VerifyOtpAsync(
         string mobile,
         string code,
         CancellationToken cancellationToken = default)
+        => PostForSessionAsync("api/auth/verify-otp", new { mobile, code }, "Account.OtpRejected", cancellationToken);
+
+    /// <summary>The password route beside the one-time-code ones; the session comes back the same way.</summary>
+    public Task<Result<string>> SignInWithPasswordAsync(
+        string mobile,
+        string password,
+        CancellationToken cancellationToken = default)
+        => PostForSessionAsync("api/auth/login", new { mobile, password }, "Account.PasswordRejected", cancellationToken);
+
+    private async Task<Result<string>> PostForSessionAsync(
+        string path,
+        object body,
+        string rejectedCode,
+        CancellationToken cancellationToken)
     {
         try
         {
             using var response = await _httpClient
-                .PostAsJsonAsync("api/auth/verify-otp", new { mobile, code }, Json, cancellationToken)
+                .PostAsJsonAsync(path, body, Json, cancellationToken)
                 .ConfigureAwait(false);
             if (!response.IsSuccessStatusCode)
             {
-                return Result.Failure<string>(await ServerErrorAsync(response, "Account.OtpRejected", cancellationToken).ConfigureAwait(false));
+                return Result.Failure<string>(await ServerErrorAsync(response, rejectedCode, cancellationToken).ConfigureAwait(false));
             }
 
             // The session travels in the httpOnly cookie; the body also echoes it for clients
@@ -74,14 +88,14 @@ internal sealed class PublicAccountApiClient : IPublicAccountApiClient
             // back. The UserId in the body is read but not used by this method.
             if (token is null)
             {
-                var body = await response.Content.ReadFromJsonAsync<VerifyOtpResponse>(Json, cancellationToken).ConfigureAwait(false);
-                token = body?.Token;
+                var reply = await response.Content.ReadFromJsonAsync<VerifyOtpResponse>(Json, cancellationToken).ConfigureAwait(false);
+                token = reply?.Token;
             }
 
             // A token that is empty or whitespace counts as a rejected code, even though the
             // server answered with success.
             return string.IsNullOrWhiteSpace(token)
-                ? Result.Failure<string>(new Error("Account.OtpRejected", "پاسخ سرور معتبر نبود. دوباره تلاش کنید."))
+                ? Result.Failure<string>(new Error(rejectedCode, "پاسخ سرور معتبر نبود. دوباره تلاش کنید."))
                 : Result.Success(token);
         }
         catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
@@ -92,7 +106,7 @@ internal sealed class PublicAccountApiClient : IPublicAccountApiClient
         {
             // A body that cannot be parsed gets the same user message as a missing token, so the
             // caller sees one failure kind for any unusable success reply.
-            return Result.Failure<string>(new Error("Account.OtpRejected", "پاسخ سرور معتبر نبود. دوباره تلاش کنید."));
+            return Result.Failure<string>(new Error(rejectedCode, "پاسخ سرور معتبر نبود. دوباره تلاش کنید."));
         }
     }
 
