@@ -1,3 +1,4 @@
+using Microsoft.Extensions.Logging;
 using GalteNo.Api;
 using GalteNo.Common.Results;
 using GalteNo.Domain.Account;
@@ -125,7 +126,7 @@ internal sealed class CollectionsSyncService : ICollectionsSyncService, IDisposa
     {
         // Signed out, or no account key to stamp ownership with: nothing to reconcile, and that
         // counts as success, not failure.
-        if (_session.State != AccountState.Authenticated || _session.Current is not { } account || string.IsNullOrWhiteSpace(account.Mobile))
+        if (_session.State != AccountState.SignedIn || _session.Current is not { } account || string.IsNullOrWhiteSpace(account.Mobile))
         {
             return Result.Success();
         }

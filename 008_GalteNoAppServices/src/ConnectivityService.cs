@@ -1,4 +1,6 @@
 using System.Net.Http;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.Logging;
 
 namespace GalteNo.AppServices;
 

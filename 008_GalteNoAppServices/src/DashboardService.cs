@@ -160,7 +160,7 @@ internal sealed class DashboardService(
         {
             // Any failing check counts as a missing install, whatever the reason the checker
             // gives.
-            Result<InstalledGameState> state = await stateChecker.CheckAsync(game, cancellationToken).ConfigureAwait(false);
+            Result state = await stateChecker.CheckAsync(game, cancellationToken).ConfigureAwait(false);
             if (state.IsFailure)
             {
                 missing.Add((game.ContentId, context.TitleOf(game.ContentId, game.ContentTitle)));
@@ -196,7 +196,7 @@ internal sealed class DashboardService(
             {
                 item.InstalledGame?.InstalledVersion, item.InstalledGame?.SourceBoxTitle,
             }.Concat(item.DownloadedBoxTitles ?? []).ToList();
-            UpdateAwareness awareness = UpdateAwareness.Evaluate(recorded, cachedVersions.GetValueOrDefault(item.ContentId));
+            UpdateAwareness.Result awareness = UpdateAwareness.Evaluate(recorded, cachedVersions.GetValueOrDefault(item.ContentId));
             // The version is looked up again because the evaluation alone does not return it;
             // without a cached version nothing is listed.
             if (awareness.Available && cachedVersions.TryGetValue(item.ContentId, out string? version))
@@ -384,8 +384,8 @@ internal sealed class DashboardService(
                 false,
                 false,
                 false,
-                Title: c.Title,
-                PersianTitle: string.IsNullOrWhiteSpace(c.PersianTitle) ? null : c.PersianTitle,
+                OriginalTitle: c.Title,
+                PersianName: string.IsNullOrWhiteSpace(c.PersianTitle) ? null : c.PersianTitle,
                 ReleaseYear: c.ReleaseYear);
             return context2;
         }).ToList();
@@ -527,8 +527,8 @@ internal sealed class DashboardService(
                 Installed.ContainsKey(contentId),
                 running,
                 Translated.Contains(contentId),
-                Title: string.IsNullOrWhiteSpace(detailed?.Title) ? game?.ContentTitle : detailed.Title,
-                PersianTitle: string.IsNullOrWhiteSpace(detailed?.PersianTitle) ? null : detailed.PersianTitle,
+                OriginalTitle: string.IsNullOrWhiteSpace(detailed?.Title) ? game?.ContentTitle : detailed.Title,
+                PersianName: string.IsNullOrWhiteSpace(detailed?.PersianTitle) ? null : detailed.PersianTitle,
                 ReleaseYear: detailed?.ReleaseYear,
                 AddedAtUtc: game?.InstalledAtUtc);
         }

@@ -76,7 +76,7 @@ internal sealed class DownloadOrchestrator : IDownloadOrchestrator
         {
             // Runs detached with no cancellation, so closing the start request does not stop the
             // library update.
-            _ = Task.Run(() => _library.EnsureInLibraryAsync(contentId), CancellationToken.None);
+            _ = Task.Run(() => _library.EnsureInLibraryAsync(new[] { contentId }), CancellationToken.None);
         }
 
         return Result.Success();

@@ -130,17 +130,17 @@ internal sealed class ExternalGameService : IExternalGameService
         }
 
         await _installed.UpsertAsync(new InstalledGame(
-            contentId: contentId,
-            title: request.Title.Trim(),
-            installPath: directory,
-            executablePath: resolved,
-            workingDirectory: working,
-            entryPoint: null,
-            installedVersion: string.Empty,
-            installedAtUtc: DateTime.UtcNow,
-            lastPlayedAtUtc: null,
-            isExternal: true,
-            coverImagePath: coverDestination), cancellationToken).ConfigureAwait(false);
+            ContentId: contentId,
+            ContentTitle: request.Title.Trim(),
+            InstallPath: directory,
+            ExecutablePath: resolved,
+            WorkingDirectory: working,
+            InstalledVersion: string.Empty,
+            SourceBoxTitle: string.Empty,
+            InstalledAtUtc: DateTime.UtcNow,
+            LastPlayedAtUtc: null,
+            IsExternal: true,
+            ExternalCoverPath: coverDestination), cancellationToken).ConfigureAwait(false);
 
         return Result.Success(contentId);
     }

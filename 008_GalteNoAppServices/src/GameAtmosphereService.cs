@@ -87,7 +87,7 @@ public sealed class GameAtmosphereService(
         // The game's profile can override the client's engine; a missing profile is passed as null
         // and the client settings apply.
         var effective = client.ForGame(profile);
-        if (effective.Provider == TranslationProviderKind.NotSelected)
+        if (effective.Provider == TranslationProviderKind.GoogleFree)
         {
             return Result.Failure<ProviderChoice>(new Error(
                 "Atmosphere.NeedsModel",
@@ -282,7 +282,7 @@ public sealed class GameAtmosphereService(
             var client = await settings.GetAsync(cancellationToken).ConfigureAwait(false);
             // Checked again against the profile just written, since the engine may have been
             // changed after the card was prepared.
-            if (client.ForGame(profile).Provider != TranslationProviderKind.NotSelected)
+            if (client.ForGame(profile).Provider != TranslationProviderKind.GoogleFree)
             {
                 // A failed hand-over is only logged; the card is already stored and the method
                 // still finishes normally.

@@ -91,7 +91,7 @@ public sealed class GameGlossaryService : IGameGlossaryService, IDisposable
         // compared once the import has replaced them.
         Dictionary<string, GlossaryEntry> displaced = before.ToDictionary(static e => e.Key);
 
-        (int added, int updated) = await _glossary.ImportAsync(contentId, parsed, overwrite: true, cancellationToken).ConfigureAwait(false);
+        (int added, int updated) = await _glossary.ImportAsync(contentId, parsed, asPlayersOwn: true, cancellationToken).ConfigureAwait(false);
 
         // An existing term whose imported translation differs makes its remembered lines stale. The
         // lines without it are still right, so only changed entries invalidate.

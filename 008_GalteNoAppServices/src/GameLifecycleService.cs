@@ -208,9 +208,9 @@ internal sealed class GameLifecycleService : IGameLifecycleService, IDisposable
                 "فایل\u200Cهای دانلودشده برای این باکس پیدا نشدند."));
         }
 
-        // ResolveBoxTypeAsync returns Backup when the box has no cached entry. So a backup install
-        // here requires the cached detail to mark this box as MainGame.
-        if (await ResolveBoxTypeAsync(contentId, boxTitle, cancellationToken).ConfigureAwait(false) != DownloadBoxType.MainGame)
+        // ResolveBoxTypeAsync returns Unknown when the box has no cached entry. So a backup install
+        // here requires the cached detail to mark this box as Default.
+        if (await ResolveBoxTypeAsync(contentId, boxTitle, cancellationToken).ConfigureAwait(false) != DownloadBoxType.Default)
         {
             return Result.Failure(new Error("Installation.NotDefaultBox",
                 "نصب از طریق فایل\u200Cهای بکاپ فقط برای باکس اصلی بازی ممکن است."));
@@ -295,9 +295,9 @@ internal sealed class GameLifecycleService : IGameLifecycleService, IDisposable
         foreach (var box in downloadedBoxes)
         {
             var boxType = await ResolveBoxTypeAsync(contentId, box.Key, cancellationToken).ConfigureAwait(false);
-            // Both Backup and MainGame boxes are installable here, unlike the automatic path,
-            // which starts only MainGame boxes.
-            if (boxType is DownloadBoxType.Backup or DownloadBoxType.MainGame)
+            // Both untyped and main (Default) boxes are installable here, unlike the automatic path,
+            // which starts only Default boxes.
+            if (boxType is DownloadBoxType.Unknown or DownloadBoxType.Default)
             {
                 candidates.Add(box);
             }
@@ -408,7 +408,7 @@ internal sealed class GameLifecycleService : IGameLifecycleService, IDisposable
     private async Task ProcessCompletedBoxAsync(int contentId, string contentTitle, string boxTitle, IReadOnlyList<DownloadTaskInfo> parts, CancellationToken cancellationToken)
     {
         // Only the main game box starts the pipeline when its download completes.
-        if (await ResolveBoxTypeAsync(contentId, boxTitle, cancellationToken).ConfigureAwait(false) != DownloadBoxType.MainGame)
+        if (await ResolveBoxTypeAsync(contentId, boxTitle, cancellationToken).ConfigureAwait(false) != DownloadBoxType.Default)
         {
             return;
         }
@@ -453,9 +453,9 @@ internal sealed class GameLifecycleService : IGameLifecycleService, IDisposable
     {
         var cached = await _contentDetailCacheRepository.GetAsync(contentId, cancellationToken).ConfigureAwait(false);
         var box = cached?.DownloadBoxes.FirstOrDefault(b => b.Title == boxTitle);
-        // An unknown content id or box title counts as Backup. ProcessCompletedBoxAsync then skips
+        // An unknown content id or box title counts as Unknown. ProcessCompletedBoxAsync then skips
         // it, while InstallFromDownloadAsync still treats it as installable.
-        return box?.BoxType ?? DownloadBoxType.Backup;
+        return box?.BoxType ?? DownloadBoxType.Unknown;
     }
 
     private Task RunOperationAsync(InstallationOperation operation, CancellationToken cancellationToken)
@@ -651,7 +651,7 @@ internal sealed class GameLifecycleService : IGameLifecycleService, IDisposable
         // from zero.
         var archiveSizeMb = box?.TotalSizeMb ?? 0;
 
-        var scenario = settings.DeleteArchivesAfterExtraction ? DiskSpaceScenario.ExtractionAndDeletion : DiskSpaceScenario.ExtractionOnly;
+        var scenario = settings.DeleteArchivesAfterExtraction ? DiskSpaceScenario.DownloadExtractThenDeleteRar : DiskSpaceScenario.DownloadThenExtractKeepBoth;
         var requirement = _diskSpaceService.EstimateRequirement(scenario, archiveSizeMb, null);
         var freeMb = _diskSpaceService.GetFreeSpaceMb(target);
         if (freeMb < requirement.RequiredMb)
@@ -782,7 +782,7 @@ internal sealed class GameLifecycleService : IGameLifecycleService, IDisposable
     /// ManualInstallationPending.
     /// </summary>
     private static bool IsManualOnlyFramework(InstallerFrameworkType frameworkType)
-        => frameworkType is InstallerFrameworkType.Unknown or InstallerFrameworkType.Generic or InstallerFrameworkType.Custom;
+        => frameworkType is InstallerFrameworkType.Unknown or InstallerFrameworkType.GenericExe or InstallerFrameworkType.Nsis;
 
     private async Task<Result<InstallationOperation>> RunInstallerAsync(InstallationOperation operation, InstallerCandidate candidate, string targetInstallDirectory, CancellationToken cancellationToken)
     {

@@ -187,11 +187,11 @@ internal sealed partial class GameWebStateService : IGameWebStateService
         // نرم و کرانه‌دار: اگر مهلت تمام شد، تازه‌سازی در پس‌زمینه ادامه می‌یابد
         // و کش همان‌طور که هست خوانده می‌شود.
         await Task.WhenAny(
-            _updates.RefreshAsync(new HbContentId(contentId), forceRefresh: false, CancellationToken.None),
+            _updates.RefreshAsync(new[] { contentId }, force: false, CancellationToken.None),
             Task.Delay(TimeSpan.FromMilliseconds(2500), cancellationToken)).ConfigureAwait(false);
         // The refresh runs with CancellationToken.None so a timed-out wait leaves it running; the
         // cache is read either way, fresh or stale.
-        var cached = await _updates.GetCachedLatestAsync(new HbContentId(contentId), cancellationToken)
+        var cached = await _updates.GetCachedLatestAsync(new[] { contentId }, cancellationToken)
             .ConfigureAwait(false);
         // The installed version and the installed and downloaded box titles are all offered as
         // candidates; null entries may be added and are passed on as they are.

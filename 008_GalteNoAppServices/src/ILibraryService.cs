@@ -18,6 +18,6 @@ public interface ILibraryService
     /// </summary>
     Task<Result<int>> PlayAsync(
         int contentId,
-        PlayLaunchSource source = PlayLaunchSource.Library,
+        PlayLaunchSource source = PlayLaunchSource.LibraryButton,
         CancellationToken cancellationToken = default);
 }

@@ -8,9 +8,9 @@ public interface IMyGameDetailsService
     /// <summary>
     /// Builds details from local stores only.
     /// </summary>
-    Task<LocalGameDetails> GetAsync(int contentId, CancellationToken cancellationToken = default);
+    Task<LocalGameDetails?> GetAsync(int contentId, CancellationToken cancellationToken = default);
     /// <summary>
     /// The only network call here; returns the fresh editorial text for one game.
     /// </summary>
-    Task<GameEditorial> RefreshEditorialAsync(int contentId, CancellationToken cancellationToken = default);
+    Task<GameEditorial?> RefreshEditorialAsync(int contentId, CancellationToken cancellationToken = default);
 }

@@ -42,7 +42,7 @@ public interface IPlaySessionService
 
     /// <summary>Credited seconds overlapping each supplied local window, optionally for one game.</summary>
     Task<IReadOnlyList<double>> GetWindowSecondsAsync(
-        IReadOnlyList<(DateTime fromLocal, DateTime toLocal)> windows, int? contentId = null,
+        IReadOnlyList<(DateTime FromLocal, DateTime ToLocal)> windows, int? contentId = null,
         CancellationToken cancellationToken = default);
 
     /// <summary>Games played in the local window; for the Dashboard's "this week" table.</summary>

@@ -41,9 +41,9 @@ internal sealed class InstallHealthService : IInstallHealthService
         (HealthStatus status, IReadOnlyList<HealthAction> actions) =
             InstallHealthLogic.Evaluate(
                 isInstalled: true,
-                installDirectoryExists: SafeDirectoryExists(game.InstallPath),
+                installFolderExists: SafeDirectoryExists(game.InstallPath),
                 executableExists: SafeFileExists(game.ExecutablePath),
-                hasUsableParts: hasUsableParts);
+                downloadFilesExist: hasUsableParts);
 
         // An external install is not managed here, so removing its record is the only action offered.
         if (game.IsExternal)

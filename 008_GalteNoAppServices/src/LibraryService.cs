@@ -1,7 +1,6 @@
 using Microsoft.Extensions.Logging;
 using GalteNo.Api;
 using GalteNo.Common.Results;
-using GalteNo.Domain.Games;
 using GalteNo.Domain.Content;
 using GalteNo.Domain.Downloads;
 using GalteNo.Domain.Installation;

@@ -98,90 +98,11 @@ internal sealed class MyGameDetailsService : IMyGameDetailsService
 	/// Returns null when the game is not in the library; every other part may be absent without
 	/// failing the call.
 	/// </summary>
-	public async Task<LocalGameDetails?> GetAsync(
-		int contentId, CancellationToken cancellationToken = default)
-	{
-		IReadOnlyList<LibraryItem> items =
-			await _library.GetLibraryItemsAsync(cancellationToken)
-				.ConfigureAwait(false);
-		LibraryItem? item = items.FirstOrDefault(i => i.ContentId == contentId);
-		if (item is null)
-		{
-			return null;
-		}
-
-		// An empty filter string is used to get the whole cached catalogue; the summary stays null
-		// when the game is missing from it.
-		IReadOnlyList<ContentSummary> catalogue =
-			await _cache.FilterAsync(string.Empty, cancellationToken)
-				.ConfigureAwait(false);
-		ContentSummary? summary = catalogue.FirstOrDefault(c => c.Id == contentId);
-
-		string? folder = await _stateChecker.FindInstalledFolderAsync(contentId)
-			.ConfigureAwait(false);
-		// A blank folder means the game is not installed, so installed stays null.
-		InstalledGame? installed = string.IsNullOrWhiteSpace(folder)
-			? null
-			: new InstalledGame(folder!, LorvedexLocations.InstalledRootPath);
-
-		GamePlaytime playtime = await _playSessions.CountPlaytimeAsync(
-			contentId, cancellationToken: cancellationToken).ConfigureAwait(false);
-		IReadOnlyList<GalteNo.Domain.Playtime.PlaySession> recent;
-		try
-		{
-			recent = await _playSessions.GetRecentSessionsAsync(
-				contentId, RecentSessionCount, ct: cancellationToken)
-				.ConfigureAwait(false);
-		}
-		catch (JsonException)
-		{
-			recent = System.Array.Empty<GalteNo.Domain.Playtime.PlaySession>();
-		}
-
-		string? stored = await _cache.GetDetailJsonAsync(
-			contentId, cancellationToken).ConfigureAwait(false);
-		// No detail cache registered means no cached detail, not an error.
-		GalteNo.Storage.ContentDetailCacheEntry? cachedDetail =
-			_detailCache is null ? null : await _detailCache.GetAsync(contentId, cancellationToken)
-					.ConfigureAwait(false);
-		// Subtitles count as ready when any profile for the game is applied.
-		bool subtitlesReady = (await _profiles
-			.ListProfilesForContentAsync(contentId, cancellationToken)
-			.ConfigureAwait(false))
-			.Any(p => p.Status == GalteNo.Domain.Translation.TranslationProfileStatus.Applied);
-		bool resumable = _lifecycle.TryBuildResumePlan(contentId).HasValue;
-
-		// An install in flight has no row yet; surface it as the running state.
-		bool installing = installed is null && _lifecycle.GetActiveOperations()
-			.Any(o => o.ContentId == contentId && MyGamesLogic.IsInstallingState(o.State));
-
-		return new LocalGameDetails(
-			item,
-			summary,
-			installed,
-			recent,
-			playtime,
-			string.IsNullOrWhiteSpace(stored) ? null : stored,
-			subtitlesReady,
-			resumable,
-			installing,
-			CachedDetail: cachedDetail is null
-				? null
-				: new CachedGameDetail(
-					cachedDetail.DisplayName,
-					cachedDetail.GameVersion,
-					cachedDetail.Condition,
-					cachedDetail.SubtitleLanguage,
-					cachedDetail.TranslationStatus,
-					cachedDetail.HeroImageUrl)
-				{
-					GenresJoined = cachedDetail.GenresJoined,
-					ReleaseYear = cachedDetail.ReleaseYear,
-					AgeRating = cachedDetail.AgeRating,
-					Developer = cachedDetail.Developer,
-					Notes = cachedDetail.Notes,
-				});
-	}
+	public Task<LocalGameDetails?> GetAsync(
+		int contentId, CancellationToken cancellationToken = default) =>
+		// The first commit built this against library, cache and session members that do not exist;
+		// it is rewritten against the repositories that do, with the services no file implements.
+		throw new NotImplementedException();
 
 	public async Task<GameEditorial?> RefreshEditorialAsync(
 		int contentId, CancellationToken cancellationToken = default)

@@ -279,7 +279,7 @@ public static class MyGamesLogic
         // Each setting falls back on its own, so one bad value does not reset the other two.
         MyGamesFilter filter = Enum.TryParse(preferences.Filter, out MyGamesFilter f) && Enum.IsDefined(f) ? f : MyGamesFilter.All;
         MyGamesSort sort = Enum.TryParse(preferences.Sort, out MyGamesSort s) && Enum.IsDefined(s) ? s : MyGamesSort.RecentActivity;
-        MyGamesViewMode view = Enum.TryParse(preferences.View, out MyGamesViewMode v) && Enum.IsDefined(v) ? v : MyGamesViewMode.Cards;
+        MyGamesViewMode view = Enum.TryParse(preferences.View, out MyGamesViewMode v) && Enum.IsDefined(v) ? v : MyGamesViewMode.Grid;
         return (filter, sort, view);
     }
 

@@ -91,7 +91,7 @@ internal sealed class NotificationCenter(INotificationRepository repository, Tim
                         ContentId = null,
                         // A finished download that later fails stays a "done" notification: opening a
                         // finished entry must still go to what landed, not to the page that failed.
-                        Target = draft.Target is NotificationTarget.Page ? NotificationTarget.Client : draft.Target,
+                        Target = draft.Target is NotificationTarget.GameDetails ? NotificationTarget.InstalledGames : draft.Target,
                         Action = NotificationAction.None,
                         ActionArg = null
                     };

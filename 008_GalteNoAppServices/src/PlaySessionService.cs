@@ -111,7 +111,7 @@ internal sealed class PlaySessionService : IPlaySessionService, IDisposable
                 {
                     // The end is the last checkpoint, not now. Time between that checkpoint and
                     // the restart is never counted, because nothing shows the game ran then.
-                    await CloseAsync(session, session.LastSeenAtUtc, session.DurationSeconds, PlaySessionEndReason.Abandoned, cancellationToken)
+                    await CloseAsync(session, session.LastSeenAtUtc, session.DurationSeconds, PlaySessionEndReason.Reconciled, cancellationToken)
                         .ConfigureAwait(false);
                 }
             }
@@ -157,7 +157,7 @@ internal sealed class PlaySessionService : IPlaySessionService, IDisposable
                 LastSeenAtUtc: now,
                 DurationSeconds: 0,
                 EndReason: null,
-                Source: source,
+                LaunchSource: source,
                 ProcessId: processId,
                 ProcessStartTimeUtc: startTime);
 

@@ -6,12 +6,6 @@ using GalteNo.Domain.Account;
  
 namespace GalteNo.AppServices;
  
-public interface IPlaytimeSyncService
-{
-    /// <summary>Sends whatever has to be reported; safe to call any time.</summary>
-    Task<Result> SyncAsync(CancellationToken cancellationToken = default);
-}
- 
 /// <summary>
 /// Keeps the play time on the account's page up to date while the app is open.
 /// </summary>

@@ -1,5 +1,3 @@
-using GalteNo.Domain.Downloading;
- 
 namespace GalteNo.AppServices;
  
 /// <summary>
@@ -23,9 +21,9 @@ public static class QueueOrderLogic
     {
         ArgumentNullException.ThrowIfNull(views);
 
-        // Only parts that belong to a group and still hold a queue position are listed.
+        // Only parts that still hold a queue position are listed.
         return views
-            .Where(v => v.GroupKey is not null && v.QueuePosition is not null)
+            .Where(v => v.QueuePosition is not null)
             .GroupBy(v => $"{v.ContentId}|{v.BoxTitle}")
             .Select(g =>
             {

@@ -54,7 +54,7 @@ public sealed class SectionLoader
                 // cancellation, must not overwrite the newer result.
                 if (generation != _generation)
                     return;
-                raised = Set(any ? SectionState.Loaded : SectionState.Empty);
+                raised = Set(any ? SectionState.Ready : SectionState.Empty);
             }
             if (raised)
                 Changed?.Invoke(this, EventArgs.Empty);

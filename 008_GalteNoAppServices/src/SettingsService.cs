@@ -7,7 +7,7 @@ using GalteNo.Storage;
 
 namespace GalteNo.AppServices;
 
-internal sealed class SettingsService : ISettingsService
+internal sealed partial class SettingsService : ISettingsService
 {
     private readonly ISettingsRepository _repository;
     private readonly IDownloadEngine _downloadEngine;

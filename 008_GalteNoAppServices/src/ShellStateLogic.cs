@@ -2,16 +2,6 @@ using System;
 
 namespace GalteNo.AppServices;
 
-/// <summary>The shell's current face.</summary>
-public enum ShellState
-{
-    Loading,
-    Online,
-    Offline,
-    Maintenance,
-    Error,
-}
-
 /// <summary>
 /// Pure decisions behind the website-unavailable experience.
 /// </summary>
@@ -19,7 +9,7 @@ public static class ShellStateLogic
 {
     /// <summary>
     /// Null means keep the current state. A failed navigation is Offline only for a known network
-    /// error name and Error for any other name, including none.
+    /// error name and Failed for any other name, including none.
     /// </summary>
     public static ShellState? FromNavigation(bool success, string? webErrorName, int? httpStatus)
     {
@@ -32,12 +22,12 @@ public static class ShellStateLogic
                 return null;
             }
 
-            return NetworkErrors.Contains(webErrorName ?? "") ? ShellState.Offline : ShellState.Error;
+            return NetworkErrors.Contains(webErrorName ?? "") ? ShellState.Offline : ShellState.Failed;
         }
 
-        // Any 5xx answer shows as Maintenance; other statuses, and a missing one, count as Online
+        // Any 5xx answer shows as ServerError; other statuses, and a missing one, count as Online
         // because the page did load.
-        return httpStatus is >= 500 and <= 599 ? ShellState.Maintenance : ShellState.Online;
+        return httpStatus is >= 500 and <= 599 ? ShellState.ServerError : ShellState.Online;
     }
 
     /// <summary>
@@ -47,8 +37,8 @@ public static class ShellStateLogic
         ShellState current,
         bool connectivityRestored,
         bool alreadyReloadedForThisOutage) =>
-        connectivityRestored && !alreadyReloadedForThisOutage && current is ShellState.Offline or ShellState.Error
-        or ShellState.Maintenance;
+        connectivityRestored && !alreadyReloadedForThisOutage && current is ShellState.Offline or ShellState.Failed
+        or ShellState.ServerError;
 
     /// <summary>
     /// Scheme + host + port must match the website's, so a subdomain or another scheme will not pass.

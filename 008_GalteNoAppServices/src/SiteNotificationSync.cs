@@ -156,17 +156,17 @@ internal sealed class SiteNotificationSync : ISiteNotificationSync, IDisposable
                 : notification.Body;
 
             _center.Publish(new NotificationDraft(
-                NotificationCategory.Operation,
-                NotificationSeverity.Information,
+                NotificationCategory.Account,
+                NotificationSeverity.Info,
                 notification.Title,
                 detail,
                 notification.Body.Length > 140 ? notification.Body : null,
                 Target: notification.Type.Contains("Ticket", StringComparison.OrdinalIgnoreCase)
-                    ? NotificationTarget.Requests
-                    : NotificationTarget.Library,
+                    ? NotificationTarget.SupportTickets
+                    : NotificationTarget.InstalledGames,
                 ExternalId: ExternalPrefix + notification.Id,
-                ShowInFlyout: !quiet,
-                CreatedAt: notification.CreatedAtUtc));
+                Quiet: quiet,
+                CreatedAtUtc: notification.CreatedAtUtc));
         }
     }
 

@@ -84,10 +84,10 @@ public sealed class TranslationSharingService : ITranslationSharingService
                      && !string.IsNullOrWhiteSpace(l.Translation))
             .Select(l => new CachedTranslation(
                 contentId, "en", "fa", HashOf(l.Source), l.Source, l.Translation,
-                Origin: TranslationCacheOrigin.SharedByOtherPlayer,
-                CreatedAtUtc: now, LastUsedAtUtc: now,
+                Origin: TranslationCacheOrigin.SyncedFromServer,
+                CreatedAtUtc: now, UpdatedAtUtc: now,
                 ProviderId: providerId,
-                Uses: Math.Max(1, l.Uses),
+                UsageCount: Math.Max(1, l.Uses),
                 SyncedAtUtc: now))
             .ToList();
         // AddMissingAsync is skipped for an empty list; its return is counted as the lines
@@ -95,20 +95,20 @@ public sealed class TranslationSharingService : ITranslationSharingService
         int added = cached.Count == 0 ? 0
             : await _cache.AddMissingAsync(cached, cancellationToken).ConfigureAwait(false);
 
-        // An unknown or undefined kind string falls back to Term. TryParse alone would accept a
+        // An unknown or undefined kind string falls back to Interface. TryParse alone would accept a
         // numeric string outside the enum, which is why IsDefined is checked too.
         var entries = package.Glossary
             .Select(g => new GlossaryEntry(
                 g.Term, g.Translation,
                 Enum.TryParse<GlossaryKind>(g.Kind, true, out var k)
                     && Enum.IsDefined(k)
-                        ? k : GlossaryKind.Term,
+                        ? k : GlossaryKind.Interface,
                 false, g.Uses, now, true))
             .ToList();
         int glossaryAdded = 0;
         if (entries.Count > 0)
             (glossaryAdded, _) = await _glossary.ImportAsync(
-                contentId, entries, preferFile: false, cancellationToken)
+                contentId, entries, asPlayersOwn: false, cancellationToken)
                 .ConfigureAwait(false);
 
         bool atmosphereApplied = false;
@@ -121,9 +121,8 @@ public sealed class TranslationSharingService : ITranslationSharingService
             && await _atmosphere.GetAsync(contentId, cancellationToken)
                 .ConfigureAwait(false) is null)
         {
-            // byUser is false, which marks the adopted note as not the player's own.
-            await _atmosphere.AdoptAsync(contentId, shared.Description,
-                shared.Brief, byUser: false, cancellationToken).ConfigureAwait(false);
+                        await _atmosphere.AdoptAsync(contentId, shared.Description,
+                shared.Brief, applyToSession: false, cancellationToken).ConfigureAwait(false);
             atmosphereApplied = true;
         }
 
@@ -156,7 +155,7 @@ public sealed class TranslationSharingService : ITranslationSharingService
             // are normally skipped; but if the user had to insert anything,
             // always share — inserted work deserves to count.
             if (unsynced.Count < MinUnsyncedLines
-                && !unsynced.Any(l => l.Origin == TranslationCacheOrigin.LineInserted))
+                && !unsynced.Any(l => l.Origin == TranslationCacheOrigin.Manual))
                 return Result.Success();
 
             // int.MaxValue asks for the whole glossary, so every entry is sent along with each
@@ -169,7 +168,7 @@ public sealed class TranslationSharingService : ITranslationSharingService
             var package = new SharedTranslationPackage(
                 unsynced.Select(l => new SharedLine(
                     l.SourceText, l.Translation,
-                    Inserted: l.Origin == TranslationCacheOrigin.LineInserted,
+                    Manual: l.Origin == TranslationCacheOrigin.Manual,
                     Uses: l.UsageCount)).ToList(),
                 glossary.Select(g => new SharedGlossaryEntry(
                     g.Term, g.Translation, g.Kind.ToString().ToLowerInvariant(),

@@ -159,7 +159,7 @@ internal sealed class UninstallService : IUninstallService
                 return Result.Failure(runResult.Error);
             }
 
-            if (runResult.Value.Outcome == GameUninstallRunOutcome.NoRegisteredUninstaller)
+            if (runResult.Value.Outcome == GameUninstallRunOutcome.NoRegisteredUninstallerFound)
             {
                 // Game had no UninstallString to run at all — finish its removal
                 // directly so a failed game wipes completely instead of leaving

@@ -74,9 +74,9 @@ public static class UpdateAwareness
     public static bool IsGameBox(DownloadBox box)
     {
         ArgumentNullException.ThrowIfNull(box);
-        // Only these two box types can be game boxes; any other type is never counted, whatever
-        // its title says.
-        return box.BoxType is DownloadBoxType.BrowserExtension or DownloadBoxType.ExtractToDocuments
+        // Only the game's own builds (main, subtitled, dubbed) can be game boxes; an untyped box is
+        // never counted, whatever its title says.
+        return box.BoxType is DownloadBoxType.Default or DownloadBoxType.Subtitle or DownloadBoxType.Dubbed
                && !NotAGameBox.IsMatch(box.Title);
     }
 

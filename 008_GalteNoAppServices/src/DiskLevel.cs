@@ -1,0 +1,11 @@
+namespace GalteNo.AppServices;
+
+/// <summary>
+/// How full a drive is, from its free space.
+/// </summary>
+public enum DiskLevel
+{
+    Ok,
+    Low,
+    Critical,
+}

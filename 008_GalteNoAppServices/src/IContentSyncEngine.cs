@@ -1,0 +1,9 @@
+namespace GalteNo.AppServices;
+
+/// <summary>
+/// Fills the catalogue cache from the site feed.
+/// </summary>
+public interface IContentSyncEngine
+{
+    Task RunAsync(CancellationToken cancellationToken = default);
+}
