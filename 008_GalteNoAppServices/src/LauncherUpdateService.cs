@@ -135,14 +135,14 @@ internal sealed class LauncherUpdateService : ILauncherUpdateService
             // Only a feed signed by the release key is believed; without the key nothing is.
             if (string.IsNullOrWhiteSpace(_publicKey) || !UpdateSigning.Verify(feed, signature, _publicKey))
             {
-                Set(LauncherUpdateStatus.Error, "فهرست نسخه‌ها امضای معتبر ندارد.");
+                Set(LauncherUpdateStatus.Failed, "فهرست نسخه‌ها امضای معتبر ندارد.");
                 return;
             }
 
             var manifest = UpdateManifest.Parse(System.Text.Encoding.UTF8.GetString(feed));
             if (manifest is null)
             {
-                Set(LauncherUpdateStatus.Error, "فهرست نسخه‌ها خوانا نبود.");
+                Set(LauncherUpdateStatus.Failed, "فهرست نسخه‌ها خوانا نبود.");
                 return;
             }
 
@@ -153,7 +153,7 @@ internal sealed class LauncherUpdateService : ILauncherUpdateService
         catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
         {
             _logger.LogInformation(ex, "The launcher update check failed");
-            Set(LauncherUpdateStatus.Error, "بررسی به‌روزرسانی ممکن نشد؛ اتصال اینترنت را بررسی کنید.");
+            Set(LauncherUpdateStatus.Failed, "بررسی به‌روزرسانی ممکن نشد؛ اتصال اینترنت را بررسی کنید.");
         }
         finally
         {
@@ -203,7 +203,7 @@ internal sealed class LauncherUpdateService : ILauncherUpdateService
             if (!string.Equals(Convert.ToHexString(hash.GetHashAndReset()), sha256, StringComparison.OrdinalIgnoreCase))
             {
                 File.Delete(file);
-                Set(LauncherUpdateStatus.Error, "بسته‌ی دانلودشده با نسخه‌ی منتشرشده یکی نیست و کنار گذاشته شد.");
+                Set(LauncherUpdateStatus.Failed, "بسته‌ی دانلودشده با نسخه‌ی منتشرشده یکی نیست و کنار گذاشته شد.");
                 return;
             }
 
@@ -214,7 +214,7 @@ internal sealed class LauncherUpdateService : ILauncherUpdateService
         {
             _logger.LogWarning(ex, "The launcher update could not be downloaded");
             if (File.Exists(file)) File.Delete(file);
-            Set(LauncherUpdateStatus.Error, "دانلود به‌روزرسانی کامل نشد.");
+            Set(LauncherUpdateStatus.Failed, "دانلود به‌روزرسانی کامل نشد.");
         }
         finally
         {

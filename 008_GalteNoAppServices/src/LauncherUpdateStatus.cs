@@ -15,4 +15,8 @@ public enum LauncherUpdateStatus
     /// </summary>
     Ready,
     Failed,
+    /// <summary>
+    /// The site serves the release feed to signed-in accounts only; Message says so.
+    /// </summary>
+    NoToken,
 }
