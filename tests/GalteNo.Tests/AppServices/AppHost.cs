@@ -1,0 +1,172 @@
+using System.Collections.Concurrent;
+using System.Net;
+using System.Reflection;
+using System.Text;
+using GalteNo.Api.DependencyInjection;
+using GalteNo.AppServices;
+using GalteNo.AppServices.DependencyInjection;
+using GalteNo.Common.Security;
+using GalteNo.Download.DependencyInjection;
+using GalteNo.Infrastructure.DependencyInjection;
+using GalteNo.Installation.DependencyInjection;
+using GalteNo.Storage.DependencyInjection;
+using GalteNo.Tests.Storage;
+using Microsoft.Data.Sqlite;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Http;
+
+namespace GalteNo.Tests.AppServices;
+
+/// <summary>
+/// The launcher's modules joined as App.xaml.cs joins them, on a migrated temp data folder. The
+/// site is answered by <see cref="Site"/>; the messenger and the notifier, which the launcher's
+/// UI supplies, are small working ones.
+/// </summary>
+internal sealed class AppHost : HttpMessageHandler, IAsyncDisposable
+{
+    public const string SiteUrl = "http://127.0.0.1:5099/site";
+
+    private readonly string? _previousDataHome;
+    private readonly ServiceProvider _services;
+
+    private AppHost()
+    {
+        Folder = Directory.CreateTempSubdirectory("galteno-app-").FullName;
+        _previousDataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Folder);
+
+        var configuration = new ConfigurationBuilder()
+            .AddInMemoryCollection(new Dictionary<string, string?> { ["Website:BaseUrl"] = SiteUrl })
+            .Build();
+        var services = new ServiceCollection();
+        services.AddLogging();
+        services.AddSingleton<IConfiguration>(configuration);
+        services.AddSingleton<ISecretProtector, MarkerProtector>();
+        services.AddApiModule(configuration);
+        services.AddDownloadModule(configuration);
+        services.AddInstallationModule(configuration);
+        services.AddStorageModule(configuration);
+        services.AddAppServicesModule(configuration);
+        services.AddInfrastructureModule(configuration);
+        services.AddSingleton<IAppMessenger>(Messenger);
+        services.AddSingleton(Notices);
+        services.ConfigureAll<HttpClientFactoryOptions>(o => o.HttpMessageHandlerBuilderActions.Add(b => b.PrimaryHandler = this));
+        _services = services.BuildServiceProvider();
+    }
+
+    public string Folder { get; }
+
+    public TestMessenger Messenger { get; } = new();
+
+    public INotificationService Notices { get; } = NoticeRecorder.Create();
+
+    /// <summary>The site's answer to a request; a throw is a dropped connection.</summary>
+    public Func<HttpRequestMessage, HttpResponseMessage> Site { get; set; } = _ => Reply(200, "{}");
+
+    /// <summary>Each request as "METHOD path", with the cookie and body it carried.</summary>
+    public ConcurrentQueue<(string Line, string? Cookie, string? Body)> Requests { get; } = new();
+
+    public static async Task<AppHost> StartAsync()
+    {
+        var host = new AppHost();
+        await host._services.MigrateStorageAsync();
+        return host;
+    }
+
+    public T Get<T>() where T : notnull => _services.GetRequiredService<T>();
+
+    public static HttpResponseMessage Reply(int status, string json) =>
+        new((HttpStatusCode)status) { Content = new StringContent(json, Encoding.UTF8, "application/json") };
+
+    /// <summary>A site token for user 7 that expires at the given time.</summary>
+    public static string Token(DateTime expiresAtUtc)
+    {
+        static string Part(string json) => Convert.ToBase64String(Encoding.UTF8.GetBytes(json)).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+        return $"{Part("{\"alg\":\"HS256\"}")}.{Part($"{{\"userId\":7,\"mobile\":\"09120000000\",\"exp\":{new DateTimeOffset(expiresAtUtc).ToUnixTimeSeconds()}}}")}.sig";
+    }
+
+    public async Task SignInAsync() =>
+        Assert.True((await Get<IAccountSessionService>().SignInAsync(Token(DateTime.UtcNow.AddDays(1)))).IsSuccess);
+
+    public async Task<object?> SqlAsync(string sql, params (string Name, object Value)[] parameters)
+    {
+        await using var connection = new SqliteConnection($"Data Source={Path.Combine(Folder, "GalteNo", "lorvedex.db")};Pooling=False");
+        await connection.OpenAsync();
+        await using var command = connection.CreateCommand();
+        command.CommandText = sql;
+        foreach (var (name, value) in parameters)
+            command.Parameters.AddWithValue(name, value);
+        return await command.ExecuteScalarAsync();
+    }
+
+    /// <summary>Waits for a background step, such as a fire-and-forget site call.</summary>
+    public static async Task WaitUntilAsync(Func<bool> condition)
+    {
+        for (var i = 0; i < 200 && !condition(); i++)
+            await Task.Delay(50);
+        Assert.True(condition());
+    }
+
+    protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+    {
+        var body = request.Content is null ? null : await request.Content.ReadAsStringAsync(cancellationToken);
+        var cookie = request.Headers.TryGetValues("Cookie", out var values) ? string.Join("; ", values) : null;
+        Requests.Enqueue(($"{request.Method} {request.RequestUri!.AbsolutePath[(new Uri(SiteUrl).AbsolutePath.Length + 1)..]}", cookie, body));
+        return Site(request);
+    }
+
+    public async ValueTask DisposeAsync()
+    {
+        await _services.DisposeAsync();
+        SqliteConnection.ClearAllPools();
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", _previousDataHome);
+        Directory.Delete(Folder, recursive: true);
+    }
+}
+
+/// <summary>Delivers each message to the handlers subscribed for its type, as the launcher's messenger does.</summary>
+internal sealed class TestMessenger : IAppMessenger
+{
+    private readonly List<(object Recipient, Type Type, Delegate Handler)> _subscriptions = [];
+
+    public List<object> Published { get; } = [];
+
+    public void Publish<TMessage>(TMessage message) where TMessage : class
+    {
+        List<Delegate> handlers;
+        lock (_subscriptions)
+        {
+            Published.Add(message);
+            handlers = _subscriptions.Where(s => s.Type == typeof(TMessage)).Select(s => s.Handler).ToList();
+        }
+        foreach (var handler in handlers)
+            ((Action<TMessage>)handler)(message);
+    }
+
+    public void Subscribe<TMessage>(object recipient, Action<TMessage> handler) where TMessage : class
+    {
+        lock (_subscriptions) _subscriptions.Add((recipient, typeof(TMessage), handler));
+    }
+
+    public void Unsubscribe(object recipient)
+    {
+        lock (_subscriptions) _subscriptions.RemoveAll(s => s.Recipient == recipient);
+    }
+}
+
+/// <summary>Records the notices a service raises, by method name, as the launcher's notifier would show them.</summary>
+public class NoticeRecorder : DispatchProxy
+{
+    public ConcurrentQueue<string> Calls { get; } = new();
+
+    public static INotificationService Create() => DispatchProxy.Create<INotificationService, NoticeRecorder>();
+
+    public static ConcurrentQueue<string> Of(INotificationService notices) => ((NoticeRecorder)(object)notices).Calls;
+
+    protected override object? Invoke(MethodInfo? targetMethod, object?[]? args)
+    {
+        Calls.Enqueue(targetMethod!.Name);
+        return null;
+    }
+}
