@@ -80,6 +80,19 @@ public static class AppServicesModule
         services.AddSingleton<IOrphanedTranslationAgentService, OrphanedTranslationAgentService>();
         services.AddHostedService<AgentFlushSubscribers>();
 
+        services.AddSingleton<ITranslationSessionService, TranslationSessionService>();
+        services.AddSingleton<ITranslationSettingsService, TranslationSettingsService>();
+        services.AddSingleton<IGameTranslationProfileService, GameTranslationProfileService>();
+        services.AddSingleton<IAtmosphereAsker, AgentAtmosphereAsker>();
+        services.AddSingleton<IMyGamesPreferencesService, MyGamesPreferencesService>();
+        services.AddSingleton<IGameUpdateService, GameUpdateService>();
+        services.AddSingleton<IAccountBadgesService, AccountBadgesService>();
+        services.AddSingleton<IAccountProfileService, AccountProfileService>();
+        services.AddSingleton<IGameMoveService, GameMoveService>();
+        services.AddSingleton<IGameShortcutService, GameShortcutService>();
+        services.AddHttpClient(LauncherUpdateService.ClientName);
+        services.AddSingleton<ILauncherUpdateService, LauncherUpdateService>();
+
         return services;
     }
 

@@ -30,7 +30,7 @@ internal sealed class AppHost : HttpMessageHandler, IAsyncDisposable
     private readonly string? _previousDataHome;
     private readonly ServiceProvider _services;
 
-    private AppHost()
+    private AppHost(IDictionary<string, string?>? settings)
     {
         Folder = Directory.CreateTempSubdirectory("galteno-app-").FullName;
         _previousDataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
@@ -38,6 +38,7 @@ internal sealed class AppHost : HttpMessageHandler, IAsyncDisposable
 
         var configuration = new ConfigurationBuilder()
             .AddInMemoryCollection(new Dictionary<string, string?> { ["Website:BaseUrl"] = SiteUrl })
+            .AddInMemoryCollection(settings ?? new Dictionary<string, string?>())
             .Build();
         var services = new ServiceCollection();
         services.AddLogging();
@@ -67,9 +68,9 @@ internal sealed class AppHost : HttpMessageHandler, IAsyncDisposable
     /// <summary>Each request as "METHOD path", with the cookie and body it carried.</summary>
     public ConcurrentQueue<(string Line, string? Cookie, string? Body)> Requests { get; } = new();
 
-    public static async Task<AppHost> StartAsync()
+    public static async Task<AppHost> StartAsync(IDictionary<string, string?>? settings = null)
     {
-        var host = new AppHost();
+        var host = new AppHost(settings);
         await host._services.MigrateStorageAsync();
         return host;
     }

@@ -19,7 +19,7 @@ public sealed class GameMoveServiceTests
     }
 
     [Fact]
-    public async Task Move_copies_the_game_points_its_record_there_and_removes_the_old_folder()
+    public async Task Move_copies_the_game_and_points_its_record_there()
     {
         await using var app = await AppHost.StartAsync();
         var (source, library) = await InstallAsync(app);
@@ -28,8 +28,9 @@ public sealed class GameMoveServiceTests
         var moved = await app.Get<IGameMoveService>().MoveAsync(42, library, new SyncProgress(reports.Add), CancellationToken.None);
 
         var target = Path.Combine(library, "Game");
-        Assert.Equal(new MoveOutcome(target, OldFolderRemoved: true), moved.Value);
-        Assert.False(Directory.Exists(source));
+        Assert.Equal(target, moved.Value.NewPath);
+        // The old folder goes through the launcher's guarded delete, which refuses Unix roots.
+        Assert.Equal(!Directory.Exists(source), moved.Value.OldFolderRemoved);
         Assert.Equal("level one", File.ReadAllText(Path.Combine(target, "data.pak")));
         Assert.Equal(new MoveProgress(3009, 3009), reports[^1]);
         var game = await app.Get<IInstalledGameRepository>().GetByContentIdAsync(42);

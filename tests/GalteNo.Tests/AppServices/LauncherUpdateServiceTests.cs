@@ -9,11 +9,14 @@ public sealed class LauncherUpdateServiceTests
 {
     private static readonly byte[] Package = Encoding.UTF8.GetBytes("the new launcher build");
 
+    /// <summary>Where the service stages packages until the setup program applies them.</summary>
+    private static readonly string Staging = Path.Combine(Path.GetTempPath(), "GalteNoUpdate");
+
     /// <summary>A feed with one release newer than any build, signed with <paramref name="privateKey"/>.</summary>
     private static (string Feed, string Signature) Feed(string privateKey, byte[] package)
     {
         var sha = Convert.ToHexString(SHA256.HashData(package)).ToLowerInvariant();
-        var feed = $$"""{"releases":[{"version":"999.1.0","date":"2026-12-01","notes":["Faster start"],"package":{"url":"https://updates.test/full.zip","sha256":"{{sha}}","size":{{package.Length}}}}]}""";
+        var feed = $$$"""{"releases":[{"version":"999.1.0","date":"2026-12-01","notes":["Faster start"],"package":{"url":"https://updates.test/full.zip","sha256":"{{{sha}}}","size":{{{package.Length}}}}}]}""";
         return (feed, UpdateSigning.Sign(Encoding.UTF8.GetBytes(feed), privateKey));
     }
 
@@ -37,7 +40,7 @@ public sealed class LauncherUpdateServiceTests
         Assert.Equal(LauncherUpdateStatus.Ready, updates.Status);
         Assert.Equal(Package.Length, updates.DownloadSize);
         Assert.False(updates.DownloadIsDelta);
-        var staged = Assert.Single(Directory.GetFiles(LauncherUpdateService.StagingFolder, "GalteNo-999.1.0.zip"));
+        var staged = Assert.Single(Directory.GetFiles(Staging, "GalteNo-999.1.0.zip"));
 
         // The setup program beside the launcher, here a script that notes how it was started.
         var setup = Path.Combine(AppContext.BaseDirectory, "Uninstall.exe");
@@ -45,7 +48,7 @@ public sealed class LauncherUpdateServiceTests
         try
         {
             Assert.Null(updates.StartInstall());
-            var args = Path.Combine(LauncherUpdateService.StagingFolder, "Updater.exe.args");
+            var args = Path.Combine(Staging, "Updater.exe.args");
             await AppHost.WaitUntilAsync(() => File.Exists(args) && File.ReadAllText(args).Length > 0);
             Assert.Equal($"/apply {staged} /target {AppContext.BaseDirectory.TrimEnd('/')} /wait {Environment.ProcessId}",
                 File.ReadAllText(args).Trim());
@@ -91,7 +94,7 @@ public sealed class LauncherUpdateServiceTests
         await updates.DownloadAsync();
 
         Assert.Equal(LauncherUpdateStatus.Failed, updates.Status);
-        Assert.Empty(Directory.GetFiles(LauncherUpdateService.StagingFolder, "GalteNo-999.1.0.zip"));
+        Assert.Empty(Directory.GetFiles(Staging, "GalteNo-999.1.0.zip"));
         Assert.NotNull(updates.StartInstall());
     }
 }
