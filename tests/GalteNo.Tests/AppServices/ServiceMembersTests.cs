@@ -1,6 +1,10 @@
 using GalteNo.AppServices;
+using GalteNo.Domain.Downloads;
 using GalteNo.Domain.Installation;
+using GalteNo.Download;
+using GalteNo.Download.Aria2;
 using GalteNo.Storage;
+using GalteNo.Tests.Download;
 
 namespace GalteNo.Tests.AppServices;
 
@@ -40,5 +44,48 @@ public sealed class ServiceMembersTests
         Assert.Equal((GameBadge.Installed, app.Folder, "v1.0"), (details!.Badge, details.InstallPath, details.Version));
         File.Delete(exe);
         Assert.Equal("missing", (await app.Get<IGameWebStateService>().GetAsync(42)).State);
+    }
+
+    [Fact]
+    public async Task Download_now_lets_a_paused_group_go_at_the_head_of_the_queue_and_saved_limits_reach_the_engine()
+    {
+        await using var app = await AppHost.StartAsync();
+        using var server = new LoopbackFileServer(256 * 1024);
+        var engine = app.Get<IDownloadEngine>();
+        // The host answers every named client as the site; aria2's own endpoint is passed through.
+        using var direct = new HttpClient();
+        app.Site = request => direct.Send(new HttpRequestMessage(request.Method, request.RequestUri)
+        {
+            Content = new ByteArrayContent(request.Content!.ReadAsByteArrayAsync().Result),
+        });
+        try
+        {
+            var settings = app.Get<ISettingsService>();
+            // One download at a time, at 1 KB/s, keeps the rest waiting in the engine's queue.
+            Assert.True((await settings.SaveAsync((await settings.GetAsync()) with { ConcurrentDownloads = 1, SpeedLimitKbps = 1 })).IsSuccess);
+            Assert.Equal(1, (await settings.GetAsync()).ConcurrentDownloads);
+            var tasks = new List<DownloadTaskInfo>();
+            for (var part = 0; part < 3; part++)
+            {
+                var gid = (await engine.AddDownloadAsync(server.Url, app.Folder, $"part{part}.bin")).Value;
+                var task = new DownloadTaskInfo(Guid.NewGuid(), 42, "Game", "Game [v1]", $"Part {part}", part, server.Url,
+                    app.Folder, $"part{part}.bin", gid, part == 0 ? "Active" : "Queued", DateTime.UtcNow);
+                await app.Get<IDownloadTaskRepository>().AddAsync(task);
+                tasks.Add(task);
+            }
+            Assert.True((await app.Get<IDownloadManagerService>().PauseAsync(tasks[2].Id)).IsSuccess);
+            // The downloads page polls, and the poll records the pause.
+            await app.Get<IDownloadManagerService>().GetAllAsync();
+
+            Assert.True((await app.Get<IDownloadManagerService>().DownloadNowAsync([tasks[2].Id])).IsSuccess);
+
+            var queue = (await engine.GetQueueAsync()).Value;
+            Assert.Equal(tasks[2].Aria2Gid, queue.Waiting[0]);
+            Assert.NotEqual("paused", (await engine.GetStatusAsync(tasks[2].Aria2Gid!)).Value.State);
+        }
+        finally
+        {
+            app.Get<IAria2ProcessManager>().Stop();
+        }
     }
 }
