@@ -11,8 +11,8 @@ internal sealed class NotificationEntity
     public string Severity { get; set; } = string.Empty;
     public string Title { get; set; } = string.Empty;
     public string Message { get; set; } = string.Empty;
-    public string Details { get; set; } = string.Empty;
-    public string ContentTitle { get; set; } = string.Empty;
+    public string? Details { get; set; }
+    public string? ContentTitle { get; set; }
     public int? ContentId { get; set; }
     public string Target { get; set; } = string.Empty;
     public bool IsRead { get; set; }

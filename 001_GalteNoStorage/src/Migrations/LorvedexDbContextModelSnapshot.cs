@@ -566,14 +566,12 @@ namespace GalteNo.Storage.Migrations
                         .HasColumnType("INTEGER");
 
                     b.Property<string>("ContentTitle")
-                        .IsRequired()
                         .HasColumnType("TEXT");
 
                     b.Property<DateTime>("CreatedAtUtc")
                         .HasColumnType("TEXT");
 
                     b.Property<string>("Details")
-                        .IsRequired()
                         .HasColumnType("TEXT");
 
                     b.Property<string>("ExternalId")

@@ -49,6 +49,7 @@ internal sealed class AppHost : HttpMessageHandler, IAsyncDisposable
         services.AddStorageModule(configuration);
         services.AddAppServicesModule(configuration);
         services.AddInfrastructureModule(configuration);
+        services.AddSingleton<TimeProvider>(Clock);
         services.AddSingleton<IAppMessenger>(Messenger);
         services.AddSingleton(Notices);
         services.ConfigureAll<HttpClientFactoryOptions>(o => o.HttpMessageHandlerBuilderActions.Add(b => b.PrimaryHandler = this));
@@ -58,6 +59,9 @@ internal sealed class AppHost : HttpMessageHandler, IAsyncDisposable
     public string Folder { get; }
 
     public TestMessenger Messenger { get; } = new();
+
+    /// <summary>The system clock, moved on by a test where a rule needs more time than a test takes.</summary>
+    public TestClock Clock { get; } = new();
 
     public INotificationService Notices { get; } = NoticeRecorder.Create();
 
@@ -123,6 +127,13 @@ internal sealed class AppHost : HttpMessageHandler, IAsyncDisposable
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", _previousDataHome);
         Directory.Delete(Folder, recursive: true);
     }
+}
+
+internal sealed class TestClock : TimeProvider
+{
+    public TimeSpan Offset { get; set; }
+
+    public override DateTimeOffset GetUtcNow() => base.GetUtcNow() + Offset;
 }
 
 /// <summary>Delivers each message to the handlers subscribed for its type, as the launcher's messenger does.</summary>
