@@ -6,6 +6,7 @@ using GalteNo.Api.DependencyInjection;
 using GalteNo.AppServices;
 using GalteNo.AppServices.DependencyInjection;
 using GalteNo.Common.Security;
+using GalteNo.Download.Aria2;
 using GalteNo.Download.DependencyInjection;
 using GalteNo.Infrastructure.DependencyInjection;
 using GalteNo.Installation.DependencyInjection;
@@ -29,6 +30,7 @@ internal sealed class AppHost : HttpMessageHandler, IAsyncDisposable
 
     private readonly string? _previousDataHome;
     private readonly ServiceProvider _services;
+    private readonly HttpMessageInvoker _network = new(new SocketsHttpHandler());
 
     private AppHost()
     {
@@ -114,6 +116,9 @@ internal sealed class AppHost : HttpMessageHandler, IAsyncDisposable
 
     protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
     {
+        // Only the site is faked; aria2's own RPC goes over the loopback network.
+        if (!request.RequestUri!.AbsoluteUri.StartsWith(SiteUrl, StringComparison.Ordinal))
+            return await _network.SendAsync(request, cancellationToken);
         var body = request.Content is null ? null : await request.Content.ReadAsStringAsync(cancellationToken);
         var cookie = request.Headers.TryGetValues("Cookie", out var values) ? string.Join("; ", values) : null;
         Requests.Enqueue(($"{request.Method} {request.RequestUri!.AbsolutePath[(new Uri(SiteUrl).AbsolutePath.Length + 1)..]}", cookie, body));
@@ -122,6 +127,7 @@ internal sealed class AppHost : HttpMessageHandler, IAsyncDisposable
 
     public async ValueTask DisposeAsync()
     {
+        Get<IAria2ProcessManager>().Stop();
         await _services.DisposeAsync();
         SqliteConnection.ClearAllPools();
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", _previousDataHome);
