@@ -6,6 +6,7 @@ using GalteNo.Api.DependencyInjection;
 using GalteNo.AppServices;
 using GalteNo.AppServices.DependencyInjection;
 using GalteNo.Common.Security;
+using GalteNo.Download.Aria2;
 using GalteNo.Download.DependencyInjection;
 using GalteNo.Infrastructure.DependencyInjection;
 using GalteNo.Installation.DependencyInjection;
@@ -29,6 +30,7 @@ internal sealed class AppHost : HttpMessageHandler, IAsyncDisposable
 
     private readonly string? _previousDataHome;
     private readonly ServiceProvider _services;
+    private readonly HttpMessageInvoker _network = new(new SocketsHttpHandler());
 
     private AppHost(IDictionary<string, string?>? settings)
     {
@@ -50,6 +52,7 @@ internal sealed class AppHost : HttpMessageHandler, IAsyncDisposable
         services.AddStorageModule(configuration);
         services.AddAppServicesModule(configuration);
         services.AddInfrastructureModule(configuration);
+        services.AddSingleton<TimeProvider>(Clock);
         services.AddSingleton<IAppMessenger>(Messenger);
         services.AddSingleton(Notices);
         services.ConfigureAll<HttpClientFactoryOptions>(o => o.HttpMessageHandlerBuilderActions.Add(b => b.PrimaryHandler = this));
@@ -59,6 +62,9 @@ internal sealed class AppHost : HttpMessageHandler, IAsyncDisposable
     public string Folder { get; }
 
     public TestMessenger Messenger { get; } = new();
+
+    /// <summary>The system clock, moved on by a test where a rule needs more time than a test takes.</summary>
+    public TestClock Clock { get; } = new();
 
     public INotificationService Notices { get; } = NoticeRecorder.Create();
 
@@ -111,6 +117,9 @@ internal sealed class AppHost : HttpMessageHandler, IAsyncDisposable
 
     protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
     {
+        // Only the site is faked; aria2's own RPC goes over the loopback network.
+        if (!request.RequestUri!.AbsoluteUri.StartsWith(SiteUrl, StringComparison.Ordinal))
+            return await _network.SendAsync(request, cancellationToken);
         var body = request.Content is null ? null : await request.Content.ReadAsStringAsync(cancellationToken);
         var cookie = request.Headers.TryGetValues("Cookie", out var values) ? string.Join("; ", values) : null;
         Requests.Enqueue(($"{request.Method} {request.RequestUri!.AbsolutePath[(new Uri(SiteUrl).AbsolutePath.Length + 1)..]}", cookie, body));
@@ -119,11 +128,19 @@ internal sealed class AppHost : HttpMessageHandler, IAsyncDisposable
 
     public async ValueTask DisposeAsync()
     {
+        Get<IAria2ProcessManager>().Stop();
         await _services.DisposeAsync();
         SqliteConnection.ClearAllPools();
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", _previousDataHome);
         Directory.Delete(Folder, recursive: true);
     }
+}
+
+internal sealed class TestClock : TimeProvider
+{
+    public TimeSpan Offset { get; set; }
+
+    public override DateTimeOffset GetUtcNow() => base.GetUtcNow() + Offset;
 }
 
 /// <summary>Delivers each message to the handlers subscribed for its type, as the launcher's messenger does.</summary>
