@@ -16,7 +16,7 @@ public sealed class LauncherUpdateServiceTests
     private static (string Feed, string Signature) Feed(string privateKey, byte[] package)
     {
         var sha = Convert.ToHexString(SHA256.HashData(package)).ToLowerInvariant();
-        var feed = $$$"""{"releases":[{"version":"999.1.0","date":"2026-12-01","notes":["Faster start"],"package":{"url":"https://updates.test/full.zip","sha256":"{{{sha}}}","size":{{{package.Length}}}}}]}""";
+        var feed = $$$"""{"releases":[{"version":"999.1.0","date":"2026-12-01","notes":["Faster start"],"package":{"url":"{{{AppHost.SiteUrl}}}/files/full.zip","sha256":"{{{sha}}}","size":{{{package.Length}}}}}]}""";
         return (feed, UpdateSigning.Sign(Encoding.UTF8.GetBytes(feed), privateKey));
     }
 

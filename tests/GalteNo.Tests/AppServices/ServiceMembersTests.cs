@@ -2,7 +2,6 @@ using GalteNo.AppServices;
 using GalteNo.Domain.Downloads;
 using GalteNo.Domain.Installation;
 using GalteNo.Download;
-using GalteNo.Download.Aria2;
 using GalteNo.Storage;
 using GalteNo.Tests.Download;
 
@@ -52,40 +51,27 @@ public sealed class ServiceMembersTests
         await using var app = await AppHost.StartAsync();
         using var server = new LoopbackFileServer(256 * 1024);
         var engine = app.Get<IDownloadEngine>();
-        // The host answers every named client as the site; aria2's own endpoint is passed through.
-        using var direct = new HttpClient();
-        app.Site = request => direct.Send(new HttpRequestMessage(request.Method, request.RequestUri)
+        var settings = app.Get<ISettingsService>();
+        // One download at a time, at 1 KB/s, keeps the rest waiting in the engine's queue.
+        Assert.True((await settings.SaveAsync((await settings.GetAsync()) with { ConcurrentDownloads = 1, SpeedLimitKbps = 1 })).IsSuccess);
+        Assert.Equal(1, (await settings.GetAsync()).ConcurrentDownloads);
+        var tasks = new List<DownloadTaskInfo>();
+        for (var part = 0; part < 3; part++)
         {
-            Content = new ByteArrayContent(request.Content!.ReadAsByteArrayAsync().Result),
-        });
-        try
-        {
-            var settings = app.Get<ISettingsService>();
-            // One download at a time, at 1 KB/s, keeps the rest waiting in the engine's queue.
-            Assert.True((await settings.SaveAsync((await settings.GetAsync()) with { ConcurrentDownloads = 1, SpeedLimitKbps = 1 })).IsSuccess);
-            Assert.Equal(1, (await settings.GetAsync()).ConcurrentDownloads);
-            var tasks = new List<DownloadTaskInfo>();
-            for (var part = 0; part < 3; part++)
-            {
-                var gid = (await engine.AddDownloadAsync(server.Url, app.Folder, $"part{part}.bin")).Value;
-                var task = new DownloadTaskInfo(Guid.NewGuid(), 42, "Game", "Game [v1]", $"Part {part}", part, server.Url,
-                    app.Folder, $"part{part}.bin", gid, part == 0 ? "Active" : "Queued", DateTime.UtcNow);
-                await app.Get<IDownloadTaskRepository>().AddAsync(task);
-                tasks.Add(task);
-            }
-            Assert.True((await app.Get<IDownloadManagerService>().PauseAsync(tasks[2].Id)).IsSuccess);
-            // The downloads page polls, and the poll records the pause.
-            await app.Get<IDownloadManagerService>().GetAllAsync();
-
-            Assert.True((await app.Get<IDownloadManagerService>().DownloadNowAsync([tasks[2].Id])).IsSuccess);
-
-            var queue = (await engine.GetQueueAsync()).Value;
-            Assert.Equal(tasks[2].Aria2Gid, queue.Waiting[0]);
-            Assert.NotEqual("paused", (await engine.GetStatusAsync(tasks[2].Aria2Gid!)).Value.State);
+            var gid = (await engine.AddDownloadAsync(server.Url, app.Folder, $"part{part}.bin")).Value;
+            var task = new DownloadTaskInfo(Guid.NewGuid(), 42, "Game", "Game [v1]", $"Part {part}", part, server.Url,
+                app.Folder, $"part{part}.bin", gid, part == 0 ? "Active" : "Queued", DateTime.UtcNow);
+            await app.Get<IDownloadTaskRepository>().AddAsync(task);
+            tasks.Add(task);
         }
-        finally
-        {
-            app.Get<IAria2ProcessManager>().Stop();
-        }
+        Assert.True((await app.Get<IDownloadManagerService>().PauseAsync(tasks[2].Id)).IsSuccess);
+        // The downloads page polls, and the poll records the pause.
+        await app.Get<IDownloadManagerService>().GetAllAsync();
+
+        Assert.True((await app.Get<IDownloadManagerService>().DownloadNowAsync([tasks[2].Id])).IsSuccess);
+
+        var queue = (await engine.GetQueueAsync()).Value;
+        Assert.Equal(tasks[2].Aria2Gid, queue.Waiting[0]);
+        Assert.NotEqual("paused", (await engine.GetStatusAsync(tasks[2].Aria2Gid!)).Value.State);
     }
 }
