@@ -120,8 +120,11 @@ internal sealed class TranslationSessionService : ITranslationSessionService
                 return Fail(capture.Error);
             }
 
-            // The agent now waits for the player to pick what to read.
-            SetStatus(TranslationSessionStatus.WaitingForPlayer);
+            // The agent now waits for the player to pick what to read, unless it already took the
+            // game's remembered areas on its own.
+            SetStatus(_agent.State is TranslationAgentState.Attached or TranslationAgentState.Translating
+                ? TranslationSessionStatus.Active
+                : TranslationSessionStatus.WaitingForPlayer);
             // A game without a setting-and-tone card gets one in the background; the running
             // session takes its brief when it is ready.
             _ = _atmosphere.EnsurePreparedAsync(contentId, applyToSession: true, CancellationToken.None);
