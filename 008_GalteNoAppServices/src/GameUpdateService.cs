@@ -5,12 +5,15 @@ namespace GalteNo.AppServices;
 
 /// <summary>
 /// The latest game box of each catalogue entry, read from the cached details; a refresh fetches the
-/// details again (which stores them) when the last check is older than <see cref="FreshFor"/>.
+/// details again (which stores them) when the last check is older than <see cref="FreshFor"/>, and
+/// tells the player when a game they have gets a newer build.
 /// </summary>
 internal sealed class GameUpdateService(
     IContentDetailService details,
     IContentDetailCacheRepository detailCache,
     IKeyValueRepository keyValues,
+    ILibraryService library,
+    INotificationService notifications,
     TimeProvider clock) : IGameUpdateService
 {
     public static readonly TimeSpan FreshFor = TimeSpan.FromHours(6);
@@ -31,6 +34,7 @@ internal sealed class GameUpdateService(
     public async Task<int> RefreshAsync(IEnumerable<int> contentIds, bool force = false, CancellationToken cancellationToken = default)
     {
         var changed = 0;
+        IReadOnlyList<LibraryItem>? items = null;
         var now = clock.GetUtcNow().UtcDateTime;
         foreach (var id in contentIds.Distinct().Where(i => i > 0))
         {
@@ -46,8 +50,19 @@ internal sealed class GameUpdateService(
                 continue;
 
             await keyValues.SetAsync(key, now.ToString("O", CultureInfo.InvariantCulture), cancellationToken).ConfigureAwait(false);
-            if (UpdateAwareness.LatestBoxTitle(fetched.Value.DownloadBoxes) is { } after && after != before)
+            if (UpdateAwareness.LatestBoxTitle(fetched.Value.DownloadBoxes) is not { } after)
+                continue;
+            if (after != before)
                 changed++;
+
+            // Only a game on this computer can be out of date; the notice is kept once per build.
+            items ??= await library.GetLibraryAsync(cancellationToken).ConfigureAwait(false);
+            if (items.FirstOrDefault(i => i.ContentId == id) is { } item
+                && (item.InstalledGame is not null || item.CompletedPartsCount > 0)
+                && UpdateAwareness.Evaluate(
+                    new[] { item.InstalledGame?.InstalledVersion, item.InstalledGame?.SourceBoxTitle }
+                        .Concat(item.DownloadedBoxTitles ?? []).OfType<string>(), after).Available)
+                notifications.ShowGameUpdateAvailable(item.PersianTitle ?? item.ContentTitle, id, after);
         }
 
         return changed;

@@ -1,4 +1,6 @@
 using GalteNo.AppServices;
+using GalteNo.Domain.Installation;
+using GalteNo.Storage;
 
 namespace GalteNo.Tests.AppServices;
 
@@ -9,14 +11,17 @@ public sealed class GameUpdateServiceTests
         $$"""{"id":42,"title":"Game","type":"game","downloadLinks":[{"title":"{{boxTitle}}","type":"default","links":[]},{"title":"Game Persian Patch [v9.0]","type":"default","links":[]}]}""";
 
     [Fact]
-    public async Task Refresh_reads_the_latest_game_box_from_the_site_and_a_fresh_check_is_not_repeated()
+    public async Task Refresh_reads_the_latest_game_box_tells_of_a_newer_build_and_does_not_repeat_a_fresh_check()
     {
         await using var app = await AppHost.StartAsync();
         app.Site = _ => AppHost.Reply(200, Detail("Game [v1.2]"));
+        await app.Get<IInstalledGameRepository>().UpsertAsync(
+            new InstalledGame(42, "Game", app.Folder, "game.exe", app.Folder, "v1.0", "Game [v1.0]", DateTime.UtcNow));
         var updates = app.Get<IGameUpdateService>();
 
         Assert.Equal(1, await updates.RefreshAsync([42]));
         Assert.Equal("Game [v1.2]", (await updates.GetCachedLatestAsync([42]))[42]);
+        Assert.Contains(nameof(INotificationService.ShowGameUpdateAvailable), NoticeRecorder.Of(app.Notices));
 
         app.Site = _ => AppHost.Reply(200, Detail("Game [v1.3]"));
         Assert.Equal(0, await updates.RefreshAsync([42]));
