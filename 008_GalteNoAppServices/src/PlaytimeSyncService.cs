@@ -133,7 +133,7 @@ internal sealed class PlaytimeSyncService : IPlaytimeSyncService, IDisposable
             {
                 // A rejected token is handed back to the session so the sign-in state follows the
                 // server's answer.
-                if (saved.Error.Code == "Account.Unauthorized")
+                if (saved.Error.Code is "Account.Unauthorized" or "Account.UpdateFailed")
                     await _session.MarkRejectedAsync(cancellationToken).ConfigureAwait(false);
                 return Result.Failure(saved.Error);
             }

@@ -197,7 +197,7 @@ internal sealed class SiteLibraryService : ISiteLibraryService, IDisposable
             // A rejected session stops everything, not just this request: there is
             // no point repeating it many times, and the session is what the rest of
             // the app reacts to.
-            if (result.Error.Code == "Account.Unauthorized")
+            if (result.Error.Code is "Account.Unauthorized" or "Account.UpdateFailed")
             {
                 await _session.MarkRejectedAsync(cancellationToken).ConfigureAwait(false);
                 return;
