@@ -10,7 +10,7 @@ namespace GalteNo.Tests.AppServices;
 public sealed class PlaySessionTests
 {
     [Fact]
-    public async Task Play_starts_the_game_and_its_exit_closes_the_session_into_the_totals()
+    public async Task Play_starts_the_game_and_its_exit_closes_the_session_into_the_totals_and_the_dashboard()
     {
         await using var app = await AppHost.StartAsync();
         var folder = Directory.CreateDirectory(Path.Combine(app.Folder, "game")).FullName;
@@ -34,7 +34,9 @@ public sealed class PlaySessionTests
         Assert.InRange(total.TotalSeconds, 40, 45);
         var session = Assert.Single(await sessions.GetSessionsAsync(42));
         Assert.Equal((PlaySessionEndReason.Exited, PlayLaunchSource.LibraryButton), (session.EndReason, session.LaunchSource));
-        Assert.Equal(42, Assert.Single(await sessions.GetRecentGamesAsync(5)).ContentId);
+        var recent = Assert.Single(await app.Get<IDashboardService>().GetRecentlyPlayedAsync(5));
+        Assert.Equal((42, "Game", true, false), (recent.ContentId, recent.Title, recent.IsInstalled, recent.IsRunning));
+        Assert.Equal(total.TotalSeconds, (long)recent.TotalPlayed.TotalSeconds);
     }
 
     [Fact]
