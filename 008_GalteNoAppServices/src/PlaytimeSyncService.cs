@@ -6,12 +6,6 @@ using GalteNo.Domain.Account;
  
 namespace GalteNo.AppServices;
  
-public interface IPlaytimeSyncService
-{
-    /// <summary>Sends whatever has to be reported; safe to call any time.</summary>
-    Task<Result> SyncAsync(CancellationToken cancellationToken = default);
-}
- 
 /// <summary>
 /// Keeps the play time on the account's page up to date while the app is open.
 /// </summary>
@@ -139,7 +133,7 @@ internal sealed class PlaytimeSyncService : IPlaytimeSyncService, IDisposable
             {
                 // A rejected token is handed back to the session so the sign-in state follows the
                 // server's answer.
-                if (saved.Error.Code == "Account.Unauthorized")
+                if (saved.Error.Code is "Account.Unauthorized" or "Account.UpdateFailed")
                     await _session.MarkRejectedAsync(cancellationToken).ConfigureAwait(false);
                 return Result.Failure(saved.Error);
             }
