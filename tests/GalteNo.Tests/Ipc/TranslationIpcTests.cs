@@ -27,6 +27,8 @@ public sealed class TranslationIpcTests
         public TranslationAgentState State { get; private set; } = TranslationAgentState.Stopped;
         public TranslationIpcServer Server { get; }
         public Task Running { get; }
+        public Task Connected => _connected.Task;
+        private readonly TaskCompletionSource _connected = new(TaskCreationOptions.RunContinuationsAsynchronously);
 
         public Agent(Error? startFailure = null)
         {
@@ -47,6 +49,7 @@ public sealed class TranslationIpcTests
                 () => State,
                 onWarmUp: (batch, _) => Take(batch.ContentId, () => Cache.Add(batch)),
                 onWarmUpGlossary: (batch, _) => Take(batch.ContentId, () => Glossary.Add(batch)));
+            Server.ClientConnected += (_, _) => _connected.TrySetResult();
             Running = Server.RunAsync();
         }
 
@@ -161,6 +164,8 @@ public sealed class TranslationIpcTests
         client.AppearanceSaved += (_, a) => looks.Writer.TryWrite(a);
         client.CacheFlushed += (_, c) => flushes.Writer.TryWrite(c);
         client.UsageReported += (_, u) => usage.Writer.TryWrite(u);
+        // The client's connect can finish before the server's accept does; a push sent before that is dropped.
+        await agent.Connected.WaitAsync(Wait);
         var areas = CaptureAreas.Create([new NormalizedCaptureRegion(0, 0.5, 1, 0.5)], []);
         var sent = AreaProfiles.Create([new AreaProfile("menu", CaptureAreas.Whole), new AreaProfile("talk", areas)], 1);
 
