@@ -33,6 +33,9 @@ public sealed class AccountTests
         Assert.Equal("http://fresh/p1", Assert.Single(granted.Box!.Links).Url);
         Assert.Contains(app.Requests, r => r.Line == "GET api/content/9");
         Assert.Equal((EntitlementOutcome.PurchaseRequired, false, null), (unpaid.Outcome, unpaid.CanProceed, unpaid.Box));
+        // Only the box the account check hands back is downloadable; the catalogue's paid box is refused.
+        Assert.False(granted.Box.IsPurchaseRequired);
+        Assert.Equal("Download.PurchaseRequired", (await app.Get<IDownloadOrchestrator>().StartDownloadAsync(9, "G", Box(paid: true))).Error.Code);
     }
 
     [Fact]

@@ -15,6 +15,7 @@ using GalteNo.Tests.Storage;
 using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Http;
 
 namespace GalteNo.Tests.AppServices;
@@ -77,6 +78,9 @@ internal sealed class AppHost : HttpMessageHandler, IAsyncDisposable
     public static async Task<AppHost> StartAsync(IDictionary<string, string?>? settings = null)
     {
         var host = new AppHost(settings);
+        // As the launcher's host does at start.
+        foreach (var service in host._services.GetServices<IHostedService>())
+            await service.StartAsync(default);
         await host._services.MigrateStorageAsync();
         return host;
     }
