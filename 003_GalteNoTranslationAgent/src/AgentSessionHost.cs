@@ -66,7 +66,7 @@ internal sealed class AgentSessionHost : IAsyncDisposable
     private const double AutoHintSeconds = 20;
     private const double NoticeSeconds = 4;
 
-    private TranslationAgentState _state = TranslationAgentState.Idle;
+    private TranslationAgentState _state = TranslationAgentState.Stopped;
 
     public AgentSessionHost(Application application, bool verboseEngine)
     {
@@ -90,7 +90,7 @@ internal sealed class AgentSessionHost : IAsyncDisposable
         // When the launcher goes away, the shutdown token is cancelled. That ends server.RunAsync,
         // and RunAsync then closes the session.
         server.ClientDisconnected += (_, _) => RequestShutdown();
-        _state = TranslationAgentState.Idle;
+        _state = TranslationAgentState.Stopped;
 
         // The console lines are fixed-width labels, so all log output lines up.
         Console.WriteLine("pipe           : TelneLix (maxInstances=1)");
@@ -256,10 +256,10 @@ internal sealed class AgentSessionHost : IAsyncDisposable
             return Task.FromResult(Result.Failure(new Error("Glossary.WrongContent", "واژه\u200Cنامه\u200Cی ارسال\u200Cشده مال بازی دیگری است.")));
         }
 
-        // Kind numbers outside the enum become Unknown rather than being cast to an undefined
+        // Kind numbers outside the enum become Interface rather than being cast to an undefined
         // value.
         var kept = pipeline.Glossary.Preload(batch.Entries.Select(e => 
-            new GlossaryEntry(e.Term, e.Translation, Enum.IsDefined((GlossaryKind)e.Kind) ? (GlossaryKind)e.Kind : GlossaryKind.Unknown, 
+            new GlossaryEntry(e.Term, e.Translation, Enum.IsDefined((GlossaryKind)e.Kind) ? (GlossaryKind)e.Kind : GlossaryKind.Interface, 
                 e.UserEdited, e.Uses, e.UpdatedUtc, e.Reviewed)));
         Console.WriteLine($"glossary       : {kept} of {batch.Entries.Count} entries taken ({pipeline.Glossary.Count} held)");
         return Task.FromResult(Result.Success());
@@ -618,10 +618,10 @@ internal sealed class AgentSessionHost : IAsyncDisposable
                 : chosenAreas.Active.RequiresMask ? $"حالت ترجمه: {chosenAreas.Active.Includes.Count} ناحیه\u200Cی ترجمه، {chosenAreas.Active.Excludes.Count} ناحیه\u200Cی حذفی"
                 : "حالت ترجمه: ناحیه\u200Cی انتخاب\u200Cشده");
 
-            _state = TranslationAgentState.Running;
+            _state = TranslationAgentState.Translating;
             if (_server is not null)
             {
-                await _server.PublishStateAsync(TranslationAgentState.Running).ConfigureAwait(true);
+                await _server.PublishStateAsync(TranslationAgentState.Translating).ConfigureAwait(true);
             }
 
             Console.WriteLine("capturing      : " + pipeline.CapturedWindowName +
@@ -664,13 +664,13 @@ internal sealed class AgentSessionHost : IAsyncDisposable
             case TranslationHotkeyAction.Help:
                 ToggleHelp();
                 break;
-            case TranslationHotkeyAction.TranslateEverything:
+            case TranslationHotkeyAction.WholeWindow:
                 _ = AttachFromHotkeyAsync(AttachMode.Whole);
                 break;
-            case TranslationHotkeyAction.TranslateAreas:
+            case TranslationHotkeyAction.SavedAreas:
                 _ = AttachFromHotkeyAsync(AttachMode.Saved);
                 break;
-            case TranslationHotkeyAction.Editor:
+            case TranslationHotkeyAction.NewArea:
                 _ = AttachFromHotkeyAsync(AttachMode.Editor);
                 break;
             case TranslationHotkeyAction.Toggle:
@@ -679,13 +679,13 @@ internal sealed class AgentSessionHost : IAsyncDisposable
             case TranslationHotkeyAction.ClearAreas:
                 _ = ClearAreasAsync();
                 break;
-            case TranslationHotkeyAction.Translator:
+            case TranslationHotkeyAction.CycleTranslator:
                 CycleTranslator();
                 break;
-            case TranslationHotkeyAction.Reader:
+            case TranslationHotkeyAction.CycleOcr:
                 _ = CycleOcrAsync();
                 break;
-            case TranslationHotkeyAction.TextAlignment:
+            case TranslationHotkeyAction.CycleTextAlignment:
                 CycleTextAlignment();
                 break;
             case TranslationHotkeyAction.TextColorMode:
@@ -695,14 +695,14 @@ internal sealed class AgentSessionHost : IAsyncDisposable
             case TranslationHotkeyAction.FontLarger:
                 AdjustFont(action == TranslationHotkeyAction.FontLarger ? +1 : -1);
                 break;
-            case TranslationHotkeyAction.BackgroundDarker:
-            case TranslationHotkeyAction.BackgroundLighter:
-                AdjustBackground(action == TranslationHotkeyAction.BackgroundDarker ? +1 : -1);
+            case TranslationHotkeyAction.BackgroundMore:
+            case TranslationHotkeyAction.BackgroundLess:
+                AdjustBackground(action == TranslationHotkeyAction.BackgroundMore ? +1 : -1);
                 break;
-            case TranslationHotkeyAction.NextArea:
+            case TranslationHotkeyAction.NextAreaProfile:
                 _ = NextAreaProfileAsync();
                 break;
-            case TranslationHotkeyAction.SavePreset:
+            case TranslationHotkeyAction.SaveAppearance:
                 _ = SaveAppearanceAsync();
                 break;
         }
@@ -717,7 +717,7 @@ internal sealed class AgentSessionHost : IAsyncDisposable
             return true;
         }
 
-        Feedback($"اول ترجمه را شروع کنید: {_bindings[TranslationHotkeyAction.TranslateEverything]} یا {_bindings[TranslationHotkeyAction.TranslateAreas]}");
+        Feedback($"اول ترجمه را شروع کنید: {_bindings[TranslationHotkeyAction.WholeWindow]} یا {_bindings[TranslationHotkeyAction.SavedAreas]}");
         return false;
     }
 
@@ -852,9 +852,9 @@ internal sealed class AgentSessionHost : IAsyncDisposable
         // The translators the player gave keys for, or else the one in the parameters,
         // with the free one after it.
         var choices = parameters.Providers is { Count: > 0 } saved ? saved
-            : parameters.Provider != TranslationProviderKind.Google && !string.IsNullOrWhiteSpace(parameters.ApiKey)
-                ? new[] { new ProviderChoice(parameters.Provider, parameters.ApiKey, parameters.ProviderModel, parameters.ProviderBaseUrl), new ProviderChoice(TranslationProviderKind.Google) }
-                : new[] { new ProviderChoice(TranslationProviderKind.Google) };
+            : parameters.Provider != TranslationProviderKind.GoogleFree && !string.IsNullOrWhiteSpace(parameters.ApiKey)
+                ? new[] { new ProviderChoice(parameters.Provider, parameters.ApiKey, parameters.ProviderModel, parameters.ProviderBaseUrl), new ProviderChoice(TranslationProviderKind.GoogleFree, null!, null!, null!) }
+                : new[] { new ProviderChoice(TranslationProviderKind.GoogleFree, null!, null!, null!) };
         // One choice means only the free translator is set up, so there is nothing to cycle to.
         if (choices.Count < 2)
         {

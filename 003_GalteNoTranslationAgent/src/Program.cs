@@ -321,9 +321,8 @@ internal static class Program
         if (!singleInstance.IsOwner)
         {
             Console.Error.WriteLine("یک نمونه‌ی دیگر از Agent در حال اجراست.");
-            // Exit code 8 is outside AgentExitCode. The launcher must recognise it as "another
-            // agent owns the session", not as a crash.
-            return 8;
+            // The launcher must recognise it as "another agent owns the session", not as a crash.
+            return (int)AgentExitCode.AlreadyRunning;
         }
 
         // Built here rather than by the project's auto-generated Main, so the explicit
@@ -348,7 +347,7 @@ internal static class Program
                 Console.Error.WriteLine("خطای ارتباط: " + ex.Message);
                 // This is written from the pool thread. It is read only after app.Run() returns,
                 // and Run returns only once the Shutdown invoked below has run.
-                exitCode = (int)AgentExitCode.OcrFailure;
+                exitCode = (int)AgentExitCode.OcrFailed;
             }
             finally
             {
@@ -413,7 +412,7 @@ internal static class Program
                 Console.Error.WriteLine($"result  : {result.Error.Code} - {result.Error.Message}");
                 // A translation failure reuses exit 7. Scripts cannot tell it apart from an OCR
                 // failure by exit code alone; the console line carries the error code.
-                return (int)AgentExitCode.OcrFailure;
+                return (int)AgentExitCode.OcrFailed;
             }
 
             Console.WriteLine($"result  : {KeyPromptProtector.Restore(result.Value, markers)}");
@@ -470,7 +469,7 @@ internal static class Program
             if (result.IsFailure)
             {
                 Console.Error.WriteLine($"result  : {result.Error.Code} - {result.Error.Message}");
-                return (int)AgentExitCode.OcrFailure;
+                return (int)AgentExitCode.OcrFailed;
             }
 
             // Only the first usage record is printed. If UsageMeter reports nothing, the usage
@@ -502,7 +501,7 @@ internal static class Program
         if (!singleInstance.IsOwner)
         {
             Console.Error.WriteLine("یک نمونه‌ی دیگر از Agent در حال اجراست.");
-            return 8;
+            return (int)AgentExitCode.AlreadyRunning;
         }
 
         using var tesseract = new MortCoreOcrEngine();
@@ -539,7 +538,7 @@ internal static class Program
         // The comparison still runs with one or two engines ready. Only when none initialised does
         // it stop with exit 4.
         if (engines.All(e => !e.Ready))
-            return (int)AgentExitCode.OcrEngineInitFailed;
+            return (int)AgentExitCode.EngineInitializationFailed;
 
         var app = new Application
         {
@@ -582,7 +581,7 @@ internal static class Program
                 if (consent.IsFailure)
                 {
                     Console.Error.WriteLine(consent.Error.Message);
-                    exitCode = (int)AgentExitCode.OcrFailure;
+                    exitCode = (int)AgentExitCode.OcrFailed;
                     app.Dispatcher.Invoke(app.Shutdown);
                     return;
                 }
@@ -626,7 +625,7 @@ internal static class Program
             catch (Exception ex) when (ex is COMException or InvalidOperationException)
             {
                 Console.Error.WriteLine(ex.Message);
-                exitCode = (int)AgentExitCode.OcrFailure;
+                exitCode = (int)AgentExitCode.OcrFailed;
                 app.Dispatcher.Invoke(app.Shutdown);
             }
         };
@@ -739,7 +738,7 @@ internal static class Program
             Console.Error.WriteLine("window         : NOT FOUND — a session would fall back to the picker.");
             // Exit codes are reused here as probe outcomes: 5 means no window was found, 7 means
             // the window exists but cannot be captured, and 0 means it can.
-            return (int)AgentExitCode.InvalidInputImage;
+            return (int)AgentExitCode.InvalidInput;
         }
 
         Console.WriteLine($"window         : 0x{window:X}");
@@ -752,7 +751,7 @@ internal static class Program
             // LastFailure holds the reason from the most recent attempt. When it is null, the
             // factory returned nothing without recording why.
             Console.Error.WriteLine("reason         : " + (CaptureConsent.LastFailure ?? "the factory returned nothing"));
-            return (int)AgentExitCode.OcrFailure;
+            return (int)AgentExitCode.OcrFailed;
         }
 
         Console.WriteLine($"capturable     : YES — \"{item.DisplayName}\" {item.Size.Width}x{item.Size.Height}");
@@ -1043,7 +1042,7 @@ internal static class Program
     {
         var exit = RecognizeToText(options, out var text);
 
-        if (exit == AgentExitCode.Success || exit == AgentExitCode.NoText)
+        if (exit == AgentExitCode.Success || exit == AgentExitCode.NoTextRecognized)
         {
             Console.WriteLine();
             Console.WriteLine(text);
@@ -1060,7 +1059,7 @@ internal static class Program
         if (!singleInstance.IsOwner)
         {
             Console.Error.WriteLine("یک نمونه‌ی دیگر از Agent در حال اجراست.");
-            return 8;
+            return (int)AgentExitCode.AlreadyRunning;
         }
 
         var text = SampleText;
@@ -1077,7 +1076,7 @@ internal static class Program
 
             // Any failure other than "no text" ends the test with the recogniser's own exit code.
             // The overlay is never shown for a failed read.
-            if (recognized != AgentExitCode.Success && recognized != AgentExitCode.NoText)
+            if (recognized != AgentExitCode.Success && recognized != AgentExitCode.NoTextRecognized)
                 return (int)recognized;
 
             text = recognizedText;
@@ -1118,7 +1117,7 @@ internal static class Program
             : "close with     : Task Manager (Ctrl+Alt+Q could not be registered — another app owns it)");
 
         // A non-zero code from Application.Run is mapped to exit 7.
-        return app.Run() == 0 ? (int)AgentExitCode.Success : (int)AgentExitCode.OcrFailure;
+        return app.Run() == 0 ? (int)AgentExitCode.Success : (int)AgentExitCode.OcrFailed;
     }
 
     /// <summary>
@@ -1164,7 +1163,7 @@ internal static class Program
 
         Console.WriteLine($"click-through  : {(window.IsClickThrough ? "on" : "off")}");
 
-        return app.Run() == 0 ? (int)AgentExitCode.Success : (int)AgentExitCode.OcrFailure;
+        return app.Run() == 0 ? (int)AgentExitCode.Success : (int)AgentExitCode.OcrFailed;
     }
 
     private static int RunCapture(AgentOptions options)
@@ -1175,7 +1174,7 @@ internal static class Program
         if (!singleInstance.IsOwner)
         {
             Console.Error.WriteLine("یک نمونه‌ی دیگر از Agent در حال اجراست.");
-            return 8;
+            return (int)AgentExitCode.AlreadyRunning;
         }
 
         // Must run before the engine is created and initialised, so its native start-up output is
@@ -1232,7 +1231,7 @@ internal static class Program
                 return (int)AgentExitCode.InvalidArguments;
             }
 
-            translator = new CachingTranslationProvider(built.Value, cache);
+            translator = new CachingTranslationProvider(built.Value, cache, options.ContentId);
         }
 
         // A null-safe using: with translation off, translator is null and nothing is disposed.
@@ -1279,7 +1278,7 @@ internal static class Program
                 // reported once, when the text goes away.
                 switch (filtered.Verdict)
                 {
-                    case RecognitionVerdict.Unchanged:
+                    case RecognitionVerdict.Hold:
                         return;
                     case RecognitionVerdict.Cleared:
                         Console.WriteLine(stamp + " (پاک شد)");
@@ -1319,8 +1318,8 @@ internal static class Program
                         Console.Error.WriteLine(consent.Error.Message);
                         // Declining the picker gives exit 5. Any other start failure gives exit 4.
                         exitCode = consent.Error.Code == CaptureErrors.ConsentDeclined.Code
-                            ? (int)AgentExitCode.InvalidInputImage
-                            : (int)AgentExitCode.OcrEngineInitFailed;
+                            ? (int)AgentExitCode.InvalidInput
+                            : (int)AgentExitCode.EngineInitializationFailed;
 
                         app.Shutdown();
                         return;
@@ -1339,7 +1338,7 @@ internal static class Program
                         if (selection is null)
                         {
                             Console.Error.WriteLine(CaptureErrors.NoFrame.Message);
-                            exitCode = (int)AgentExitCode.InvalidInputImage;
+                            exitCode = (int)AgentExitCode.InvalidInput;
                             app.Shutdown();
                             return;
                         }
@@ -1409,7 +1408,7 @@ internal static class Program
                 catch (Exception ex) when (ex is COMException or InvalidOperationException)
                 {
                     Console.Error.WriteLine("راه‌اندازی Capture شکست خورد: " + ex.Message);
-                    exitCode = (int)AgentExitCode.OcrEngineInitFailed;
+                    exitCode = (int)AgentExitCode.EngineInitializationFailed;
                     app.Shutdown();
                 }
             };
@@ -1579,7 +1578,7 @@ internal static class Program
         if (loaded.IsFailure)
         {
             Console.Error.WriteLine(loaded.Error.Message);
-            return AgentExitCode.InvalidInputImage;
+            return AgentExitCode.InvalidInput;
         }
 
         var frame = loaded.Value;
@@ -1637,7 +1636,7 @@ internal static class Program
         if (recognized.IsFailure)
         {
             Console.Error.WriteLine(recognized.Error.Message);
-            return AgentExitCode.OcrFailure;
+            return AgentExitCode.OcrFailed;
         }
 
         outcome = recognized.Value;
@@ -1657,7 +1656,7 @@ internal static class Program
         text = outcome.Text;
         // NoText still counts as a completed read. Callers print or show the empty text instead of
         // treating it as a failure.
-        return outcome.HasText ? AgentExitCode.Success : AgentExitCode.NoText;
+        return outcome.HasText ? AgentExitCode.Success : AgentExitCode.NoTextRecognized;
     }
 
     /// <summary>
@@ -1693,6 +1692,6 @@ internal static class Program
         {
             "Ocr.CpuNotSupported" => AgentExitCode.CpuNotSupported,
             "Ocr.EngineMissing" or "Ocr.LanguageDataMissing" => AgentExitCode.MissingDependency,
-            _ => AgentExitCode.OcrEngineInitFailed,
+            _ => AgentExitCode.EngineInitializationFailed,
         };
 }

@@ -1,3 +1,4 @@
+#nullable disable
 namespace GalteNo.TranslationAgent.Capture;
 
 using System.Runtime.InteropServices;

@@ -23,8 +23,8 @@ public sealed record OcrFrame(
     byte[] Pixels,
     int Width,
     int Height,
-    int OriginX,
-    int OriginY)
+    int OriginX = 0,
+    int OriginY = 0)
 {
     /// <summary>
     /// Number of bytes the pixel buffer must hold: `Width * Height * 4`

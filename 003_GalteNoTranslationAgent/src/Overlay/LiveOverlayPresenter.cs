@@ -730,7 +730,7 @@ internal sealed class LiveOverlayPresenter : IDisposable
     /// Font-size scale per OCR engine, applied to the detected per-line height.
     /// </summary>
     private static double AutoFontSizeScaleFor(TranslationOcrEngine engine)
-        => engine == TranslationOcrEngine.GoogleBulk ? 0.75 : 1.333;
+        => engine == TranslationOcrEngine.Windows ? 0.75 : 1.333;
 
     /// <summary>
     /// Map one recognized block (result.Pixels' own pixel space) onto the

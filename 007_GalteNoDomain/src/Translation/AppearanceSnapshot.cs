@@ -9,4 +9,6 @@ namespace GalteNo.Domain.Translation;
 /// measurement (a fallback box, <see cref="TranslationResult.FontSizePx"/>).</param>
 /// <param name="BackgroundArgb">The backdrop tint (settings).</param>
 /// <param name="FontScale">The user's glyph-size multiplier (settings).</param>
-public sealed record AppearanceSnapshot(double FontSizePx, uint BackgroundArgb, double FontScale);
+/// <param name="AutoTextColor">Whether the text colour is taken from the original text (settings).</param>
+/// <param name="AutoBackground">Whether the backdrop colour is taken from behind the original text (settings).</param>
+public sealed record AppearanceSnapshot(double FontSizePx, uint BackgroundArgb, double FontScale, bool AutoTextColor = true, bool AutoBackground = false);

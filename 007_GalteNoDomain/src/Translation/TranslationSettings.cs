@@ -46,7 +46,11 @@ public sealed record TranslationSettings(
     bool TranslatorEnabled = true,
     /// <summary>Whether this PC's recognized text is offered as a community suggestion (on by default).</summary>
     bool ShareTranslations = true,
-    bool AutoPrepareAtmosphere = true) {
+    bool AutoPrepareAtmosphere = true,
+    /// <summary>Whether each overlay block takes its text colour from the original text.</summary>
+    bool AutoTextColor = true,
+    /// <summary>Whether each overlay block takes its backdrop colour from behind the original text.</summary>
+    bool AutoBackgroundColor = false) {
 
     /// <summary>
     /// The bundled overlay-text font family.
