@@ -4,6 +4,7 @@ using GalteNo.TranslationAgent.Translation;
 
 namespace GalteNo.Tests.Agent;
 
+[Collection(nameof(UsageMeter))]
 public class TranslationProviderTests
 {
     private const string Key = "test-key";
