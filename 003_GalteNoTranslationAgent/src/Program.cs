@@ -1266,15 +1266,15 @@ internal static class Program
                 var outcome = result.Outcome.Value;
                 var stamp = $"[{DateTime.Now:HH:mm:ss.fff}] ({outcome.Elapsed.TotalMilliseconds:F0} ms)";
 
-                // In debug mode every pass is printed, including the Unchanged passes that the
-                // normal log hides.
+                // In debug mode every pass is printed, including the held passes that the normal
+                // log hides.
                 if (options.DebugFilter)
                 {
                     PrintFilterDecision(stamp, outcome, filtered);
                     return;
                 }
 
-                // Unchanged passes print nothing, so the log shows only changes. Cleared is
+                // Held passes print nothing, so the log shows only changes. Cleared is
                 // reported once, when the text goes away.
                 switch (filtered.Verdict)
                 {

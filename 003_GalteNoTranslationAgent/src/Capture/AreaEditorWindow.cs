@@ -90,7 +90,12 @@ internal sealed class AreaEditorWindow : Window
             _canvas.ReleaseMouseCapture();
             Redraw();
         };
-        KeyDown += async (_, e) => await OnKeyAsync(e.Key);
+        // Preview, so Tab reaches the editor rather than moving the focus.
+        PreviewKeyDown += async (_, e) =>
+        {
+            e.Handled = true;
+            await OnKeyAsync(e.Key);
+        };
     }
 
     /// <summary>The edited layouts, or null when the editor was not confirmed.</summary>

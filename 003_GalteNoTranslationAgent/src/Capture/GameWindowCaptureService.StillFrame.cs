@@ -16,6 +16,15 @@ public sealed partial class GameWindowCaptureService
             return;
         }
 
+        // Nothing kept since the last read: the throttle is not spent on it.
+        lock (_gpuLock)
+        {
+            if (!_hasKept)
+            {
+                return;
+            }
+        }
+
         var since = System.Diagnostics.Stopwatch.GetElapsedTime(Volatile.Read(ref _lastFrameTicks));
         if (Volatile.Read(ref _lastFrameTicks) == 0 || since < StillAfter || !TryEnterThrottle())
         {
