@@ -29,13 +29,14 @@ internal sealed class TranslationPipeline : IDisposable
     private string? _notice;
     private string? _styleBrief;
 
-    private TranslationPipeline(Application application, AgentOptions options, IOcrEngine engine, InMemoryTranslationCache cache, CachingTranslationProvider? translator)
+    private TranslationPipeline(Application application, AgentOptions options, IOcrEngine engine, InMemoryTranslationCache cache, GlossaryStore glossary, CachingTranslationProvider? translator)
     {
         _application = application;
         _options = options;
         _engine = engine;
         _filter = NewFilter(engine);
         Cache = cache;
+        Glossary = glossary;
         Translator = translator;
         CurrentProvider = options.Provider;
         CurrentOcrEngine = options.OcrEngine;
@@ -50,7 +51,7 @@ internal sealed class TranslationPipeline : IDisposable
 
     public InMemoryTranslationCache Cache { get; }
 
-    public GlossaryStore Glossary { get; } = new();
+    public GlossaryStore Glossary { get; }
 
     /// <summary>Null when translation is off.</summary>
     public CachingTranslationProvider? Translator { get; }
@@ -81,6 +82,7 @@ internal sealed class TranslationPipeline : IDisposable
     public static Result<TranslationPipeline> Create(Application application, AgentOptions options, IOcrEngine engine, int persistentCacheCapacity)
     {
         var cache = new InMemoryTranslationCache(persistentCacheCapacity);
+        var glossary = new GlossaryStore();
         CachingTranslationProvider? translator = null;
         if (options.Translate)
         {
@@ -90,11 +92,11 @@ internal sealed class TranslationPipeline : IDisposable
                 return Result.Failure<TranslationPipeline>(built.Error);
             }
 
-            translator = new CachingTranslationProvider(built.Value, cache, options.ContentId, ownsInner: true);
+            translator = new CachingTranslationProvider(new GlossaryApplyingProvider(built.Value, glossary), cache, options.ContentId, ownsInner: true);
             translator.SetStyleBrief(options.StyleBrief ?? string.Empty);
         }
 
-        return Result.Success(new TranslationPipeline(application, options, engine, cache, translator));
+        return Result.Success(new TranslationPipeline(application, options, engine, cache, glossary, translator));
     }
 
     public void SetStyleBrief(string? brief)
@@ -258,7 +260,7 @@ internal sealed class TranslationPipeline : IDisposable
             return built;
         }
 
-        Translator.SwitchInner(built.Value);
+        Translator.SwitchInner(new GlossaryApplyingProvider(built.Value, Glossary));
         Translator.SetStyleBrief(_styleBrief ?? string.Empty);
         CurrentProvider = kind;
         return Result.Success();
@@ -316,6 +318,34 @@ internal sealed class TranslationPipeline : IDisposable
         _options.MinWordCoverage,
         _options.SameTextSimilarity,
         engine.ReportsConfidence);
+
+    /// <summary>
+    /// Hands the player's glossary terms found in each text to a provider that takes them, so a
+    /// name is translated the same way every time, and counts each term's use.
+    /// </summary>
+    private sealed class GlossaryApplyingProvider(ITranslationProvider inner, GlossaryStore glossary) : ITranslationProvider, IStyleAwareProvider, IDisposable
+    {
+        public string ProviderId => inner.ProviderId;
+
+        public void SetStyleBrief(string brief) => (inner as IStyleAwareProvider)?.SetStyleBrief(brief);
+
+        public Task<Result<string>> TranslateAsync(string sourceText, string fromLanguage, string toLanguage, CancellationToken cancellationToken = default)
+        {
+            var used = inner is IGlossaryAwareProvider
+                ? glossary.Index.Find(sourceText).Select(m => m.Entry).DistinctBy(e => e.Key).ToList()
+                : [];
+            if (used.Count == 0)
+            {
+                return inner.TranslateAsync(sourceText, fromLanguage, toLanguage, cancellationToken);
+            }
+
+            glossary.Touch(used);
+            return ((IGlossaryAwareProvider)inner).TranslateWithGlossaryAsync(sourceText, fromLanguage, toLanguage,
+                used.Select(e => (e.Term, e.Translation)).ToList(), cancellationToken);
+        }
+
+        public void Dispose() => (inner as IDisposable)?.Dispose();
+    }
 
     public void Dispose()
     {
