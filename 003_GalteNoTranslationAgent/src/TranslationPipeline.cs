@@ -123,6 +123,9 @@ internal sealed class TranslationPipeline : IDisposable
         }
 
         await StopCaptureAsync().ConfigureAwait(true);
+        // The overlay follows the window it was placed over, so another window gets a new one.
+        Presenter?.Dispose();
+        Presenter = null;
         var capture = new GameWindowCaptureService(_engine, TimeSpan.FromMilliseconds(_options.MinIntervalMs));
         var started = await capture.StartAsync(owner, gameWindow).ConfigureAwait(true);
         if (started.IsFailure)
