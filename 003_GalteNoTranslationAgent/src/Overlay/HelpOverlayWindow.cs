@@ -59,8 +59,8 @@ internal sealed class HelpOverlayWindow : Window
 
     private static Border Build(TranslationHotkeys bindings, IReadOnlyList<TranslationHotkeyAction> unavailable)
     {
-        // Vazirmatn is loaded from the application's embedded Fonts resources.
-        var fa = new FontFamily(new Uri("pack://application:,,,/"), "./Fonts/#Vazirmatn");
+        // Vazirmatn where the system has it, else Segoe UI (the agent ships no font files).
+        var fa = new FontFamily("Vazirmatn, Segoe UI");
         var panel = new StackPanel { Margin = new Thickness(18, 14, 18, 16) };
         panel.Children.Add(new TextBlock
         {
