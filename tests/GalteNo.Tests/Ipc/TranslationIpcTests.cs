@@ -163,6 +163,8 @@ public sealed class TranslationIpcTests
         client.UsageReported += (_, u) => usage.Writer.TryWrite(u);
         var areas = CaptureAreas.Create([new NormalizedCaptureRegion(0, 0.5, 1, 0.5)], []);
         var sent = AreaProfiles.Create([new AreaProfile("menu", CaptureAreas.Whole), new AreaProfile("talk", areas)], 1);
+        // A round trip first: the server drops pushes until it has taken the connection itself.
+        await client.GetStateAsync();
 
         await agent.Server.PublishAreaProfilesAsync(sent);
         await agent.Server.PublishRegionAsync(areas);
