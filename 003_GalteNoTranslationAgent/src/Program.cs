@@ -321,8 +321,9 @@ internal static class Program
         if (!singleInstance.IsOwner)
         {
             Console.Error.WriteLine("یک نمونه‌ی دیگر از Agent در حال اجراست.");
-            // The launcher must recognise it as "another agent owns the session", not as a crash.
-            return (int)AgentExitCode.AlreadyRunning;
+            // Exit code 8 is outside AgentExitCode. The launcher must recognise it as "another
+            // agent owns the session", not as a crash.
+            return 8;
         }
 
         // Built here rather than by the project's auto-generated Main, so the explicit
@@ -501,7 +502,7 @@ internal static class Program
         if (!singleInstance.IsOwner)
         {
             Console.Error.WriteLine("یک نمونه‌ی دیگر از Agent در حال اجراست.");
-            return (int)AgentExitCode.AlreadyRunning;
+            return 8;
         }
 
         using var tesseract = new MortCoreOcrEngine();
@@ -1059,7 +1060,7 @@ internal static class Program
         if (!singleInstance.IsOwner)
         {
             Console.Error.WriteLine("یک نمونه‌ی دیگر از Agent در حال اجراست.");
-            return (int)AgentExitCode.AlreadyRunning;
+            return 8;
         }
 
         var text = SampleText;
@@ -1174,7 +1175,7 @@ internal static class Program
         if (!singleInstance.IsOwner)
         {
             Console.Error.WriteLine("یک نمونه‌ی دیگر از Agent در حال اجراست.");
-            return (int)AgentExitCode.AlreadyRunning;
+            return 8;
         }
 
         // Must run before the engine is created and initialised, so its native start-up output is
