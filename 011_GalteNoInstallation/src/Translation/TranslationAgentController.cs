@@ -501,6 +501,8 @@ internal sealed class TranslationAgentController : ITranslationAgentController
             AreaProfiles: areaProfiles,
             OverlayFontScale: settings.FontScale,
             HotkeySound: settings.HotkeySound,
-            StyleBrief: styleBrief);
+            StyleBrief: styleBrief,
+            OverlayAutoTextColor: settings.AutoTextColor,
+            OverlayAutoBackground: settings.AutoBackgroundColor);
     }
 }
