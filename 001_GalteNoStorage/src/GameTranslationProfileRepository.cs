@@ -51,18 +51,6 @@ internal sealed class GameTranslationProfileRepository : IGameTranslationProfile
     }
 
     /// <summary>
-    /// One profile at most, since profiles are keyed by ContentId; an enabled profile is applied.
-    /// </summary>
-    public async Task<IReadOnlyList<(GameTranslationProfile Profile, TranslationProfileStatus Status)>> ListProfilesForContentAsync(
-        int contentId, CancellationToken cancellationToken = default)
-    {
-        var profile = await GetByContentIdAsync(contentId, cancellationToken).ConfigureAwait(false);
-        return profile is null
-            ? []
-            : [(profile, profile.Enabled ? TranslationProfileStatus.Applied : TranslationProfileStatus.NotApplied)];
-    }
-
-    /// <summary>
     /// Insert or update keyed on ContentId. This is a read followed by a write with no lock, so two
     /// concurrent first saves for one game can both take the insert path.
     /// </summary>

@@ -17,15 +17,4 @@ public interface IContentCacheRepository
     Task ClearAsync(CancellationToken cancellationToken = default);
 
     Task<int> CountAsync(CancellationToken cancellationToken = default);
-
-    /// <summary>
-    /// Cached summaries whose title or Persian title contains the query, ignoring case; an empty
-    /// query gives every summary.
-    /// </summary>
-    Task<IReadOnlyList<ContentSummary>> FilterAsync(string query, CancellationToken cancellationToken = default);
-
-    /// <summary>
-    /// The cached detail JSON of one game, or null when none is cached.
-    /// </summary>
-    Task<string?> GetDetailJsonAsync(int contentId, CancellationToken cancellationToken = default);
 }

@@ -14,12 +14,6 @@ public interface IGameTranslationProfileRepository
 
     Task<IReadOnlyList<GameTranslationProfile>> GetAllAsync(CancellationToken cancellationToken = default);
 
-    /// <summary>
-    /// The game's profiles with their status; empty when the game has no profile.
-    /// </summary>
-    Task<IReadOnlyList<(GameTranslationProfile Profile, TranslationProfileStatus Status)>> ListProfilesForContentAsync(
-        int contentId, CancellationToken cancellationToken = default);
-
     // Inserts or overwrites the profile for profile.ContentId.
     Task UpsertAsync(GameTranslationProfile profile, CancellationToken cancellationToken = default);
 

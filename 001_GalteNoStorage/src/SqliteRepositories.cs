@@ -446,41 +446,6 @@ namespace GalteNo.Storage
             await using var db = await _dbContextFactory.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
             return await db.ContentCache.CountAsync(cancellationToken).ConfigureAwait(false);
         }
-
-        /// <summary>
-        /// Matches on the title columns kept beside the JSON, newest cached first like GetAllAsync.
-        /// </summary>
-        public async Task<IReadOnlyList<ContentSummary>> FilterAsync(string query, CancellationToken cancellationToken = default)
-        {
-            if (string.IsNullOrWhiteSpace(query))
-            {
-                return await GetAllAsync(cancellationToken).ConfigureAwait(false);
-            }
-
-            var term = query.Trim().ToLowerInvariant();
-            await using var db = await _dbContextFactory.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
-            var entities = await db.ContentCache
-                .Where(e => e.Title.ToLower().Contains(term)
-                    || (e.PersianTitle != null && e.PersianTitle.ToLower().Contains(term)))
-                .OrderByDescending(e => e.CachedAtUtc)
-                .ToListAsync(cancellationToken)
-                .ConfigureAwait(false);
-
-            return entities
-                .Select(e => JsonSerializer.Deserialize<ContentSummary>(e.SummaryJson))
-                .OfType<ContentSummary>()
-                .ToList();
-        }
-
-        public async Task<string?> GetDetailJsonAsync(int contentId, CancellationToken cancellationToken = default)
-        {
-            await using var db = await _dbContextFactory.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
-            return await db.ContentDetailCache
-                .Where(e => e.Id == contentId)
-                .Select(e => e.DetailJson)
-                .FirstOrDefaultAsync(cancellationToken)
-                .ConfigureAwait(false);
-        }
     }
 
     internal sealed class ContentDetailCacheRepository : IContentDetailCacheRepository

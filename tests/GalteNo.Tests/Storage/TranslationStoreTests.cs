@@ -96,18 +96,4 @@ public sealed class TranslationStoreTests
 
         Assert.Equal([new ProviderUsage("gemini", "2025-03", 3, 150, 50)], await usage.ForMonthAsync("2025-03"));
     }
-
-    [Fact]
-    public async Task Translation_profile_lists_as_applied_only_when_enabled()
-    {
-        await using var host = await StorageHost.StartAsync();
-        var profiles = host.Get<IGameTranslationProfileRepository>();
-        Assert.Empty(await profiles.ListProfilesForContentAsync(30));
-
-        await profiles.UpsertAsync(GameTranslationProfile.CreateDefault(30));
-        Assert.Equal(TranslationProfileStatus.NotApplied, Assert.Single(await profiles.ListProfilesForContentAsync(30)).Status);
-
-        await profiles.UpsertAsync(GameTranslationProfile.CreateDefault(30) with { Enabled = true });
-        Assert.Equal(TranslationProfileStatus.Applied, Assert.Single(await profiles.ListProfilesForContentAsync(30)).Status);
-    }
 }
