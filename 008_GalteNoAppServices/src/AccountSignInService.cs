@@ -11,7 +11,7 @@ namespace GalteNo.AppServices;
 /// <see cref="IAccountSessionService"/> owns the session once sign-in succeeds, so the shell and every UI subscriber
 /// agree about the result from one place.</para>
 /// </summary>
-internal sealed partial class AccountSignInService : IAccountSignInService
+internal sealed class AccountSignInService : IAccountSignInService
 {
     /// <summary>
     /// Matches the client-side observation only; the backend can still refuse a request sooner or

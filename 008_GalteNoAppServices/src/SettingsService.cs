@@ -8,7 +8,7 @@ using GalteNo.Storage;
 
 namespace GalteNo.AppServices;
 
-internal sealed partial class SettingsService : ISettingsService
+internal sealed class SettingsService : ISettingsService
 {
     private readonly ISettingsRepository _repository;
     private readonly IDownloadEngine _downloadEngine;

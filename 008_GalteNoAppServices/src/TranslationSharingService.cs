@@ -121,7 +121,8 @@ public sealed class TranslationSharingService : ITranslationSharingService
             && await _atmosphere.GetAsync(contentId, cancellationToken)
                 .ConfigureAwait(false) is null)
         {
-                        await _atmosphere.AdoptAsync(contentId, shared.Description,
+            // applyToSession is false: a running session keeps the brief it started with.
+            await _atmosphere.AdoptAsync(contentId, shared.Description,
                 shared.Brief, applyToSession: false, cancellationToken).ConfigureAwait(false);
             atmosphereApplied = true;
         }
