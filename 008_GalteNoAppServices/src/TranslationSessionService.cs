@@ -34,10 +34,6 @@ internal sealed class TranslationSessionService : ITranslationSessionService
     private int? _contentId;
     private int? _gameProcessId;
 
-    /// <summary>
-    /// The usage service takes the agent's usage reports for as long as it lives; it is asked for
-    /// here so a session never runs without it.
-    /// </summary>
     public TranslationSessionService(
         ILibraryService library,
         IGameLauncher launcher,
@@ -48,7 +44,6 @@ internal sealed class TranslationSessionService : ITranslationSessionService
         IGameAtmosphereService atmosphere,
         TranslationCacheSync cacheSync,
         IGameGlossaryService glossary,
-        IProviderUsageService usage,
         ITranslationSharingService sharing,
         TimeProvider clock,
         ILogger<TranslationSessionService> logger)
