@@ -1,7 +1,7 @@
 namespace GalteNo.Installation;
 
 /// <summary>
-/// The installer profiles the module registers as a singleton; nothing reads from it yet.
+/// The installer profiles, registered by the installation module as a singleton; no service reads them.
 /// </summary>
 public sealed class InstallerProfileRegistry
 {
