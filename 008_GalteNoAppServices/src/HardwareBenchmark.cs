@@ -4,6 +4,11 @@ using GalteNo.Domain.Content;
 
 namespace GalteNo.AppServices;
 
+public interface IHardwareBenchmarkMatcher
+{
+    Task<Result<(HardwareBenchmarkMatch? Cpu, HardwareBenchmarkMatch? Gpu)>> MatchAsync(string? detectedCpuModel, string? detectedGpuModel, CancellationToken cancellationToken = default);
+}
+
 internal sealed class HardwareBenchmarkMatcher : IHardwareBenchmarkMatcher
 {
     private readonly IHardwareBenchmarkApiClient _apiClient;

@@ -14,8 +14,8 @@ public interface IHardwareBenchmarkMatcher
     /// <c>null</c> independently: a registry-only CPU ID or an unknown GPU is a
     /// normal "no row" case, not an error.
     /// </summary>
-    Task<Result<(HardwareBenchmarkMatch? Cpu, HardwareBenchmarkMatch? Gpu)>> MatchAsync(
-        string? detectedCpuModel,
-        string? detectedGpuModel,
+    Task<Result<(HardwareBenchmarkMatch Cpu, HardwareBenchmarkMatch Gpu)>> MatchAsync(
+        string detectedCpuModel,
+        string detectedGpuModel,
         CancellationToken cancellationToken = default);
 }
