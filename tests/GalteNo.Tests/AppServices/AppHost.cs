@@ -100,17 +100,6 @@ internal sealed class AppHost : HttpMessageHandler, IAsyncDisposable
     public async Task SignInAsync() =>
         Assert.True((await Get<IAccountSessionService>().SignInAsync(Token(DateTime.UtcNow.AddDays(1)))).IsSuccess);
 
-    public async Task<object?> SqlAsync(string sql, params (string Name, object Value)[] parameters)
-    {
-        await using var connection = new SqliteConnection($"Data Source={Path.Combine(Folder, "GalteNo", "lorvedex.db")};Pooling=False");
-        await connection.OpenAsync();
-        await using var command = connection.CreateCommand();
-        command.CommandText = sql;
-        foreach (var (name, value) in parameters)
-            command.Parameters.AddWithValue(name, value);
-        return await command.ExecuteScalarAsync();
-    }
-
     /// <summary>Waits for a background step, such as a fire-and-forget site call.</summary>
     public static async Task WaitUntilAsync(Func<bool> condition)
     {

@@ -114,7 +114,8 @@ public sealed class SettingsStoreTests
         {
             FontScale = 2, HotkeySound = false, TranslatorEnabled = false, ShareTranslations = false, AutoPrepareAtmosphere = false,
         });
-        await host.SqlAsync("UPDATE TranslationSettings SET FontScale = NULL, HotkeySound = NULL, TranslatorEnabled = NULL, ShareTranslations = NULL, AutoPrepareAtmosphere = NULL");
+        await host.SqlAsync("UPDATE TranslationSettings SET FontScale = $none, HotkeySound = $none, TranslatorEnabled = $none, ShareTranslations = $none, AutoPrepareAtmosphere = $none",
+            ("$none", DBNull.Value));
 
         Assert.Equal(TranslationSettings.Default, await repo.GetAsync());
     }

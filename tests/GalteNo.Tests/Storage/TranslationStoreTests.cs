@@ -41,10 +41,10 @@ public sealed class TranslationStoreTests
             """
             INSERT INTO CachedTranslations (ContentId, SourceLanguage, TargetLanguage, TextHash, SourceText, Translation,
                 Origin, CreatedAtUtc, UpdatedAtUtc, ProviderId, UsageCount, SyncedAtUtc)
-            VALUES ($id, $from, $to, $hash, $source, $translation, $origin, $at, $at, NULL, $usage, NULL)
+            VALUES ($id, $from, $to, $hash, $source, $translation, $origin, $at, $at, $none, $usage, $none)
             """,
             ("$id", 12), ("$from", "eng"), ("$to", "fas"), ("$hash", "h"), ("$source", "Hello"),
-            ("$translation", "سلام"), ("$origin", 0), ("$at", Start), ("$usage", 3));
+            ("$translation", "سلام"), ("$origin", 0), ("$at", Start), ("$usage", 3), ("$none", DBNull.Value));
 
         var line = Assert.Single(await host.Get<ITranslationCacheRepository>().GetForContentAsync(12, 10));
 
