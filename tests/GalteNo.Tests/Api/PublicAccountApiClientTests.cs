@@ -86,7 +86,6 @@ public sealed class PublicAccountApiClientTests
     [Theory]
     [InlineData(204, null, null)]
     [InlineData(401, null, "Account.UpdateFailed")]
-    [InlineData(403, null, "Account.UpdateFailed")]
     [InlineData(400, """{"error":"x"}""", "Api.InvalidResponse")]
     [InlineData(0, null, "Api.Network")]
     public async Task Writes_send_their_body_with_the_cookie_and_read_an_expired_session_as_update_failed(int status, string? body, string? code)

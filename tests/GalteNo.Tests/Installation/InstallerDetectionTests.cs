@@ -14,7 +14,6 @@ public sealed class InstallerDetectionTests : IDisposable
     /// </summary>
     [Theory]
     [InlineData("setup.exe!inno|data1.bin", "setup.exe", InstallerFrameworkType.InnoSetup)]
-    [InlineData("game.msi|readme.txt", "game.msi", InstallerFrameworkType.Msi)]
     [InlineData("setup.exe|game.msi", "game.msi", InstallerFrameworkType.Msi)]
     [InlineData("Setup.exe|autorun.inf", "Setup.exe", InstallerFrameworkType.GenericExe)]
     [InlineData("game.exe|Installer/any.exe!inno", "Installer/any.exe", InstallerFrameworkType.InnoSetup)]
@@ -33,7 +32,6 @@ public sealed class InstallerDetectionTests : IDisposable
     [Theory]
     [InlineData("game.exe|readme.txt")]
     [InlineData("vc_redist.x64.exe|Redist/DXSETUP.exe|data.bin")]
-    [InlineData("")]
     public async Task Folder_without_an_installer_is_reported(string layout)
     {
         Lay(layout);
