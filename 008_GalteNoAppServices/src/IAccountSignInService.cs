@@ -8,9 +8,6 @@ namespace GalteNo.AppServices;
 /// </summary>
 public interface IAccountSignInService
 {
-    /// <summary>Seconds to wait between two code requests.</summary>
-    int ResendCooldownSeconds { get; }
-
     /// <summary>The number the last code was sent to.</summary>
     string? LastMobile { get; }
 

@@ -9,7 +9,4 @@ public interface IAppMessenger
 
     /// <summary>The recipient is held weakly: a recipient that is collected stops receiving.</summary>
     void Subscribe<TMessage>(object recipient, Action<TMessage> handler) where TMessage : class;
-
-    /// <summary>Drops every subscription the recipient holds.</summary>
-    void Unsubscribe(object recipient);
 }

@@ -1,5 +1,3 @@
-using GalteNo.Domain.Content;
-
 namespace GalteNo.AppServices;
 
 /// <summary>
@@ -7,5 +5,4 @@ namespace GalteNo.AppServices;
 /// </summary>
 public interface IContentSearchService
 {
-    Task<IReadOnlyList<ContentSummary>> GetLatestAsync(CancellationToken cancellationToken = default);
 }

@@ -5,5 +5,4 @@ namespace GalteNo.AppServices;
 /// </summary>
 public interface IContentSyncEngine
 {
-    Task RunAsync(CancellationToken cancellationToken = default);
 }

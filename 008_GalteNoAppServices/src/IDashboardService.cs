@@ -23,9 +23,5 @@ public interface IDashboardService
 
     Task<IReadOnlyList<DashboardGame>> GetPlayNextAsync(int max, CancellationToken cancellationToken = default);
 
-    Task<TranslationSummary> GetTranslationSummaryAsync(CancellationToken cancellationToken = default);
-
-    Task<SystemStatus> GetSystemStatusAsync(CancellationToken cancellationToken = default);
-
     Task<IReadOnlyList<DashboardGame>> GetRecommendationsAsync(int max, CancellationToken cancellationToken = default);
 }

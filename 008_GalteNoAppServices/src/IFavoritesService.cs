@@ -9,6 +9,4 @@ public interface IFavoritesService
 
     /// <summary>The new state.</summary>
     Task<bool> ToggleFavoriteAsync(int contentId, CancellationToken cancellationToken = default);
-
-    Task<IReadOnlySet<int>> GetAllFavoriteIdsAsync(CancellationToken cancellationToken = default);
 }

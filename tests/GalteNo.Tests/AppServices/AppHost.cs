@@ -159,11 +159,6 @@ internal sealed class TestMessenger : IAppMessenger
     {
         lock (_subscriptions) _subscriptions.Add((recipient, typeof(TMessage), handler));
     }
-
-    public void Unsubscribe(object recipient)
-    {
-        lock (_subscriptions) _subscriptions.RemoveAll(s => s.Recipient == recipient);
-    }
 }
 
 /// <summary>Records the notices a service raises, by method name, as the launcher's notifier would show them.</summary>
