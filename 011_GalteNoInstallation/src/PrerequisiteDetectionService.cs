@@ -55,11 +55,6 @@ internal sealed class PrerequisiteDetectionService : IPrerequisiteDetectionServi
             }
         }
 
-        if (!GetStatus().AllInstalled && failed.Count == 0)
-        {
-            failed.AddRange(steps.Where(s => s.Missing).Select(s => s.Label));
-        }
-
         return failed.Count == 0
             ? Result.Success()
             : Result.Failure(new Error("Prerequisites.InstallFailed", "نصب این پیش\u200Cنیازها کامل نشد: " + string.Join("، ", failed)));

@@ -73,14 +73,6 @@ internal static class PrerequisiteInstallCoordinator
 
     private sealed class Releaser : IDisposable
     {
-        private int _released;
-
-        public void Dispose()
-        {
-            if (Interlocked.Exchange(ref _released, 1) == 0)
-            {
-                Gate.Release();
-            }
-        }
+        public void Dispose() => Gate.Release();
     }
 }
