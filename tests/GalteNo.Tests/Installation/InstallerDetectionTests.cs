@@ -41,6 +41,17 @@ public sealed class InstallerDetectionTests : IDisposable
         Assert.Equal("Installation.NoInstallerFound", result.Error.Code);
     }
 
+    [Fact]
+    public async Task A_generic_installer_is_left_to_a_manual_install_and_not_run()
+    {
+        var setup = _folder.Write("setup.exe");
+
+        var result = await _services.GetRequiredService<IInstallerEngine>().InstallAsync(
+            new InstallerCandidate(setup, InstallerFrameworkType.GenericExe, null), _folder.Path, _folder.Path, null);
+
+        Assert.Equal("Installer.UnknownFramework", result.Error.Code);
+    }
+
     private void Lay(string layout)
     {
         foreach (var entry in layout.Split('|', StringSplitOptions.RemoveEmptyEntries))
