@@ -1,7 +1,6 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.DependencyInjection;
-using GalteNo.Domain.Identity;
 using GalteNo.Domain.Settings;
 
 namespace GalteNo.UI.Services;

@@ -4,7 +4,6 @@ using GalteNo.AppServices;
 using GalteNo.Common.Results;
 using GalteNo.Common.Formatting;
 using GalteNo.Domain.Library;
-using GalteNo.Domain.Games;
 using GalteNo.Domain.Installation;
 using GalteNo.UI.Services;
 using GalteNo.UI.ViewModels;

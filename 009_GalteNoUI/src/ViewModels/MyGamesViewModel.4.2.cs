@@ -3,12 +3,8 @@ using System.Windows;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using GalteNo.AppServices;
-using GalteNo.AppServices.Library;
 using GalteNo.Common.Results;
-using GalteNo.Domain.Catalog;
-using GalteNo.Domain.Identity.Accounts;
 using GalteNo.Domain.Installation;
-using GalteNo.Domain.Search;
 using GalteNo.UI.Services;
 
 namespace GalteNo.UI.ViewModels;

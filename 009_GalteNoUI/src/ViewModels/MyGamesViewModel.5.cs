@@ -47,43 +47,13 @@ public sealed partial class MyGamesViewModel : ObservableObject
     [NotifyPropertyChangedFor(nameof(IsHiddenFilterActive))]
     [NotifyPropertyChangedFor(nameof(IsAccountFilterActive))]
     [NotifyPropertyChangedFor(nameof(ActiveCollectionIsManual))]
-    private string _activeCollectionId = MyGamesCollections.AllId;
-
-    [ObservableProperty]
-    private string _newCollectionName = "";
+    private string? _activeCollectionId;
 
     [ObservableProperty]
     private bool _isNewCollectionOpen;
 
-    /// <summary>
-    /// Card dimensions and the size toggles all read this string, so a new size needs its own
-    /// notification added here.
-    /// </summary>
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(CardWidth))]
-    [NotifyPropertyChangedFor(nameof(CardHeight))]
-    [NotifyPropertyChangedFor(nameof(IsSmallCards))]
-    [NotifyPropertyChangedFor(nameof(IsMediumCards))]
-    [NotifyPropertyChangedFor(nameof(IsLargeCards))]
-    private string _cardSize = MyGamesCardSizes.Medium;
-
-    [ObservableProperty]
-    private string _yearFromText = MyGamesRelativeTime.MinTileYearText;
-
-    [ObservableProperty]
-    private string _yearToText = MyGamesRelativeTime.Now.YearText;
-
     [ObservableProperty]
     private bool _isPickerOpen;
-
-    [ObservableProperty]
-    private string _pickerTitle = "";
-
-    [ObservableProperty]
-    private string _pickerName = "";
-
-    [ObservableProperty]
-    private string _pickerSearch = "";
 
     /// <summary>
     /// PickerConfirmText depends on the count, so it is re-raised whenever the selection size
@@ -99,7 +69,7 @@ public sealed partial class MyGamesViewModel : ObservableObject
     /// </summary>
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(PickerNeedsName))]
-    private string _pickerTargetId = MyGamesCollections.AllId;
+    private string? _pickerTargetId;
 
     [ObservableProperty]
     private bool _isBulkCollectionMenuOpen;

@@ -45,6 +45,7 @@ public sealed partial class NotificationPanelViewModel : ObservableObject
     public string EmptyText => HasAny ? "اعلانی با این فیلتر نیست." : "هنوز اعلانی نیست.";
 
     public bool IsAll => Filter is null;
+    public bool HasCategoryFilter => Filter is not null;
     public bool IsDownload => Filter == NotificationCategory.Download;
     public bool IsInstall => Filter == NotificationCategory.Install;
     public bool IsGame => Filter == NotificationCategory.Game;

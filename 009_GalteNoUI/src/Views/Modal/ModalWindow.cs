@@ -219,6 +219,9 @@ namespace GalteNo.UI.Views.Modal
             set => SetValue(StatusKindProperty, value);
         }
 
+        /// <summary>Shows this window modally, placed as <see cref="PlaceOver(Window)"/> places it.</summary>
+        public bool? PlaceOver() => PlaceOver(this);
+
         /// <summary>
         /// Shows the window modally on top of the newest visible dialog, else over the dimmed main
         /// window, else centred on screen, and returns the ShowDialog result.
