@@ -172,6 +172,9 @@ public partial class App : System.Windows.Application
                 services.AddSingleton<IGameManagementActions, GameManagementActions>();
                 services.AddSingleton<MainWindow>();
                 services.AddSingleton<MainViewModel>();
+                services.AddSingleton<IBigPictureMode, BigPictureMode>();
+                services.AddSingleton<BigPictureViewModel>();
+                services.AddTransient<DashboardListViewModel>();
                 services.AddSingleton<WebShellViewModel>();
                 services.AddSingleton<DashboardViewModel>();
                 services.AddSingleton<InstallationViewModel>();

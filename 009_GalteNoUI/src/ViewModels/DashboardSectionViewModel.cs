@@ -79,6 +79,10 @@ public sealed partial class DashboardSectionViewModel : ObservableObject
 
     public bool IsFailed => State == SectionState.Failed;
 
+    /// <summary>Opens the section's full list; null when the section already shows all it has.</summary>
+    [ObservableProperty]
+    private System.Windows.Input.ICommand? _showMoreCommand;
+
     public Task RefreshAsync()
     {
         return _loader.LoadAsync(_load);

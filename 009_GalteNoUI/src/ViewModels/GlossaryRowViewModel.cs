@@ -68,7 +68,7 @@ public sealed partial class GlossaryRowViewModel : ObservableObject
 
     public string KindText => Kind switch
     {
-        GlossaryKind.Place => "رابط",
+        GlossaryKind.Interface => "رابط",
         GlossaryKind.Custom => "دلخواه",
         _ => "نام",
     };

@@ -133,6 +133,12 @@ public sealed partial class SettingsViewModel : ObservableObject
         };
     }
 
+    /// <summary>True while the updates space is open; the header's update badge opens it.</summary>
+    [ObservableProperty]
+    private bool _isUpdatesOpen;
+
+    public void ShowUpdates() => IsUpdatesOpen = true;
+
     public async Task InitializeAsync()
     {
         await Lorvedex.InitializeAsync();
