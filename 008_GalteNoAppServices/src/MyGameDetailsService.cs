@@ -1,12 +1,12 @@
 using System.Collections.Generic;
 using System.Linq;
-using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using GalteNo.Common;
 using GalteNo.Common.Formatting;
 using GalteNo.Common.Results;
 using GalteNo.Domain.Content;
+using GalteNo.Domain.Installation;
 using GalteNo.Installation;
 using GalteNo.Storage;
 
@@ -98,11 +98,75 @@ internal sealed class MyGameDetailsService : IMyGameDetailsService
 	/// Returns null when the game is not in the library; every other part may be absent without
 	/// failing the call.
 	/// </summary>
-	public Task<LocalGameDetails?> GetAsync(
-		int contentId, CancellationToken cancellationToken = default) =>
-		// The first commit built this against library, cache and session members that do not exist;
-		// it is rewritten against the repositories that do, with the services no file implements.
-		throw new NotImplementedException();
+	public async Task<LocalGameDetails?> GetAsync(
+		int contentId, CancellationToken cancellationToken = default)
+	{
+		IReadOnlyList<LibraryItem> items =
+			await _library.GetLibraryAsync(cancellationToken)
+				.ConfigureAwait(false);
+		LibraryItem? item = items.FirstOrDefault(i => i.ContentId == contentId);
+		if (item is null)
+		{
+			return null;
+		}
+
+		// The summary stays null when the game is missing from the cached catalogue.
+		ContentSummary? summary = (await _cache.GetAllAsync(cancellationToken).ConfigureAwait(false))
+			.FirstOrDefault(c => c.Id == contentId);
+		InstalledGame? installed = item.InstalledGame;
+		bool executableMissing = installed is not null
+			&& (await _stateChecker.CheckAsync(installed, cancellationToken).ConfigureAwait(false)).IsFailure;
+
+		GamePlaytime playtime = await _playSessions.GetGamePlaytimeAsync(contentId, cancellationToken)
+			.ConfigureAwait(false);
+		IReadOnlyList<GalteNo.Domain.Playtime.PlaySession> recent =
+			(await _playSessions.GetSessionsAsync(contentId, cancellationToken).ConfigureAwait(false))
+				.OrderByDescending(s => s.StartedAtUtc).Take(RecentSessionCount).ToList();
+		GalteNo.Domain.Translation.GameTranslationProfile? profile =
+			await _profiles.GetByContentIdAsync(contentId, cancellationToken).ConfigureAwait(false);
+
+		// An install in flight has no row yet; surface it as the running state.
+		bool installing = installed is null && (await _lifecycle.GetOperationsAsync(cancellationToken).ConfigureAwait(false))
+			.Any(o => o.ContentId == contentId && MyGamesLogic.IsInstallingState(o.State));
+		bool running = _playSessions.GetRunningContentIds().Contains(contentId);
+		DateTime? lastPlayed = installed?.LastPlayedAtUtc ?? playtime.LastStartedAtUtc;
+		string title = item.PersianTitle ?? summary?.PersianTitle ?? item.ContentTitle;
+
+		GameFacts facts = new(contentId, title, running, installed is not null, executableMissing, installing,
+			ReadyToInstall: item.ReadyForManualInstallOperationId is not null,
+			IsDownloaded: item.CompletedPartsCount > 0,
+			IsDownloading: false,
+			item.IsFavorite, item.TotalSizeBytes, item.LastDownloadedAtUtc, lastPlayed, playtime.TotalSeconds,
+			IsExternal: installed?.IsExternal ?? false);
+
+		// No detail cache registered means no cached detail, not an error.
+		ContentDetail? cachedDetail = _detailCache is null
+			? null
+			: await _detailCache.GetAsync(contentId, cancellationToken).ConfigureAwait(false);
+
+		return new LocalGameDetails(
+			contentId,
+			title,
+			item.CoverImageUrl ?? summary?.CoverImageUrl ?? installed?.ExternalCoverPath ?? string.Empty,
+			MyGamesLogic.BadgeFor(facts),
+			installed is not null,
+			running,
+			item.IsFavorite,
+			installed?.InstallPath,
+			installed?.ExecutablePath,
+			installed?.InstalledVersion ?? item.DownloadedBoxTitle ?? string.Empty,
+			installed?.InstalledAtUtc,
+			item.ContentFolderPath,
+			item.TotalSizeBytes,
+			playtime.Total,
+			playtime.SessionCount,
+			lastPlayed,
+			recent,
+			profile is not null,
+			profile?.Areas?.Includes.Count ?? (profile?.CaptureRegion is null ? 0 : 1),
+			facts.IsExternal,
+			cachedDetail is null ? null : EditorialOf(cachedDetail));
+	}
 
 	public async Task<GameEditorial?> RefreshEditorialAsync(
 		int contentId, CancellationToken cancellationToken = default)
