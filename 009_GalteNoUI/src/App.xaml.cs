@@ -349,7 +349,7 @@ public partial class App : System.Windows.Application
 
         // The saved start page only applies to a loaded account; any other state falls back to
         // "Home", which, like any unlisted value, triggers no navigation.
-        var startPage = _host.Services.GetRequiredService<IAccountSessionService>().State == AccountState.Loaded
+        var startPage = _host.Services.GetRequiredService<IAccountSessionService>().State == AccountState.SignedIn
             ? _host.Services.GetRequiredService<ILauncherPreferencesService>().Current.StartPage
             : "Home";
         switch (startPage)
@@ -412,7 +412,7 @@ public partial class App : System.Windows.Application
         try
         {
             var result = await _host.Services.GetRequiredService<ILibraryService>()
-                .PlayAsync(contentId, PlayLaunchSource.Client);
+                .PlayAsync(contentId, PlayLaunchSource.Shortcut);
             // A failed result goes to a notification; only a thrown exception opens the modal
             // below.
             if (result.IsFailure)

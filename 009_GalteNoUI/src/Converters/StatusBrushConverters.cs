@@ -19,7 +19,7 @@ public sealed class ConnectivityToBrushConverter : IValueConverter, IThemeSensit
         string key = value is ConnectivityState state
             ? state switch
             {
-                ConnectivityState.Connected => "SuccessGreenBrush",
+                ConnectivityState.Online => "SuccessGreenBrush",
                 ConnectivityState.Offline => "ErrorRedBrush",
                 _ => "TextTertiaryBrush",
             }

@@ -133,7 +133,7 @@ internal sealed class GameManagementActions : IGameManagementActions
                 // Shows the position before the call, so the first game reads as 1 of N; for
                 // example, after two games are done the third reads as 3 of 5.
                 progress?.Report($"در حال حذف ({done + 1} از {plan.Run.Count}): {game.Title}");
-                var result = await _uninstall.UninstallGameAsync(game.Id, deleteFiles, ct).ConfigureAwait(false);
+                var result = await _uninstall.UninstallGameAsync(game.ContentId, deleteFiles, ct).ConfigureAwait(false);
                 // The counter is bumped only after the uninstall returns, so progress text never
                 // counts a game still in flight.
                 done++;

@@ -32,7 +32,7 @@ internal sealed class GameLaunchActions : IGameLaunchActions
 
     /// <summary>False whenever the translator is disabled or a session is already under way.</summary>
     public bool CanPlayTranslated => _feature.IsEnabled &&
-                                     _translation.Status is TranslationSessionStatus.Inactive
+                                     _translation.Status is TranslationSessionStatus.Idle
                                          or TranslationSessionStatus.Failed;
 
     public async Task<bool> PlayAsync(int contentId, string title)

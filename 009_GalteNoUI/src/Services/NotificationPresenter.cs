@@ -88,11 +88,11 @@ internal sealed class NotificationPresenter : INotificationUi
             // Without a ContentId, or without a task id that parses for a retry, nothing runs, but
             // the notification is still marked read. Missing services are skipped, and the started
             // tasks are not awaited.
-            case NotificationAction.StartGame when notification.ContentId is { } gameId:
+            case NotificationAction.PlayGame when notification.ContentId is { } gameId:
                 _provider.GetService<IGameLaunchActions>()?
                     .PlayAsync(gameId, notification.ContentTitle ?? string.Empty);
                 break;
-            case NotificationAction.RetryDownload
+            case NotificationAction.RetryInstall
                 when Guid.TryParse(notification.ActionArg, out var taskId):
                 _provider.GetService<IGameLifecycleService>()?.RetryAsync(taskId);
                 _provider.GetService<INavigationService>()?.NavigateToDownloads();
@@ -219,7 +219,7 @@ internal sealed class NotificationPresenter : INotificationUi
                     {
                         _connectionLostSaid = true;
                         _center.Publish(new NotificationDraft(
-                            NotificationCategory.General,
+                            NotificationCategory.System,
                             NotificationSeverity.Warning,
                             "اتصال اینترنت قطع شد",
                             "دانلودها منتظر برقراری اتصال می‌مانند و خودشان ادامه پیدا می‌کنند.",
@@ -235,7 +235,7 @@ internal sealed class NotificationPresenter : INotificationUi
                     // for the next outage.
                     _connectionLostSaid = false;
                     _center.Publish(new NotificationDraft(
-                        NotificationCategory.General,
+                        NotificationCategory.System,
                         NotificationSeverity.Success,
                         "اتصال اینترنت برقرار شد",
                         "دانلودها ادامه پیدا می‌کنند.",
@@ -264,7 +264,7 @@ internal sealed class NotificationPresenter : INotificationUi
             case NotificationTarget.Downloads:
                 nav?.NavigateToDownloads();
                 break;
-            case NotificationTarget.Library:
+            case NotificationTarget.InstalledGames:
                 nav?.NavigateToInstalledGames();
                 break;
             case NotificationTarget.GameDetails when notification.ContentId is { } id:
@@ -276,12 +276,12 @@ internal sealed class NotificationPresenter : INotificationUi
             case NotificationTarget.Updates:
                 nav?.NavigateToUpdates();
                 break;
-            case NotificationTarget.Notifications:
+            case NotificationTarget.SiteNotifications:
                 // These account pages open in the web area; in Big Picture they land on its
                 // dashboard instead.
                 nav?.NavigateToAccountPath("/dashboard/notifications");
                 break;
-            case NotificationTarget.Support:
+            case NotificationTarget.SupportTickets:
                 nav?.NavigateToAccountPath("/dashboard/tickets");
                 break;
         }

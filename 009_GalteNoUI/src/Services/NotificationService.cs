@@ -28,24 +28,24 @@ namespace GalteNo.UI.Services
         public void ShowDownloadComplete(string contentTitle, string partTitle, int? contentId = null)
         {
             _center.Publish(new NotificationDraft(
-                NotificationCategory.Downloads, NotificationSeverity.Success, "دانلود کامل شد",
+                NotificationCategory.Download, NotificationSeverity.Success, "دانلود کامل شد",
                 $"{contentTitle} — {partTitle}", null, contentTitle, contentId,
-                contentId is > 0 ? NotificationTarget.GameDetails : NotificationTarget.DownloadsTab,
+                contentId is > 0 ? NotificationTarget.GameDetails : NotificationTarget.Downloads,
                 NotificationAction.None, null, null, DownloadDone));
         }
 
         public void ShowDownloadError(string contentTitle, string partTitle, string errorMessage)
         {
             _center.Publish(new NotificationDraft(
-                NotificationCategory.Downloads, NotificationSeverity.Error, "خطا در دانلود",
-                $"{contentTitle} — {partTitle}", errorMessage, contentTitle, null, NotificationTarget.DownloadsTab));
+                NotificationCategory.Download, NotificationSeverity.Error, "خطا در دانلود",
+                $"{contentTitle} — {partTitle}", errorMessage, contentTitle, null, NotificationTarget.Downloads));
         }
 
         public void ShowInstallComplete(string contentTitle, int? contentId = null)
         {
             _center.Publish(new NotificationDraft(
-                NotificationCategory.Installs, NotificationSeverity.Success, "نصب کامل شد", contentTitle,
-                null, contentTitle, contentId, NotificationTarget.LibraryTab,
+                NotificationCategory.Install, NotificationSeverity.Success, "نصب کامل شد", contentTitle,
+                null, contentTitle, contentId, NotificationTarget.InstalledGames,
                 contentId is > 0 ? NotificationAction.PlayGame : NotificationAction.None, null, null, InstallDone));
         }
 
@@ -53,17 +53,17 @@ namespace GalteNo.UI.Services
             Guid? operationId = null)
         {
             _center.Publish(new NotificationDraft(
-                NotificationCategory.Installs, NotificationSeverity.Error, "خطا در نصب", contentTitle,
-                errorMessage, contentTitle, contentId, NotificationTarget.DownloadsTab,
-                operationId is not null ? NotificationAction.RetryOperation : NotificationAction.None,
+                NotificationCategory.Install, NotificationSeverity.Error, "خطا در نصب", contentTitle,
+                errorMessage, contentTitle, contentId, NotificationTarget.Downloads,
+                operationId is not null ? NotificationAction.RetryInstall : NotificationAction.None,
                 operationId?.ToString()));
         }
 
         public void ShowLaunchError(string contentTitle, string errorMessage)
         {
             _center.Publish(new NotificationDraft(
-                NotificationCategory.Launch, NotificationSeverity.Error, "خطا در اجرا", contentTitle,
-                errorMessage, contentTitle, null, NotificationTarget.LibraryTab));
+                NotificationCategory.Game, NotificationSeverity.Error, "خطا در اجرا", contentTitle,
+                errorMessage, contentTitle, null, NotificationTarget.InstalledGames));
         }
 
         public void ShowInfo(string title, string message)
@@ -78,29 +78,29 @@ namespace GalteNo.UI.Services
         public void ShowUninstallComplete(string contentTitle)
         {
             _center.Publish(new NotificationDraft(
-                NotificationCategory.Launch, NotificationSeverity.Success,
-                "حذف بازی کامل شد", contentTitle, null, contentTitle, null, NotificationTarget.LibraryTab));
+                NotificationCategory.Game, NotificationSeverity.Success,
+                "حذف بازی کامل شد", contentTitle, null, contentTitle, null, NotificationTarget.InstalledGames));
         }
 
         public void ShowUninstallError(string contentTitle, string errorMessage)
         {
             _center.Publish(new NotificationDraft(
-                NotificationCategory.Launch, NotificationSeverity.Error,
-                "خطا در حذف بازی", contentTitle, errorMessage, contentTitle, null, NotificationTarget.LibraryTab));
+                NotificationCategory.Game, NotificationSeverity.Error,
+                "خطا در حذف بازی", contentTitle, errorMessage, contentTitle, null, NotificationTarget.InstalledGames));
         }
 
         public void ShowUninstallElevationRequired(string contentTitle)
         {
             // No target is passed, so this notice uses the draft's default target.
             _center.Publish(new NotificationDraft(
-                NotificationCategory.Launch, NotificationSeverity.Warning,
+                NotificationCategory.Game, NotificationSeverity.Warning,
                 "نیاز به تأیید ویندوز", $"{contentTitle} — برای پاک‌سازی کامل رد سیستم، تأیید Windows لازم است.", null, contentTitle));
         }
 
         public void ShowGameUpdateAvailable(string contentTitle, int contentId, string latestBoxTitle)
         {
             _center.Publish(new NotificationDraft(
-                NotificationCategory.Launch, NotificationSeverity.Info, "نسخه‌ی تازه‌تر موجود است", contentTitle,
+                NotificationCategory.Game, NotificationSeverity.Info, "نسخه‌ی تازه‌تر موجود است", contentTitle,
                 $"نسخه‌ی تازه‌تر در سایت: {latestBoxTitle}", contentTitle, contentId,
                 NotificationTarget.GameDetails, NotificationAction.None, null, $"update:{contentId}:{latestBoxTitle}"));
         }
@@ -108,17 +108,17 @@ namespace GalteNo.UI.Services
         public void ShowDownloadsPausedBySchedule(int count)
         {
             _center.Publish(new NotificationDraft(
-                NotificationCategory.Downloads, NotificationSeverity.Info, "دانلودها متوقف شد",
+                NotificationCategory.Download, NotificationSeverity.Info, "دانلودها متوقف شد",
                 $"{PersianFormat.Number(count)} دانلود طبق زمان‌بندی (پایان بازه‌ی مجاز) متوقف شد و با شروع بازه ادامه پیدا می‌کند.",
-                null, null, null, NotificationTarget.DownloadsTab));
+                null, null, null, NotificationTarget.Downloads));
         }
 
         public void ShowDownloadsResumedBySchedule(int count)
         {
             _center.Publish(new NotificationDraft(
-                NotificationCategory.Downloads, NotificationSeverity.Info, "دانلودها ادامه پیدا کرد",
+                NotificationCategory.Download, NotificationSeverity.Info, "دانلودها ادامه پیدا کرد",
                 $"{PersianFormat.Number(count)} دانلود با شروع بازه‌ی مجاز دوباره ادامه یافت.",
-                null, null, null, NotificationTarget.DownloadsTab));
+                null, null, null, NotificationTarget.Downloads));
         }
     }
 }

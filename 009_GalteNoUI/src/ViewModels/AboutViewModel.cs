@@ -135,13 +135,13 @@ public sealed partial class AboutViewModel : ObservableObject, IDisposable
         LauncherUpdateStatus.Checking => "در حال بررسی…",
         LauncherUpdateStatus.Downloading => "در حال دانلود… " + PersianFormat.Number((long)Math.Round(_updates.Progress * 100)) + "٪",
         LauncherUpdateStatus.Ready => "دانلود و بررسی شد. با نصب، لانچر یک بار بسته و دوباره باز می‌شود.",
-        LauncherUpdateStatus.NoToken or LauncherUpdateStatus.Error => _updates.Message ?? string.Empty,
+        LauncherUpdateStatus.NoToken or LauncherUpdateStatus.Failed => _updates.Message ?? string.Empty,
         LauncherUpdateStatus.Available => "برای نصب، ابتدا دانلود کنید.",
         _ => LastCheckedText,
     };
 
     /// <summary>Only the red error state uses the alert style; info notes stay quiet surface text.</summary>
-    public bool StatusIsError => _updates.Status == LauncherUpdateStatus.Error;
+    public bool StatusIsError => _updates.Status == LauncherUpdateStatus.Failed;
 
     public string LastCheckedText => _updates.LastCheckedUtc is { } at
         ? "آخرین بررسی: " + PersianFormat.Relative(at.ToLocalTime(), DateTime.Now)
@@ -159,7 +159,7 @@ public sealed partial class AboutViewModel : ObservableObject, IDisposable
     /// The "or" joins the two status patterns, so Error allows a retry only when an update is
     /// actually known.
     /// </summary>
-    public bool CanDownload => HasUpdate && _updates.Status is LauncherUpdateStatus.Available or LauncherUpdateStatus.Error;
+    public bool CanDownload => HasUpdate && _updates.Status is LauncherUpdateStatus.Available or LauncherUpdateStatus.Failed;
     public bool CanInstall => _updates.Status == LauncherUpdateStatus.Ready;
     public string DownloadSizeText => _updates.DownloadSize > 0
         ? "حجم دانلود: " + PersianFormat.Bytes(_updates.DownloadSize) + (_updates.DownloadIsDelta ? " (به‌روزرسانی کوچک؛ فقط فایل‌های تغییرکرده)" : string.Empty)
@@ -181,7 +181,7 @@ public sealed partial class AboutViewModel : ObservableObject, IDisposable
     }
 
     [RelayCommand]
-    private Task CheckAsync() => _updates.CheckAsync(interactive: true);
+    private Task CheckAsync() => _updates.CheckAsync(manual: true);
 
     [RelayCommand]
     private Task DownloadAsync() => _updates.DownloadAsync();

@@ -155,17 +155,17 @@ public sealed partial class AttentionCenterViewModel : ObservableObject
     /// <summary>هر نوع هشدار تنها عملِ معتبرِ خودش را می‌گیرد؛ «مشاهده» بسته به نوع به کجا می‌رود.</summary>
     private (string Label, ICommand Action) ActionFor(AttentionItem item) => item.Kind switch
     {
-        AttentionKind.GameInstallationFailed when item.OperationId is { } operationId =>
+        AttentionKind.InstallFailed when item.OperationId is { } operationId =>
             ("تلاش دوباره", Then(() => _lifecycle.RetryAsync(operationId))),
-        AttentionKind.GameActivationRequired when item.OperationId is { } operationId =>
+        AttentionKind.ReadyToInstall when item.OperationId is { } operationId =>
             ("شروع نصب", Then(() => _lifecycle.StartInstallAsync(operationId))),
-        AttentionKind.DownloadFailed or AttentionKind.SetupFailed
+        AttentionKind.DownloadFailed or AttentionKind.ManualInstall
             => ("مشاهده", Close(() => { _navigation.NavigateToDownloads(); _downloadsPage.ShowInstallationsTabCommand.Execute(null); })),
-        AttentionKind.InstalledGameScanNeedsAttention
+        AttentionKind.ExecutableMissing
             => ("مشاهده", Close(_navigation.NavigateToInstalledGames)),
-        AttentionKind.StorageSpaceLow
+        AttentionKind.LowDisk
             => ("مشاهده", Close(_navigation.NavigateToSettings)),
-        AttentionKind.InstalledGameNeedsUpdate when item.ContentId > 0
+        AttentionKind.NewVersion when item.ContentId > 0
             => ("مشاهده", Close(() => _navigation.NavigateToGameDetails(item.ContentId))),
         _ => (string.Empty, null)
     };

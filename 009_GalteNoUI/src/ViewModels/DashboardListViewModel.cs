@@ -193,6 +193,19 @@ public sealed partial class DashboardListViewModel : ObservableObject
     }
 
     /// <summary>
+    /// Whether a card passes the filter: installed, not installed, downloaded but not installed,
+    /// or never played (under a minute counts as not played). "All" and unknown values pass every card.
+    /// </summary>
+    private static bool Matches(DashboardGameCardViewModel card, string filter) => filter switch
+    {
+        "Installed" => card.Game.IsInstalled,
+        "NotInstalled" => !card.Game.IsInstalled,
+        "Downloaded" => !card.Game.IsInstalled && card.Game.AddedAtUtc.HasValue,
+        "NeverPlayed" => card.Game.TotalPlayed < TimeSpan.FromMinutes(1),
+        _ => true,
+    };
+
+    /// <summary>
     /// Arabic yeh and kaf become their Persian forms so text typed on either keyboard matches. Null
     /// becomes empty, and whitespace runs collapse to single spaces.
     /// </summary>

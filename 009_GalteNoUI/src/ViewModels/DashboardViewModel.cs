@@ -52,7 +52,7 @@ public sealed partial class DashboardViewModel : ObservableObject
         // back.
         _chart.Mode = Enum.TryParse<ChartMode>(chartPreferences.Current.Mode, out var savedMode)
             ? savedMode
-            : ChartMode.Bar;
+            : ChartMode.Bars;
         _chart.PropertyChanged += (_, e) =>
         {
             // Saving is fire-and-forget; a failed save is not observed here.
@@ -83,9 +83,9 @@ public sealed partial class DashboardViewModel : ObservableObject
 
         Sections = [Activity, Continue, Recent, Stats, Favorites, Added, PlayNext, Suggestions];
 
-        messenger.Subscribe<PlaySessionChangedMessage>(this, _ => _ = RefreshAsync());
-        messenger.Subscribe<DownloadCompletedMessage>(this, _ => _ = RefreshAsync());
-        messenger.Subscribe<FavoriteChangedMessage>(this, _ => _ = RefreshAsync());
+        messenger.Subscribe<PlaySessionChangedMessage>(this, _ => RefreshAsync());
+        messenger.Subscribe<DownloadCompletedMessage>(this, _ => RefreshAsync());
+        messenger.Subscribe<FavoriteChangedMessage>(this, _ => RefreshAsync());
         // The toggle controls actions on installed games on this page.
         _translatorFeature.Changed += (_, _) => Application.Current?.Dispatcher.InvokeAsync(() => RefreshAsync());
 
@@ -296,7 +296,7 @@ public sealed partial class DashboardViewModel : ObservableObject
         var plan = ActivityChartPlan.WindowsFor(range, now);
         // One round-trip for all buckets.
         var seconds = await _playSessions.GetWindowSecondsAsync(
-            plan.Select(w => (w.From, w.To)).ToList(), sinceDateKey: null, ct).ConfigureAwait(false);
+            plan.Select(w => (w.From, w.To)).ToList(), contentId: null, ct).ConfigureAwait(false);
 
         // Headline figures: the selected range plus the equal period just before it.
         var todayKey = DateOnly.FromDateTime(now);
@@ -346,7 +346,7 @@ public sealed partial class DashboardViewModel : ObservableObject
                 ? "مجموع: " + PersianFormat.DurationSeconds(span.TotalSeconds)
                 : "مجموع: بدون بازی در این بازه";
             // The Day range covers a single day, so a daily average would repeat the total.
-            _chart.AverageText = range == ChartRange.Day
+            _chart.AverageText = range == ChartRange.Today
                 ? string.Empty
                 : "میانگین روزانه: " + PersianFormat.DurationSeconds(span.TotalSeconds / spanDays);
             _chart.CompareText = ActivityChartPlan.CompareText(span.TotalSeconds, before.TotalSeconds);

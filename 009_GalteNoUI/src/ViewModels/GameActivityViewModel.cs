@@ -204,8 +204,8 @@ public sealed partial class GameActivityViewModel : ObservableObject
 
     private static string SourceText(PlayLaunchSource source) => source switch
     {
-        PlayLaunchSource.Persian => "اجرای فارسی",
-        PlayLaunchSource.Observed => "میان‌بر",
+        PlayLaunchSource.Translation => "اجرای فارسی",
+        PlayLaunchSource.Shortcut => "میان‌بر",
         _ => "دکمه‌ی اجرا",
     };
 }

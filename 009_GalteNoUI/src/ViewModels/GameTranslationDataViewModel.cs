@@ -146,7 +146,7 @@ public sealed partial class GameTranslationDataViewModel : ObservableObject
 
     private static string ProviderTitle(TranslationProviderKind kind) => kind switch
     {
-        TranslationProviderKind.Google => "گوگل (رایگان)",
+        TranslationProviderKind.GoogleFree => "گوگل (رایگان)",
         TranslationProviderKind.Gemini => "Gemini",
         TranslationProviderKind.OpenAi => "GPT / OpenAI",
         TranslationProviderKind.GapGpt => "GapGPT",

@@ -357,7 +357,7 @@ public sealed partial class InstallationViewModel : ObservableObject, IDisposabl
                 "گزارش در یک فایل ذخیره شد. می‌خواهید آن را همین حالا به‌صورت تیکت پشتیبانی برای تیم سکانس بفرستید؟",
                 "ارسال تیکت",
                 "فقط فایل",
-                isDanger: false))
+                danger: false))
         {
             return;
         }

@@ -114,8 +114,8 @@ public sealed partial class MainViewModel : ObservableObject
     {
         // Signed-out users get the dashboard instead. The state is read again afterwards, so Big
         // Picture is entered only if the session is authenticated at that point.
-        if (_session.State != AccountState.Authenticated) _navigationService.NavigateToDashboard();
-        if (_session.State != AccountState.Authenticated) return;
+        if (_session.State != AccountState.SignedIn) _navigationService.NavigateToDashboard();
+        if (_session.State != AccountState.SignedIn) return;
         _bigPicture.Enter();
     }
 
@@ -212,7 +212,7 @@ public sealed partial class MainViewModel : ObservableObject
 
             // Signed-out users cannot stay on account-only sections; send them
             // back to the home screen immediately.
-            if (session.State != AccountState.Authenticated && CurrentSection is not ("Home" or "Store"))
+            if (session.State != AccountState.SignedIn && CurrentSection is not ("Home" or "Store"))
             {
                 navigationService.NavigateToHome();
             }
@@ -277,7 +277,7 @@ public sealed partial class MainViewModel : ObservableObject
         System.Windows.Application.Current?.Dispatcher.InvokeAsync(OpenDashboardWhenStartedOffline);
     }
 
-    public bool ShowLocks => _session.State != AccountState.Authenticated;
+    public bool ShowLocks => _session.State != AccountState.SignedIn;
     /// <summary>
     /// Runs once at most, and only within two minutes of launch. It is called at startup, on every
     /// session change and on every connectivity change.
@@ -293,7 +293,7 @@ public sealed partial class MainViewModel : ObservableObject
 
         // Redirects only from Home with a signed-in user. Otherwise the flag stays unset, so a
         // sign-in that completes while offline can still trigger it.
-        if (CurrentSection == "Home" && _session.State == AccountState.Authenticated)
+        if (CurrentSection == "Home" && _session.State == AccountState.SignedIn)
         {
             _startupOfflineHandled = true;
             _navigationService.NavigateToDashboard();

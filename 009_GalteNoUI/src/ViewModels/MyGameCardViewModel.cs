@@ -183,20 +183,20 @@ public sealed partial class MyGameCardViewModel : ObservableObject
     {
         GameBadge.Running => "در حال اجرا",
         GameBadge.Installing => "در حال نصب",
-        GameBadge.MissingExecutable => "فایل گم\u200Cشده",
+        GameBadge.MissingFile => "فایل گم\u200Cشده",
         GameBadge.ReadyToInstall => "آماده\u200Cی نصب",
         GameBadge.Installed => "نصب\u200Cشده",
         GameBadge.External => "خارجی",
-        GameBadge.DownloadOnly => "فقط دانلودشده",
+        GameBadge.DownloadedOnly => "فقط دانلودشده",
         GameBadge.Downloading => "در حال دانلود",
-        GameBadge.AccountOnly => "در کتابخانه\u200Cی حساب",
+        GameBadge.InAccount => "در کتابخانه\u200Cی حساب",
         _ => string.Empty
     };
     /// <summary>
     /// Installed, download-only and account-only states show no badge; Running, External and the
     /// in-progress and problem states do.
     /// </summary>
-    public bool HasBadge => EffectiveBadge is not (GameBadge.None or GameBadge.Installed or GameBadge.DownloadOnly or GameBadge.AccountOnly);
-    public bool BadgeIsProblem => EffectiveBadge is GameBadge.MissingExecutable;
+    public bool HasBadge => EffectiveBadge is not (GameBadge.None or GameBadge.Installed or GameBadge.DownloadedOnly or GameBadge.InAccount);
+    public bool BadgeIsProblem => EffectiveBadge is GameBadge.MissingFile;
     public bool BadgeIsGood => EffectiveBadge is GameBadge.Running or GameBadge.Installed or GameBadge.External;
 }

@@ -317,11 +317,11 @@ public sealed partial class MyGameDetailViewModel : ObservableObject
         {
             GameBadge.Running => "در حال اجرا",
             GameBadge.Installing => "در حال نصب",
-            GameBadge.Missing => "فایل اجرایی گم‌شده",
+            GameBadge.MissingFile => "فایل اجرایی گم‌شده",
             GameBadge.ReadyToInstall => "آماده\u200Cی نصب",
             GameBadge.Installed => "نصب\u200Cشده",
             GameBadge.External => "بازی خارجی",
-            GameBadge.Downloaded => "فقط دانلودشده",
+            GameBadge.DownloadedOnly => "فقط دانلودشده",
             GameBadge.Downloading => "در حال دانلود",
             _ => string.Empty,
         };
@@ -370,8 +370,8 @@ public sealed partial class MyGameDetailViewModel : ObservableObject
                 PersianFormat.DurationSeconds(session.DurationSeconds),
                 session.LaunchSource switch
                 {
-                    PlayLaunchSource.Persian => "اجرای فارسی",
-                    PlayLaunchSource.Overlay => "میان‌بر",
+                    PlayLaunchSource.Translation => "اجرای فارسی",
+                    PlayLaunchSource.Shortcut => "میان‌بر",
                     _ => "دکمه‌ی اجرا",
                 }));
         }
@@ -705,7 +705,7 @@ public sealed partial class MyGameDetailViewModel : ObservableObject
             PrimaryIcon = Wpf.Ui.Controls.SymbolRegular.Play24;
             PrimaryEnabled = true;
         }
-        else if (_badge is GameBadge.ReadyToInstall or GameBadge.Downloaded)
+        else if (_badge is GameBadge.ReadyToInstall or GameBadge.DownloadedOnly)
         {
             PrimaryText = "نصب بازی";
             PrimaryIcon = Wpf.Ui.Controls.SymbolRegular.ArrowCircleDown24;
@@ -729,7 +729,7 @@ public sealed partial class MyGameDetailViewModel : ObservableObject
             : _badge == GameBadge.Installing ? PrimaryMode.None
             : box != null && hasActive ? PrimaryMode.Pause
             : box != null ? PrimaryMode.Resume
-            : _badge is GameBadge.ReadyToInstall or GameBadge.Downloaded ? PrimaryMode.Install
+            : _badge is GameBadge.ReadyToInstall or GameBadge.DownloadedOnly ? PrimaryMode.Install
             : IsExternal ? PrimaryMode.None
             : PrimaryMode.Download;
     }

@@ -156,7 +156,7 @@ public sealed partial class MyGamesViewModel : ObservableObject
                 return;
             }
 
-            var completed = result.Outcomes.Count(o => o.Kind is BatchOutcomeKind.Succeeded);
+            var completed = result.Outcomes.Count(o => o.Kind is BatchOutcomeKind.Success);
             var failed = result.Outcomes.Where(o => o.Kind is BatchOutcomeKind.Failed).ToList();
 
             // پیام جمعی واحد و شفاف — نه یک تأیید جدا برای هر بازی.
@@ -245,7 +245,7 @@ public sealed partial class MyGamesViewModel : ObservableObject
         {
             switch (action)
             {
-                case HealthAction.RediscoverExecutable:
+                case HealthAction.FindExecutable:
                     actions.Add(new InstallCheckAction("پیدا کردن دوباره‌ی فایل اجرایی", async () =>
                     {
                         var found = await _health.FindExecutableAsync(contentId);
@@ -260,7 +260,7 @@ public sealed partial class MyGamesViewModel : ObservableObject
                     }));
                     break;
 
-                case HealthAction.Reinstall:
+                case HealthAction.ReinstallFromDownload:
                     actions.Add(new InstallCheckAction("حذف رکورد و نصب دوباره از فایل‌های دانلودشده", async () =>
                     {
                         await _management.ConfirmAndUninstallAsync(contentId, title);
@@ -270,12 +270,12 @@ public sealed partial class MyGamesViewModel : ObservableObject
                     }));
                     break;
 
-                case HealthAction.Delete:
+                case HealthAction.RemoveRecord:
                     actions.Add(new InstallCheckAction("حذف بازی", async () =>
                     {
                         await _management.ConfirmAndUninstallAsync(contentId, title);
                         return false;
-                    }, Destructive: true));
+                    }, IsDanger: true));
                     break;
             }
         }
@@ -285,8 +285,8 @@ public sealed partial class MyGamesViewModel : ObservableObject
 
     private static string HealthMessage(HealthReport report) => report.Status switch
     {
-        HealthStatus.ExecutableMissing => "فایل اجرایی بازی در مسیر ثبت‌شده نیست، ولی پوشه‌ی نصب هست.",
-        HealthStatus.InstallMissing => "پوشه‌ی نصب بازی پیدا نشد.",
+        HealthStatus.HasPathIssue => "فایل اجرایی بازی در مسیر ثبت‌شده نیست، ولی پوشه‌ی نصب هست.",
+        HealthStatus.FilesMissing => "پوشه‌ی نصب بازی پیدا نشد.",
         _ => "وضعیت نصب مشخص نیست."
     };
 
@@ -331,7 +331,7 @@ public sealed partial class MyGamesViewModel : ObservableObject
         {
             switch (action)
             {
-                case HealthAction.RediscoverExecutable:
+                case HealthAction.FindExecutable:
                     actions.Add(("پیدا کردن دوباره‌ی فایل اجرایی", new AsyncRelayCommand(async () =>
                     {
                         var result = await _health.FindExecutableAsync(report.ContentId);
@@ -345,7 +345,7 @@ public sealed partial class MyGamesViewModel : ObservableObject
                     })));
                     break;
 
-                case HealthAction.Reinstall:
+                case HealthAction.ReinstallFromDownload:
                     actions.Add(("حذف رکورد و نصب دوباره از فایل‌های دانلودشده", new AsyncRelayCommand(async () =>
                     {
                         await _management.ConfirmAndUninstallAsync(report.ContentId, report.Title);
@@ -353,7 +353,7 @@ public sealed partial class MyGamesViewModel : ObservableObject
                     })));
                     break;
 
-                case HealthAction.Delete:
+                case HealthAction.RemoveRecord:
                     actions.Add(("حذف بازی", new AsyncRelayCommand(async () =>
                     {
                         await _management.ConfirmAndUninstallAsync(report.ContentId, report.Title);
@@ -391,14 +391,14 @@ public sealed partial class MyGamesViewModel : ObservableObject
         var counts = MyGamesLogic.Counts(_all.Select(c => c.Facts).ToList());
         AllCount = counts[MyGamesFilter.All];
         InstalledCount = counts[MyGamesFilter.Installed];
-        DownloadedCount = counts[MyGamesFilter.Downloaded];
+        DownloadedCount = counts[MyGamesFilter.DownloadedNotInstalled];
         DownloadingCount = counts[MyGamesFilter.Downloading];
         FavoritesCount = counts[MyGamesFilter.Favorites];
         NeedsUpdateCount = counts[MyGamesFilter.NeedsUpdate];
         NeverPlayedCount = counts[MyGamesFilter.NeverPlayed];
-        MissingCount = counts[MyGamesFilter.Missing];
+        MissingCount = counts[MyGamesFilter.MissingFile];
         ExternalCount = counts[MyGamesFilter.External];
-        AccountCount = counts[MyGamesFilter.Account];
+        AccountCount = counts[MyGamesFilter.InAccount];
         HiddenCount = _all.Count(c => c.Facts.IsHidden);
 
         var collection = _arrangement.Collections.FirstOrDefault(c => c.Id == ActiveCollectionId);

@@ -32,15 +32,15 @@ public sealed partial class MyGamesViewModel : ObservableObject
     /// </summary>
     public bool IsAllFilterActive => ActiveCollectionId == null && Filter == MyGamesFilter.All;
     public bool IsInstalledFilterActive => ActiveCollectionId == null && Filter == MyGamesFilter.Installed;
-    public bool IsDownloadedFilterActive => ActiveCollectionId == null && Filter == MyGamesFilter.Downloaded;
+    public bool IsDownloadedFilterActive => ActiveCollectionId == null && Filter == MyGamesFilter.DownloadedNotInstalled;
     public bool IsDownloadingFilterActive => ActiveCollectionId == null && Filter == MyGamesFilter.Downloading;
     public bool IsFavoritesFilterActive => ActiveCollectionId == null && Filter == MyGamesFilter.Favorites;
     public bool IsNeedsUpdateFilterActive => ActiveCollectionId == null && Filter == MyGamesFilter.NeedsUpdate;
     public bool IsNeverPlayedFilterActive => ActiveCollectionId == null && Filter == MyGamesFilter.NeverPlayed;
-    public bool IsMissingFilterActive => ActiveCollectionId == null && Filter == MyGamesFilter.Missing;
+    public bool IsMissingFilterActive => ActiveCollectionId == null && Filter == MyGamesFilter.MissingFile;
     public bool IsExternalFilterActive => ActiveCollectionId == null && Filter == MyGamesFilter.External;
     public bool IsHiddenFilterActive => ActiveCollectionId == null && Filter == MyGamesFilter.Hidden;
-    public bool IsAccountFilterActive => ActiveCollectionId == null && Filter == MyGamesFilter.My;
+    public bool IsAccountFilterActive => ActiveCollectionId == null && Filter == MyGamesFilter.InAccount;
     /// <summary>
     /// A collection counts as manual only when the active id matches a known collection whose
     /// IsManual is true; no active collection or an unknown id gives false.
@@ -58,15 +58,15 @@ public sealed partial class MyGamesViewModel : ObservableObject
     public string CurrentFilterLabel => Filter switch
     {
         MyGamesFilter.Installed => "نصب‌شده",
-        MyGamesFilter.Downloaded => "دانلودشده (نصب‌نشده)",
+        MyGamesFilter.DownloadedNotInstalled => "دانلودشده (نصب‌نشده)",
         MyGamesFilter.Downloading => "در حال دانلود",
         MyGamesFilter.Favorites => "علاقه‌مندی‌ها",
         MyGamesFilter.NeedsUpdate => "نیازمند به‌روزرسانی",
         MyGamesFilter.NeverPlayed => "هنوز اجرا نشده",
-        MyGamesFilter.Missing => "فایل گم‌شده",
+        MyGamesFilter.MissingFile => "فایل گم‌شده",
         MyGamesFilter.External => "خارجی",
         MyGamesFilter.Hidden => "مخفی",
-        MyGamesFilter.My => "کتابخانه‌ی حساب",
+        MyGamesFilter.InAccount => "کتابخانه‌ی حساب",
         _ => string.Empty,
     };
 
@@ -118,10 +118,10 @@ public sealed partial class MyGamesViewModel : ObservableObject
 
     private void RebuildGenreChips()
     {
-        // Genre chips are built only from imported games, at most 30, ordered by how many games
+        // Genre chips are built from the games whose genres are known, at most 30, ordered by how many games
         // carry each genre and then alphabetically, so the chip row stays short and stable between
         // rebuilds.
-        List<IGrouping<string, string>> groups = _all.Where(g => g.Item.IsImported).SelectMany(g => g.Genres)
+        List<IGrouping<string, string>> groups = _all.SelectMany(g => g.Facts.Genres ?? [])
             .GroupBy(g => g, StringComparer.CurrentCulture)
             .OrderByDescending(g => g.Count()).ThenBy(g => g.Key, StringComparer.CurrentCulture)
             .Take(30).ToList();
@@ -134,9 +134,9 @@ public sealed partial class MyGamesViewModel : ObservableObject
             GenreChips.Add(new FacetChipViewModel(group.Key, group.Count(), _selectedGenres.Contains(group.Key), OnGenreChipChanged));
         }
 
-        // Year choices come only from imported games, newest first, each listed once; an empty
+        // Year choices come only from games with a known release year, newest first, each listed once; an empty
         // library leaves just the all-years entry.
-        List<int> years = _all.Where(g => g.Item.IsImported).Select(g => g.Item.ReleaseYear).Distinct().OrderByDescending(y => y).ToList();
+        List<int> years = _all.Where(g => g.Facts.ReleaseYear.HasValue).Select(g => g.Facts.ReleaseYear!.Value).Distinct().OrderByDescending(y => y).ToList();
         // The current year texts are captured before YearChoices is cleared, because clearing the
         // list can make the bound combo boxes reset their text.
         string from = YearFromText;
@@ -225,9 +225,9 @@ public sealed partial class MyGamesViewModel : ObservableObject
     public string TranslatedPlayButtonText => _translationSessionService.Status switch
     {
         TranslationSessionStatus.Preparing => "در حال آماده‌سازی…",
-        TranslationSessionStatus.GameRunning => "در حال اجرای بازی…",
-        TranslationSessionStatus.WaitingChoice => "منتظر انتخاب شما…",
-        TranslationSessionStatus.Completed => "فارسی فعال است",
+        TranslationSessionStatus.LaunchingGame => "در حال اجرای بازی…",
+        TranslationSessionStatus.WaitingForPlayer => "منتظر انتخاب شما…",
+        TranslationSessionStatus.Active => "فارسی فعال است",
         TranslationSessionStatus.Failed => "اجرای فارسی (خطا)",
         _ => "اجرای فارسی",
     };
@@ -274,9 +274,9 @@ public sealed partial class MyGamesViewModel : ObservableObject
 
         // Finished downloads, favorite changes and play-session changes all reload the whole
         // library, and the returned task is discarded.
-        messenger.Subscribe<DownloadCompletedMessage>(this, _ => _ = InitializeAsync());
-        messenger.Subscribe<FavoriteChangedMessage>(this, _ => _ = InitializeAsync());
-        messenger.Subscribe<PlaySessionChangedMessage>(this, _ => _ = InitializeAsync());
+        messenger.Subscribe<DownloadCompletedMessage>(this, _ => InitializeAsync());
+        messenger.Subscribe<FavoriteChangedMessage>(this, _ => InitializeAsync());
+        messenger.Subscribe<PlaySessionChangedMessage>(this, _ => InitializeAsync());
         // Site library changes can be raised off the UI thread, so the reload is marshalled to the
         // dispatcher; with no running application it is skipped.
         _siteLibrary.Changed += (_, _) => _ = Application.Current?.Dispatcher.InvokeAsync(InitializeAsync);
@@ -526,7 +526,7 @@ public sealed partial class MyGamesViewModel : ObservableObject
         await _launch.PlayTranslatedAsync(item.ContentId, item.ContentTitle);
         // The card is marked running only when a translation session became active or completed,
         // since the translated launch reports no success value of its own.
-        if (_translationSessionService.ActiveContentId.HasValue || _translationSessionService.Status == TranslationSessionStatus.Completed)
+        if (_translationSessionService.ActiveContentId.HasValue || _translationSessionService.Status == TranslationSessionStatus.Active)
         {
             item.IsRunning = true;
         }

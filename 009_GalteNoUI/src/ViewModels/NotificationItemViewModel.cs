@@ -18,9 +18,9 @@ public static class NotificationVisuals
         NotificationSeverity.Error => SymbolRegular.ErrorCircle24,
         _ => notification.Category switch
         {
-            NotificationCategory.Downloads => SymbolRegular.ArrowDownload24,
-            NotificationCategory.Installation => SymbolRegular.CheckmarkCircle24,
-            NotificationCategory.Games => SymbolRegular.Games24,
+            NotificationCategory.Download => SymbolRegular.ArrowDownload24,
+            NotificationCategory.Install => SymbolRegular.CheckmarkCircle24,
+            NotificationCategory.Game => SymbolRegular.Games24,
             NotificationCategory.Account => SymbolRegular.Person24,
             _ => SymbolRegular.Info24,
         },
@@ -28,9 +28,9 @@ public static class NotificationVisuals
 
     public static string CategoryText(NotificationCategory category) => category switch
     {
-        NotificationCategory.Downloads => "دانلود",
-        NotificationCategory.Installation => "نصب",
-        NotificationCategory.Games => "بازی",
+        NotificationCategory.Download => "دانلود",
+        NotificationCategory.Install => "نصب",
+        NotificationCategory.Game => "بازی",
         NotificationCategory.Account => "حساب",
         _ => "سیستم",
     };
@@ -41,21 +41,21 @@ public static class NotificationVisuals
     public static string TargetText(NotificationTarget target) => target switch
     {
         NotificationTarget.Downloads => "رفتن به دانلودها",
-        NotificationTarget.Library => "رفتن به کتابخانه",
+        NotificationTarget.InstalledGames => "رفتن به کتابخانه",
         NotificationTarget.GameDetails => "مشاهده‌ی بازی",
         NotificationTarget.Settings => "رفتن به تنظیمات",
         NotificationTarget.Updates => "رفتن به به‌روزرسانی",
-        NotificationTarget.Announcements => "اعلان‌های سایت",
+        NotificationTarget.SiteNotifications => "اعلان‌های سایت",
         _ => string.Empty,
     };
 
     /// <summary>
-    /// Any action other than OpenGame or Retry yields an empty string.
+    /// Any action other than PlayGame or RetryInstall yields an empty string.
     /// </summary>
     public static string ActionText(NotificationAction action) => action switch
     {
-        NotificationAction.OpenGame => "اجرا",
-        NotificationAction.Retry => "تلاش دوباره",
+        NotificationAction.PlayGame => "اجرا",
+        NotificationAction.RetryInstall => "تلاش دوباره",
         _ => string.Empty,
     };
 }

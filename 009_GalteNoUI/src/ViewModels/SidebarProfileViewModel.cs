@@ -35,7 +35,7 @@ public sealed partial class SidebarProfileViewModel : ObservableObject
     public bool IsSignedIn => _session.State == AccountState.SignedIn;
     public string DisplayName => IsSignedIn
         ? _profile.Current?.DisplayName ?? "کاربر سکانس"
-        : _session.State == AccountState.Locked ? "ورود دوباره" : "ورود / ثبت‌نام";
+        : _session.State == AccountState.Expired ? "ورود دوباره" : "ورود / ثبت‌نام";
     public string? AvatarUrl => IsSignedIn ? _profile.Current?.AvatarUrl : null;
     public bool HasAvatar => !string.IsNullOrWhiteSpace(AvatarUrl);
 

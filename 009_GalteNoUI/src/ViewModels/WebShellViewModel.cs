@@ -155,7 +155,7 @@ public sealed partial class WebShellViewModel : ObservableObject
         RaiseCover();
     }
 
-    public bool IsFallbackVisible => State is not (ShellState.Loading or ShellState.Active);
+    public bool IsFallbackVisible => State is not (ShellState.Loading or ShellState.Online);
 
     public bool IsWebVisible => !IsFallbackVisible;
 
@@ -166,7 +166,7 @@ public sealed partial class WebShellViewModel : ObservableObject
     public string FallbackTitle => State switch
     {
         ShellState.Offline => "اتصال شما برقرار نیست",
-        ShellState.SiteUnavailable => "سایت موقتاً در دسترس نیست",
+        ShellState.ServerError => "سایت موقتاً در دسترس نیست",
         ShellState.RuntimeMissing => "مؤلفه\u200Cی نمایش وب نصب نیست",
         ShellState.Crashed => "نمایش صفحه متوقف شد",
         _ => "صفحه بارگذاری نشد",
@@ -175,7 +175,7 @@ public sealed partial class WebShellViewModel : ObservableObject
     public string FallbackMessage => State switch
     {
         ShellState.Offline => "برای دسترسی به این بخش نیاز به اینترنت دارید. پس از اتصال اینترنت، دوباره تلاش کنید. «کتابخانه» و دانلودها بدون اینترنت هم کار می\u200Cکنند.",
-        ShellState.SiteUnavailable => "اینترنت شما وصل است ولی سرور سایت پاسخ درستی نداد. کمی بعد دوباره تلاش کنید.",
+        ShellState.ServerError => "اینترنت شما وصل است ولی سرور سایت پاسخ درستی نداد. کمی بعد دوباره تلاش کنید.",
         ShellState.RuntimeMissing => "برای نمایش صفحات سایت داخل برنامه به «Microsoft Edge WebView2 Runtime» نیاز است. آن را نصب کنید و برنامه را دوباره باز کنید. بخش\u200Cهای دیگر برنامه کار می\u200Cکنند.",
         ShellState.Crashed => "بخش نمایش وب به\u200Cطور غیرمنتظره بسته شد. با «تلاش دوباره» می\u200Cتوانید آن را دوباره بارگذاری کنید.",
         _ => "بارگذاری این صفحه با خطا روبه\u200Cرو شد. دوباره تلاش کنید؛ اگر ادامه داشت، بعداً امتحان کنید.",
@@ -255,7 +255,7 @@ public sealed partial class WebShellViewModel : ObservableObject
             return;
         }
 
-        if (next == ShellState.Active)
+        if (next == ShellState.Online)
         {
             // A successful load resets the one-reload-per-outage flag, so the next outage can
             // trigger another automatic reload.
@@ -316,7 +316,7 @@ public sealed partial class WebShellViewModel : ObservableObject
                     _lastWrittenToken = session.Token;
                     _cookieToken = session.Token;
                     _cookieSeenThisRun = true;
-                    SessionCookieRequested?.Invoke(this, new SessionCookieRequest(session.Token, session.ExpiresAtUtc, Redirect: true));
+                    SessionCookieRequested?.Invoke(this, new SessionCookieRequest(session.Token, session.ExpiresAtUtc, Reload: true));
                 }
                 break;
         }
@@ -357,8 +357,8 @@ public sealed partial class WebShellViewModel : ObservableObject
         _pendingLoginTarget = null;
         // With a pending sign-in target the page is sent there; otherwise it is reloaded with the new cookie.
         SessionCookieRequested?.Invoke(this, pending is null
-            ? new SessionCookieRequest(signedIn.Token, signedIn.ExpiresAtUtc, Redirect: true)
-            : new SessionCookieRequest(signedIn.Token, signedIn.ExpiresAtUtc, Redirect: false, Target: pending));
+            ? new SessionCookieRequest(signedIn.Token, signedIn.ExpiresAtUtc, Reload: true)
+            : new SessionCookieRequest(signedIn.Token, signedIn.ExpiresAtUtc, Reload: false, NavigateToPath: pending));
     }
 
     // The site's library page is shown by the application's native library screen instead of the embedded browser.
@@ -371,7 +371,7 @@ public sealed partial class WebShellViewModel : ObservableObject
 
         // Without a page shown yet, the state stays Loading rather than Active, so the content
         // area is not treated as showing a live site.
-        State = _hasLoadedPage ? ShellState.Active : ShellState.Loading;
+        State = _hasLoadedPage ? ShellState.Online : ShellState.Loading;
         // Navigation to the native screen is queued on the dispatcher instead of run inside the
         // navigation callback; with no application, nothing is navigated.
         System.Windows.Application.Current?.Dispatcher.BeginInvoke(() => _navigation.NavigateToLibrary());
@@ -389,7 +389,7 @@ public sealed partial class WebShellViewModel : ObservableObject
         }
 
         // Same rule as the library intercept: Active only once a page has been shown.
-        State = _hasLoadedPage ? ShellState.Active : ShellState.Loading;
+        State = _hasLoadedPage ? ShellState.Online : ShellState.Loading;
         var dispatcher = System.Windows.Application.Current?.Dispatcher;
         // The sign-in is started through the dispatcher so the navigation event finishes first.
         // Without a dispatcher the request is dropped and the page stays where it is.
@@ -414,7 +414,7 @@ public sealed partial class WebShellViewModel : ObservableObject
             _lastWrittenToken = signedIn.Token;
             _cookieToken = signedIn.Token;
             _cookieSeenThisRun = true;
-            SessionCookieRequested?.Invoke(this, new SessionCookieRequest(signedIn.Token, signedIn.ExpiresAtUtc, Redirect: false, Target: target));
+            SessionCookieRequested?.Invoke(this, new SessionCookieRequest(signedIn.Token, signedIn.ExpiresAtUtc, Reload: false, NavigateToPath: target));
             return;
         }
 
@@ -464,7 +464,7 @@ public sealed partial class WebShellViewModel : ObservableObject
         // Only the first Online transition per outage reloads; states other than Online and
         // Offline do nothing here.
         if (state == ConnectivityState.Online
-            && ShellStateLogic.ShouldReloadOnRecovery(State, connectivityOnline: true, _reloadedForThisOutage))
+            && ShellStateLogic.ShouldReloadOnRecovery(State, connectivityRestored: true, _reloadedForThisOutage))
         {
             _reloadedForThisOutage = true;
             ReloadRequested?.Invoke(this, EventArgs.Empty);

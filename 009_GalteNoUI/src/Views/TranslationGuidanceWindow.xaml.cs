@@ -23,12 +23,12 @@ public partial class TranslationGuidanceWindow : ModalWindow
             willAskForRegion,
             Keys: new KeyRow[]
             {
-                Row(TranslationHotkeyAction.MenuTranslation),
-                Row(TranslationHotkeyAction.DrawRegion),
-                Row(TranslationHotkeyAction.AutoTranslate),
-                Row(TranslationHotkeyAction.StatusOverlay),
+                Row(TranslationHotkeyAction.WholeWindow),
+                Row(TranslationHotkeyAction.SavedAreas),
+                Row(TranslationHotkeyAction.Toggle),
+                Row(TranslationHotkeyAction.Help),
             },
-            RegionHint: $"با کلید «ترجمه\u200Cی ناحیه\u200Cهای انتخاب\u200Cشده» ({hotkeys[TranslationHotkeyAction.DrawRegion].Text}) یک بار ناحیه\u200Cی زیرنویس را می\u200Cکشید؛ دفعه\u200Cی بعد "
+            RegionHint: $"با کلید «ترجمه\u200Cی ناحیه\u200Cهای انتخاب\u200Cشده» ({hotkeys[TranslationHotkeyAction.SavedAreas].Text}) یک بار ناحیه\u200Cی زیرنویس را می\u200Cکشید؛ دفعه\u200Cی بعد "
                 + "برای این بازی دیگر پرسیده نمی\u200Cشود. کلیدها را از تنظیمات › فارسی\u200Cساز › کلیدهای میان\u200Cبر عوض کنید.");
 
         // A hotkey text such as "Ctrl+Shift+T" becomes the parts Ctrl, Shift, T, each drawn as its
