@@ -11,7 +11,7 @@ namespace GalteNo.AppServices;
 /// <see cref="IAccountSessionService"/> owns the session once sign-in succeeds, so the shell and every UI subscriber
 /// agree about the result from one place.</para>
 /// </summary>
-internal sealed class AccountSignInService : IAccountSignInService
+internal sealed partial class AccountSignInService : IAccountSignInService
 {
     /// <summary>
     /// Matches the client-side observation only; the backend can still refuse a request sooner or
@@ -114,5 +114,26 @@ internal sealed class AccountSignInService : IAccountSignInService
         // The session service decides whether the returned token is stored, including refusing
         // expired or rejected tokens.
         return await _session.SignInAsync(verified.Value, cancellationToken).ConfigureAwait(false);
+    }
+
+    public async Task<Result<AccountSession>> SignInWithPasswordAsync(string? rawMobile, string? password,
+        CancellationToken cancellationToken = default)
+    {
+        var mobile = SignInInput.NormalizeMobile(rawMobile);
+        if (mobile is null)
+        {
+            return Result.Failure<AccountSession>(new Error("Account.InvalidMobile",
+                "شماره\u200Cی موبایل معتبر نیست."));
+        }
+
+        if (string.IsNullOrWhiteSpace(password))
+        {
+            return Result.Failure<AccountSession>(new Error("Account.InvalidPassword", "رمز عبور را وارد کنید."));
+        }
+
+        var signedIn = await _api.SignInWithPasswordAsync(mobile, password, cancellationToken).ConfigureAwait(false);
+        return signedIn.IsFailure
+            ? Result.Failure<AccountSession>(signedIn.Error)
+            : await _session.SignInAsync(signedIn.Value, cancellationToken).ConfigureAwait(false);
     }
 }
