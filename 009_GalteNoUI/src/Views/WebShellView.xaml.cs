@@ -1,5 +1,4 @@
 using System;
-using System.CodeDom.Compiler;
 using System.ComponentModel;
 using System.Diagnostics;
 using System.Windows;
@@ -14,11 +13,8 @@ using Systems = System;
 
 namespace GalteNo.UI.Views;
 
-public class WebShellView : UserControl, System.Windows.Markup.IComponentConnector
+public partial class WebShellView : UserControl
 {
-    internal Microsoft.Web.WebView2.Wpf.WebView2 WebView;
-    private bool _contentLoaded;
-
     public WebShellView()
     {
         InitializeComponent();
@@ -667,41 +663,6 @@ public class WebShellView : UserControl, System.Windows.Markup.IComponentConnect
             or InvalidOperationException)
         {
             Trace.TraceWarning("Could not open the runtime page: " + ex.Message);
-        }
-    }
-
-    [DebuggerNonUserCode]
-    [GeneratedCode("PresentationBuildTasks", "10.0.10.0")]
-    public void InitializeComponent()
-    {
-        if (_contentLoaded)
-        {
-            return;
-        }
-        _contentLoaded = true;
-        var resourceLocater = new Systems.Uri(
-            "/GalteNo;component/views/webshellview.xaml",
-            Systems.UriKind.Relative
-        );
-        Application.LoadComponent(this, resourceLocater);
-    }
-
-    [DebuggerNonUserCode]
-    [GeneratedCode("PresentationBuildTasks", "10.0.10.0")]
-    [EditorBrowsable(EditorBrowsableState.Never)]
-    void System.Windows.Markup.IComponentConnector.Connect(int connectionId, object target)
-    {
-        switch (connectionId)
-        {
-            case 1:
-                WebView = (Microsoft.Web.WebView2.Wpf.WebView2)target;
-                break;
-            case 2:
-                ((Wpf.Ui.Controls.Button)target).Click += OnInstallRuntimeClick;
-                break;
-            default:
-                _contentLoaded = true;
-                break;
         }
     }
 }
