@@ -188,8 +188,8 @@ public sealed partial class MyGamesViewModel
         if (!_updateRefreshRequested)
         {
             _updateRefreshRequested = true;
-            _ = RefreshUpdatesInBackgroundAsync(_all.Where(c => c.Facts.IsInstalled || c.Facts.IsDownloaded)
-                .Select(c => c.Facts.ContentId).ToList());
+            var ids = _all.Where(c => c.Facts.IsInstalled || c.Facts.IsDownloaded).Select(c => c.Facts.ContentId).ToList();
+            _ = Task.Run(() => RefreshUpdatesInBackgroundAsync(ids));
         }
     }
 }
