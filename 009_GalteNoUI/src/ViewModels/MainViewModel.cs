@@ -109,6 +109,9 @@ public sealed partial class MainViewModel : ObservableObject
     public bool IsBigPicture => _bigPicture.IsActive;
     public bool IsNotBigPicture => !_bigPicture.IsActive;
 
+    /// <summary>The Big Picture shell the main window lays over its body while the mode is active.</summary>
+    public BigPictureViewModel BigPicture { get; }
+
     [RelayCommand]
     private void EnterBigPicture()
     {
@@ -190,10 +193,12 @@ public sealed partial class MainViewModel : ObservableObject
         ILauncherUpdateService updates,
         IAccountSessionService session,
         IAppMessenger messenger, IInstallationOperationRepository installations,
-        IBigPictureMode bigPicture
+        IBigPictureMode bigPicture,
+        BigPictureViewModel bigPictureShell
     )
     {
         _bigPicture = bigPicture;
+        BigPicture = bigPictureShell;
         // Change events are marshalled to the UI dispatcher before raising notifications. If there
         // is no current Application, nothing is raised.
         _bigPicture.Changed += (_, _) => System.Windows.Application.Current?.Dispatcher.InvokeAsync(() => { OnPropertyChanged(nameof(IsBigPicture)); OnPropertyChanged(nameof(IsNotBigPicture)); });
