@@ -6,6 +6,7 @@ using GalteNo.Api.DependencyInjection;
 using GalteNo.AppServices;
 using GalteNo.AppServices.DependencyInjection;
 using GalteNo.Common.Security;
+using GalteNo.Download.Aria2;
 using GalteNo.Download.DependencyInjection;
 using GalteNo.Infrastructure.DependencyInjection;
 using GalteNo.Installation.DependencyInjection;
@@ -29,8 +30,9 @@ internal sealed class AppHost : HttpMessageHandler, IAsyncDisposable
 
     private readonly string? _previousDataHome;
     private readonly ServiceProvider _services;
+    private readonly HttpMessageInvoker _network = new(new SocketsHttpHandler());
 
-    private AppHost()
+    private AppHost(IDictionary<string, string?>? settings)
     {
         Folder = Directory.CreateTempSubdirectory("galteno-app-").FullName;
         _previousDataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
@@ -38,6 +40,7 @@ internal sealed class AppHost : HttpMessageHandler, IAsyncDisposable
 
         var configuration = new ConfigurationBuilder()
             .AddInMemoryCollection(new Dictionary<string, string?> { ["Website:BaseUrl"] = SiteUrl })
+            .AddInMemoryCollection(settings ?? new Dictionary<string, string?>())
             .Build();
         var services = new ServiceCollection();
         services.AddLogging();
@@ -49,6 +52,7 @@ internal sealed class AppHost : HttpMessageHandler, IAsyncDisposable
         services.AddStorageModule(configuration);
         services.AddAppServicesModule(configuration);
         services.AddInfrastructureModule(configuration);
+        services.AddSingleton<TimeProvider>(Clock);
         services.AddSingleton<IAppMessenger>(Messenger);
         services.AddSingleton(Notices);
         services.ConfigureAll<HttpClientFactoryOptions>(o => o.HttpMessageHandlerBuilderActions.Add(b => b.PrimaryHandler = this));
@@ -59,6 +63,9 @@ internal sealed class AppHost : HttpMessageHandler, IAsyncDisposable
 
     public TestMessenger Messenger { get; } = new();
 
+    /// <summary>The system clock, moved on by a test where a rule needs more time than a test takes.</summary>
+    public TestClock Clock { get; } = new();
+
     public INotificationService Notices { get; } = NoticeRecorder.Create();
 
     /// <summary>The site's answer to a request; a throw is a dropped connection.</summary>
@@ -67,9 +74,9 @@ internal sealed class AppHost : HttpMessageHandler, IAsyncDisposable
     /// <summary>Each request as "METHOD path", with the cookie and body it carried.</summary>
     public ConcurrentQueue<(string Line, string? Cookie, string? Body)> Requests { get; } = new();
 
-    public static async Task<AppHost> StartAsync()
+    public static async Task<AppHost> StartAsync(IDictionary<string, string?>? settings = null)
     {
-        var host = new AppHost();
+        var host = new AppHost(settings);
         await host._services.MigrateStorageAsync();
         return host;
     }
@@ -110,6 +117,9 @@ internal sealed class AppHost : HttpMessageHandler, IAsyncDisposable
 
     protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
     {
+        // Only the site is faked; aria2's own RPC goes over the loopback network.
+        if (!request.RequestUri!.AbsoluteUri.StartsWith(SiteUrl, StringComparison.Ordinal))
+            return await _network.SendAsync(request, cancellationToken);
         var body = request.Content is null ? null : await request.Content.ReadAsStringAsync(cancellationToken);
         var cookie = request.Headers.TryGetValues("Cookie", out var values) ? string.Join("; ", values) : null;
         Requests.Enqueue(($"{request.Method} {request.RequestUri!.AbsolutePath[(new Uri(SiteUrl).AbsolutePath.Length + 1)..]}", cookie, body));
@@ -118,11 +128,19 @@ internal sealed class AppHost : HttpMessageHandler, IAsyncDisposable
 
     public async ValueTask DisposeAsync()
     {
+        Get<IAria2ProcessManager>().Stop();
         await _services.DisposeAsync();
         SqliteConnection.ClearAllPools();
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", _previousDataHome);
         Directory.Delete(Folder, recursive: true);
     }
+}
+
+internal sealed class TestClock : TimeProvider
+{
+    public TimeSpan Offset { get; set; }
+
+    public override DateTimeOffset GetUtcNow() => base.GetUtcNow() + Offset;
 }
 
 /// <summary>Delivers each message to the handlers subscribed for its type, as the launcher's messenger does.</summary>
