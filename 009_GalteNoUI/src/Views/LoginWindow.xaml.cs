@@ -59,6 +59,10 @@ public partial class LoginWindow : ModalWindow
         }
     }
 
+    /// <summary>A PasswordBox does not bind its text, so the view model is handed each change.</summary>
+    private void OnPasswordChanged(object sender, System.Windows.RoutedEventArgs e)
+        => _viewModel.Password = ((System.Windows.Controls.PasswordBox)sender).Password;
+
     private void OnCodeKeyDown(object sender, KeyEventArgs e)
     {
         if (e.Key == Key.Enter && _viewModel.VerifyCommand.CanExecute(null))
