@@ -16,7 +16,7 @@ public partial class NotificationDetailWindow : ModalWindow
         InitializeComponent();
         DataContext = new NotificationItemViewModel(notification);
         HeaderTitle = notification.Title;
-        HeaderSubtitle = notification.ContentTitle;
+        HeaderSubtitle = notification.ContentTitle ?? string.Empty;
         DetailsText.Text = notification.Details;
         var target = NotificationVisuals.TargetText(notification.Target);
         GoButton.Content = target;
