@@ -29,19 +29,18 @@ namespace GalteNo.Installer.Engine
             string copy = Path.Combine(temp, Path.GetFileName(self));
             File.Copy(self, copy, overwrite: true);
 
-            var info = new ProcessStartInfo(copy, Arguments(options, Process.GetCurrentProcess().Id))
+            // از آن موقع صبر می‌کند تا همین پروسه تمام شده باشد و بعد می‌رود سراغ نصب
+            string arguments = string.Join(" ", System.Linq.Enumerable.Concat(
+                System.Linq.Enumerable.Select(options.Args, a => a.Contains(" ") ? "\"" + a + "\"" : a),
+                new[] { "/from-temp", "/wait", Process.GetCurrentProcess().Id.ToString() }));
+
+            var info = new ProcessStartInfo(copy, arguments)
             {
                 UseShellExecute = true,
             };
             Process.Start(info);
             return true;
         }
-
-        // از آن موقع صبر می‌کند تا همین پروسه تمام شده باشد و بعد می‌رود سراغ نصب
-        internal static string Arguments(SetupOptions options, int parentId) =>
-            string.Join(" ", System.Linq.Enumerable.Concat(
-                System.Linq.Enumerable.Select(options.Args, a => a.Contains(" ") ? "\"" + a + "\"" : a),
-                new[] { "/from-temp", "/wait", parentId.ToString() }));
 
         public static void CleanUpAfterExit()
         {

@@ -1,4 +1,5 @@
 using GalteNo.Installer.Engine;
+using GalteNo.Tests.Installation;
 
 namespace GalteNo.Tests.Installer;
 
@@ -54,19 +55,34 @@ public sealed class SetupOptionsTests
     }
 
     [Fact]
-    public void Relaunch_passes_the_arguments_on_quoted_and_waits_for_this_process()
+    public void Relaunch_starts_a_temp_copy_with_the_arguments_quoted_and_waiting_for_this_process()
     {
-        var options = As("Updater.exe", "/apply", "C:\\Staged Update\\pkg.zip", "/target", "C:\\Lorvedex\\GalteNo", "/wait", "100");
+        using var folder = new TempFolder();
+        string installed = Path.Combine(folder.Path, "GalteNo");
+        string received = Path.Combine(folder.Path, "received.txt");
+        // The "exe" is a script that writes the arguments it was started with, one a line, and
+        // removes its temp folder.
+        string self = folder.Write(Path.Combine("GalteNo", "Updater.exe"), System.Text.Encoding.ASCII.GetBytes(
+            $"#!/bin/sh\nprintf '%s\\n' \"$@\" > '{received}.part'\nrm -rf \"$(dirname \"$0\")\"\nmv '{received}.part' '{received}'\n"));
+        File.SetUnixFileMode(self, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        var options = As("Updater.exe", "/apply", "C:\\Staged Update\\pkg.zip", "/target", "C:\\Lorvedex\\GalteNo");
+        var previous = SystemIntegration.SelfPath;
+        SystemIntegration.SelfPath = self;
+        try
+        {
+            Assert.True(Relaunch.FromTemp(options, installed));
+            Assert.False(Relaunch.FromTemp(As("Updater.exe", "/from-temp"), installed));
+        }
+        finally
+        {
+            SystemIntegration.SelfPath = previous;
+        }
 
-        string arguments = Relaunch.Arguments(options, 4242);
-
-        Assert.Equal("/apply \"C:\\Staged Update\\pkg.zip\" /target C:\\Lorvedex\\GalteNo /wait 100 /from-temp /wait 4242", arguments);
-        // Split as the started copy receives it: a quoted run is one argument.
-        var split = System.Text.RegularExpressions.Regex.Matches(arguments, "\"([^\"]*)\"|(\\S+)")
-            .Select(m => m.Groups[1].Success ? m.Groups[1].Value : m.Value).ToArray();
-        var copy = As("Updater.exe", split);
+        SpinWait.SpinUntil(() => File.Exists(received), TimeSpan.FromSeconds(10));
+        var copy = As("Updater.exe", File.ReadAllLines(received));
         Assert.True(copy.FromTemp);
-        Assert.Equal("4242", copy.Get("wait"));
+        Assert.Equal(Environment.ProcessId.ToString(), copy.Get("wait"));
         Assert.Equal("C:\\Staged Update\\pkg.zip", copy.Get("apply"));
+        Assert.Equal("C:\\Lorvedex\\GalteNo", copy.Folder);
     }
 }
