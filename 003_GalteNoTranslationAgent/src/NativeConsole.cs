@@ -11,31 +11,17 @@ internal static class NativeConsole
     private const int StdOutFd = 1;
     private const int WriteOnly = 0x0001;
 
-    private static int _suppressed;
-
-    /// <summary>Points the C runtime's stdout at NUL; once per process.</summary>
+    /// <summary>Points the C runtime's stdout at NUL.</summary>
     public static void SuppressEngineOutput()
     {
-        if (!OperatingSystem.IsWindows() || Interlocked.Exchange(ref _suppressed, 1) == 1)
-        {
-            return;
-        }
-
         // The managed writer is created now, on the real stdout handle, so redirecting the C
         // runtime's descriptor afterwards does not take it along.
         Console.Out.Flush();
-        try
+        var nul = _open("NUL", WriteOnly);
+        if (nul >= 0)
         {
-            var nul = _open("NUL", WriteOnly);
-            if (nul >= 0)
-            {
-                _dup2(nul, StdOutFd);
-                _close(nul);
-            }
-        }
-        catch (Exception error) when (error is DllNotFoundException or EntryPointNotFoundException)
-        {
-            // No C runtime to silence.
+            _dup2(nul, StdOutFd);
+            _close(nul);
         }
     }
 

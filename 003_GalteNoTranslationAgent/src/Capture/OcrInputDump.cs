@@ -28,11 +28,6 @@ internal sealed class OcrInputDump
     /// <summary>Saves one BGRA image (rows of width × 4 bytes) and its note.</summary>
     public void Save(byte[] bgra, int width, int height, string note)
     {
-        if (width <= 0 || height <= 0 || bgra.Length < width * height * 4)
-        {
-            return;
-        }
-
         lock (_gate)
         {
             var name = $"{++_count:D5}.png";

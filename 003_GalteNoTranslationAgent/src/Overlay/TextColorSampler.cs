@@ -21,7 +21,7 @@ internal static class TextColorSampler
         top = Math.Max(0, top);
         right = Math.Min(width, right);
         bottom = Math.Min(height, bottom);
-        if (bgra is null || width <= 0 || height <= 0 || bgra.Length < width * height * 4 || right - left < 2 || bottom - top < 2)
+        if (bgra is null || right - left < 2 || bottom - top < 2)
         {
             return (null, null);
         }

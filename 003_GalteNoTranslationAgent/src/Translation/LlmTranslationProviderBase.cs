@@ -45,15 +45,8 @@ public abstract class LlmTranslationProviderBase : ITranslationProvider, IStyleA
         _attemptTimeout = timeout;
         if (_ownsClient && _client.Timeout < timeout)
         {
-            try
-            {
-                // The client's own limit would otherwise end the attempt first. It can only be
-                // changed before the first request.
-                _client.Timeout = System.Threading.Timeout.InfiniteTimeSpan;
-            }
-            catch (InvalidOperationException)
-            {
-            }
+            // The client's own limit would otherwise end the attempt first.
+            _client.Timeout = System.Threading.Timeout.InfiniteTimeSpan;
         }
     }
 
