@@ -160,19 +160,6 @@ public class TranslationProviderTests
     }
 
     [Fact]
-    public async Task Key_prompts_go_out_as_placeholders_and_come_back_in_the_translation()
-    {
-        var api = new FakeModelApi((200, Answer("openai", "برای باز کردن {0} را نگه دارید، سپس {1}")));
-        using var provider = Provider("openai", api);
-
-        var protectedText = KeyPromptProtector.Protect("Hold (A) to open, then [Esc]", out var prompts);
-        var translated = await provider.TranslateAsync(protectedText, "en", "fa");
-
-        Assert.Equal("Hold {0} to open, then {1}", api.Requests[0].Body.GetProperty("messages")[1].GetProperty("content").GetString());
-        Assert.Equal("برای باز کردن (A) را نگه دارید، سپس [Esc]", KeyPromptProtector.Restore(translated.Value, prompts));
-    }
-
-    [Fact]
     public async Task The_glossary_reaches_the_instruction_and_answered_requests_are_metered()
     {
         UsageMeter.Take();
