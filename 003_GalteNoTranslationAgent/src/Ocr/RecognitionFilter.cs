@@ -714,9 +714,17 @@ public sealed class RecognitionFilter
             {
                 // Text and position stay as they were shown; everything else is taken from the new
                 // reading.
-                // The new block is copied so its confidence and words come from this pass, with the
-                // text and all four edges taken from the held line.
-                return block with { Text = held.Text, Left = held.Left, Top = held.Top, Right = held.Right, Bottom = held.Bottom };
+                // The new block is copied first so its confidence and words come from this pass.
+                // Text and all four edges are then taken from the held line.
+                var steady = block with
+                {
+                    Text = held.Text,
+                    Left = held.Left,
+                    Top = held.Top,
+                    Right = held.Right,
+                    Bottom = held.Bottom,
+                };
+                return steady;
             }
 
             // The line moved beyond its threshold, so the new reading is used as it stands.
