@@ -92,6 +92,16 @@ public sealed class AgentCommandLineTests : IDisposable
         Assert.Contains("Translation.ServiceFailed", output);
     }
 
+    [Fact]
+    public void Check_reports_the_missing_reader_files_with_exit_3()
+    {
+        var (exit, output) = Run("--check");
+
+        // A machine without AVX2 is reported first, with exit 2.
+        Assert.Equal(System.Runtime.Intrinsics.X86.Avx2.IsSupported ? 3 : 2, exit);
+        Assert.Contains("OCR engine     : NO", output);
+    }
+
     private static (int Exit, string Output) Run(params string[] args)
     {
         var main = typeof(AgentOptions).Assembly.GetType("GalteNo.TranslationAgent.Program")!
