@@ -34,6 +34,4 @@ public class Result<T> : Result
 
     /// <summary>The value; reading it on a failure is a programming error.</summary>
     public T Value => IsSuccess ? _value! : throw new InvalidOperationException("A failed result has no value: " + Error.Message);
-
-    public static implicit operator Result<T>(T value) => Success(value);
 }
