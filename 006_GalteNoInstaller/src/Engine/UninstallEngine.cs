@@ -41,7 +41,6 @@ namespace GalteNo.Installer.Engine
                 string[] files = Directory.GetFiles(folder, "*", SearchOption.AllDirectories);
                 for (int i = 0; i < files.Length; i++)
                 {
-                    File.SetAttributes(files[i], FileAttributes.Normal);
                     File.Delete(files[i]);
                     progress.Report(Tuple.Create(0.1 + (0.8 * (i + 1) / files.Length), "در حال حذف فایل‌ها…"));
                 }
