@@ -25,7 +25,6 @@ public abstract class LlmTranslationProviderBase : ITranslationProvider, IStyleA
 
     protected LlmTranslationProviderBase(HttpClient client, bool ownsClient)
     {
-        ArgumentNullException.ThrowIfNull(client);
         _client = client;
         _ownsClient = ownsClient;
     }
