@@ -25,7 +25,6 @@ public abstract class LlmTranslationProviderBase : ITranslationProvider, IStyleA
 
     protected LlmTranslationProviderBase(HttpClient client, bool ownsClient)
     {
-        ArgumentNullException.ThrowIfNull(client);
         _client = client;
         _ownsClient = ownsClient;
     }
@@ -45,15 +44,8 @@ public abstract class LlmTranslationProviderBase : ITranslationProvider, IStyleA
         _attemptTimeout = timeout;
         if (_ownsClient && _client.Timeout < timeout)
         {
-            try
-            {
-                // The client's own limit would otherwise end the attempt first. It can only be
-                // changed before the first request.
-                _client.Timeout = System.Threading.Timeout.InfiniteTimeSpan;
-            }
-            catch (InvalidOperationException)
-            {
-            }
+            // The client's own limit would otherwise end the attempt first.
+            _client.Timeout = System.Threading.Timeout.InfiniteTimeSpan;
         }
     }
 
