@@ -180,7 +180,10 @@ namespace GalteNo.Storage
                 entity.SidebarPinned ?? defaults.SidebarPinned,
                 entity.CloseToTray ?? defaults.CloseToTray,
                 entity.StartPage ?? defaults.StartPage,
-                entity.SidebarCollapsed ?? defaults.SidebarCollapsed);
+                entity.SidebarCollapsed ?? defaults.SidebarCollapsed,
+                entity.BigPictureStart ?? defaults.BigPictureStart,
+                entity.BigPictureSounds ?? defaults.BigPictureSounds,
+                BigPictureWasActive: entity.BigPictureWasActive ?? defaults.BigPictureWasActive);
         }
 
         public async Task SetLauncherPreferencesAsync(
@@ -194,6 +197,9 @@ namespace GalteNo.Storage
             entity.CloseToTray = preferences.CloseToTray;
             entity.StartPage = preferences.StartPage;
             entity.SidebarCollapsed = preferences.SidebarCollapsed;
+            entity.BigPictureStart = preferences.BigPictureStart;
+            entity.BigPictureSounds = preferences.BigPictureSounds;
+            entity.BigPictureWasActive = preferences.BigPictureWasActive;
             await db.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
         }
 

@@ -362,6 +362,12 @@ public partial class App : System.Windows.Application
                 break;
         }
 
+        // Big Picture at start, as the appearance setting asks ("Remember": as it was left); like
+        // the start page, for a signed-in account only.
+        if (_host.Services.GetRequiredService<IAccountSessionService>().State == AccountState.SignedIn
+            && _host.Services.GetRequiredService<ILauncherPreferencesService>().Current is { BigPictureStart: "Always" } or { BigPictureStart: "Remember", BigPictureWasActive: true })
+            _host.Services.GetRequiredService<IBigPictureMode>().Enter();
+
         // The start page is ready to display — close the splash before the deep-link launch below.
         splash.Close();
 
@@ -423,6 +429,10 @@ public partial class App : System.Windows.Application
             MessageModal.Show("GalteNo", "اجرای بازی از طریق میان‌بر با خطا مواجه شد:" + Environment.NewLine + ex.Message, MessageKind.Warning, "باشه");
         }
     }
+
+    /// <summary>A hover card has just been shown: its genres are fetched now, once per game.</summary>
+    private void OnHoverInfoLoaded(object sender, RoutedEventArgs e) =>
+        _ = (((FrameworkElement)sender).DataContext as GameHoverInfo)?.EnsureLoadedAsync();
 
     /// <summary>
     /// Pulls a "--launch-game=&lt;id&gt;" content id out of the launcher arguments.

@@ -28,6 +28,9 @@ internal sealed class AppConfigEntity
     public bool? SidebarCollapsed { get; set; }
     public bool? CloseToTray { get; set; }
     public string? StartPage { get; set; }
+    public string? BigPictureStart { get; set; }
+    public bool? BigPictureSounds { get; set; }
+    public bool? BigPictureWasActive { get; set; }
     public string? LastProfileName { get; set; }
     public string? LastProfileAvatarUrl { get; set; }
     public int? LastProfileUserId { get; set; }

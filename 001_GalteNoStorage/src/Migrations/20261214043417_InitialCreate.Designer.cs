@@ -54,6 +54,15 @@ namespace GalteNo.Storage.Migrations
                         .ValueGeneratedOnAdd()
                         .HasColumnType("INTEGER");
 
+                    b.Property<bool?>("BigPictureSounds")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<string>("BigPictureStart")
+                        .HasColumnType("TEXT");
+
+                    b.Property<bool?>("BigPictureWasActive")
+                        .HasColumnType("INTEGER");
+
                     b.Property<bool?>("CloseToTray")
                         .HasColumnType("INTEGER");
 

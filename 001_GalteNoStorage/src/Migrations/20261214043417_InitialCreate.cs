@@ -48,6 +48,9 @@ namespace GalteNo.Storage.Migrations
                     SidebarCollapsed = table.Column<bool>(type: "INTEGER", nullable: true),
                     CloseToTray = table.Column<bool>(type: "INTEGER", nullable: true),
                     StartPage = table.Column<string>(type: "TEXT", nullable: true),
+                    BigPictureStart = table.Column<string>(type: "TEXT", nullable: true),
+                    BigPictureSounds = table.Column<bool>(type: "INTEGER", nullable: true),
+                    BigPictureWasActive = table.Column<bool>(type: "INTEGER", nullable: true),
                     LastProfileName = table.Column<string>(type: "TEXT", nullable: true),
                     LastProfileAvatarUrl = table.Column<string>(type: "TEXT", nullable: true),
                     LastProfileUserId = table.Column<int>(type: "INTEGER", nullable: true)
