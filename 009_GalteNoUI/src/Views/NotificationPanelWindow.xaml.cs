@@ -1,5 +1,4 @@
 using System.Windows;
-using System.Windows.Input;
 using System.Windows.Media.Animation;
 using GalteNo.UI.ViewModels;
 using GalteNo.UI.Views.Modal;
@@ -17,14 +16,6 @@ public partial class NotificationPanelWindow : Window
     {
         InitializeComponent();
         DataContext = viewModel;
-        PreviewKeyDown += (_, e) =>
-        {
-            if (e.Key == Key.Escape)
-            {
-                viewModel.CloseCommand.Execute(null);
-                e.Handled = true;
-            }
-        };
     }
 
     /// <summary>Shows the panel along the left edge of <paramref name="main"/>, under its title bar.</summary>

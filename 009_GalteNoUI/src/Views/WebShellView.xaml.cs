@@ -134,6 +134,7 @@ public partial class WebShellView : UserControl
         var shell = DataContext as WebShellViewModel;
         try
         {
+            WebView.CreationProperties ??= new Microsoft.Web.WebView2.Wpf.CoreWebView2CreationProperties { UserDataFolder = WebViewPaths.UserDataFolder };
             await WebView.EnsureCoreWebView2Async();
         }
         catch (Exception ex) when (ex is Microsoft.Web.WebView2.Core.WebView2RuntimeNotFoundException
