@@ -62,6 +62,8 @@ public sealed class SingleInstanceCoordinator : IDisposable
                 }
                 catch (IOException)
                 {
+                    // Also raised while another launcher holds the pipe: wait instead of spinning.
+                    await Task.Delay(1000);
                 }
             }
         });
