@@ -125,7 +125,8 @@ internal sealed class AppHost : HttpMessageHandler, IAsyncDisposable
         await _services.DisposeAsync();
         SqliteConnection.ClearAllPools();
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", _previousDataHome);
-        Directory.Delete(Folder, recursive: true);
+        // A page's background step may still write into the folder as it goes; a leftover stays in the temp folder.
+        try { Directory.Delete(Folder, recursive: true); } catch (IOException) { }
     }
 }
 
