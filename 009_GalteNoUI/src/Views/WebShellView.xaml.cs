@@ -155,76 +155,7 @@ public partial class WebShellView : UserControl
         {
             // Runs on every new document: on pages that carry the launcher's context cookie the native scrollbar is
             // hidden and a slim bar is drawn instead; a page without the cookie keeps the native bar.
-            await core.AddScriptToExecuteOnDocumentCreatedAsync(@"(function () {
-  if (window.top !== window || window.__skScrollbar) { return; }
-  window.__skScrollbar = true;
-  function start() {
-    if (document.cookie.indexOf('lorvedex_launcher_context=1') < 0) { return; }
-    var de = document.documentElement;
-    var style = document.getElementById('sk-sb-style') || document.createElement('style');
-    style.id = 'sk-sb-style';
-    style.textContent = 'html{scrollbar-width:none !important}html::-webkit-scrollbar{display:none !important;width:0 !important}'
-      + '#sk-sb{position:fixed;left:0;top:0;bottom:0;width:16px;z-index:2147483647;direction:ltr;display:none}'
-      + '#sk-sb .t{position:absolute;left:4px;width:6px;min-height:36px;border-radius:6px;background:rgba(128,128,128,.45);'
-      + 'transition:width .12s,left .12s,background .12s}'
-      + '#sk-sb:hover .t,#sk-sb.d .t{left:2px;width:10px;background:rgba(128,128,128,.8)}';
-    (document.head || de).appendChild(style);
-    var bar = document.createElement('div');
-    bar.id = 'sk-sb';
-    var thumb = document.createElement('div');
-    thumb.className = 't';
-    bar.appendChild(thumb);
-
-    function metrics() {
-      var vh = window.innerHeight;
-      var h = Math.max(de.scrollHeight, document.body ? document.body.scrollHeight : 0);
-      var th = Math.max(36, vh * vh / h);
-      return { vh: vh, h: h, th: th, max: h - vh, room: vh - th };
-    }
-    function update() {
-      if (!bar.isConnected && document.body) { document.body.appendChild(bar); }
-      var m = metrics();
-      if (m.max <= 1) { bar.style.display = 'none'; return; }
-      bar.style.display = 'block';
-      thumb.style.height = m.th + 'px';
-      thumb.style.top = (Math.min(1, window.scrollY / m.max) * m.room) + 'px';
-    }
-    var drag = null;
-    thumb.addEventListener('mousedown', function (e) {
-      var m = metrics();
-      drag = { y: e.clientY, scroll: window.scrollY, k: m.max / Math.max(1, m.room) };
-      bar.classList.add('d');
-      e.preventDefault();
-    });
-    window.addEventListener('mousemove', function (e) {
-      if (drag) { window.scrollTo(0, drag.scroll + (e.clientY - drag.y) * drag.k); }
-    });
-    window.addEventListener('mouseup', function () { drag = null; bar.classList.remove('d'); });
-    bar.addEventListener('mousedown', function (e) {
-      if (e.target === thumb) { return; }
-      var r = thumb.getBoundingClientRect();
-      window.scrollBy(0, (e.clientY < r.top ? -1 : 1) * window.innerHeight * 0.9);
-    });
-    window.addEventListener('scroll', update, { passive: true });
-    window.addEventListener('resize', update);
-    setInterval(update, 600);
-    update();
-  }
-  // The native bar goes as soon as the document exists when the page is already known to be the launcher's (the cookie is set on
-  // its first page); the slim bar itself comes later, once the framework has taken the page over.
-  document.addEventListener('DOMContentLoaded', function () {
-    if (document.cookie.indexOf('lorvedex_launcher_context=1') > -1 && !document.getElementById('sk-sb-style')) {
-      var early = document.createElement('style');
-      early.id = 'sk-sb-style';
-      early.textContent = 'html{scrollbar-width:none !important}html::-webkit-scrollbar{display:none !important;width:0 !important}';
-      (document.head || document.documentElement).appendChild(early);
-    }
-  });
-  // After the page has been put together (and the framework has taken it over), so the added node is never in its way.
-  // (a document that is already complete — the launcher runs this again on a page loaded before it was registered — starts at once)
-  if (document.readyState === 'complete') { setTimeout(start, 300); }
-  else { window.addEventListener('load', function () { setTimeout(start, 1200); }); }
-})();");
+            await core.AddScriptToExecuteOnDocumentCreatedAsync(WebScrollbarScript.Source);
             // On the launcher's pages (those carrying its context cookie) the site's theme attribute follows the web
             // view's scheme, which follows the launcher.
             await core.AddScriptToExecuteOnDocumentCreatedAsync(@"(function () {
@@ -334,78 +265,7 @@ public partial class WebShellView : UserControl
             await core.ExecuteScriptAsync(
                 // The slim bar once the launcher's page is known from its cookie; a page that never carries the
                 // cookie shows no slim bar and keeps the native one.
-                """
-                (function () {
-                  if (window.top !== window || window.__skScrollbar) { return; }
-                  window.__skScrollbar = true;
-                  function start() {
-                    if (document.cookie.indexOf('lorvedex_launcher_context=1') < 0) { return; }
-                    var de = document.documentElement;
-                    var style = document.getElementById('sk-sb-style') || document.createElement('style');
-                    style.id = 'sk-sb-style';
-                    style.textContent = 'html{scrollbar-width:none !important}html::-webkit-scrollbar{display:none !important;width:0 !important}'
-                      + '#sk-sb{position:fixed;left:0;top:0;bottom:0;width:16px;z-index:2147483647;direction:ltr;display:none}'
-                      + '#sk-sb .t{position:absolute;left:4px;width:6px;min-height:36px;border-radius:6px;background:rgba(128,128,128,.45);'
-                      + 'transition:width .12s,left .12s,background .12s}'
-                      + '#sk-sb:hover .t,#sk-sb.d .t{left:2px;width:10px;background:rgba(128,128,128,.8)}';
-                    (document.head || de).appendChild(style);
-                    var bar = document.createElement('div');
-                    bar.id = 'sk-sb';
-                    var thumb = document.createElement('div');
-                    thumb.className = 't';
-                    bar.appendChild(thumb);
-
-                    function metrics() {
-                      var vh = window.innerHeight;
-                      var h = Math.max(de.scrollHeight, document.body ? document.body.scrollHeight : 0);
-                      var th = Math.max(36, vh * vh / h);
-                      return { vh: vh, h: h, th: th, max: h - vh, room: vh - th };
-                    }
-                    function update() {
-                      if (!bar.isConnected && document.body) { document.body.appendChild(bar); }
-                      var m = metrics();
-                      if (m.max <= 1) { bar.style.display = 'none'; return; }
-                      bar.style.display = 'block';
-                      thumb.style.height = m.th + 'px';
-                      thumb.style.top = (Math.min(1, window.scrollY / m.max) * m.room) + 'px';
-                    }
-                    var drag = null;
-                    thumb.addEventListener('mousedown', function (e) {
-                      var m = metrics();
-                      drag = { y: e.clientY, scroll: window.scrollY, k: m.max / Math.max(1, m.room) };
-                      bar.classList.add('d');
-                      e.preventDefault();
-                    });
-                    window.addEventListener('mousemove', function (e) {
-                      if (drag) { window.scrollTo(0, drag.scroll + (e.clientY - drag.y) * drag.k); }
-                    });
-                    window.addEventListener('mouseup', function () { drag = null; bar.classList.remove('d'); });
-                    bar.addEventListener('mousedown', function (e) {
-                      if (e.target === thumb) { return; }
-                      var r = thumb.getBoundingClientRect();
-                      window.scrollBy(0, (e.clientY < r.top ? -1 : 1) * window.innerHeight * 0.9);
-                    });
-                    window.addEventListener('scroll', update, { passive: true });
-                    window.addEventListener('resize', update);
-                    setInterval(update, 600);
-                    update();
-                  }
-                  // The native bar goes as soon as the document exists when the page is already known to be the launcher's (the cookie is set on
-                  // its first page); the slim bar itself comes later, once the framework has taken the page over.
-                  document.addEventListener('DOMContentLoaded', function () {
-                    if (document.cookie.indexOf('lorvedex_launcher_context=1') > -1 && !document.getElementById('sk-sb-style')) {
-                      var early = document.createElement('style');
-                      early.id = 'sk-sb-style';
-                      early.textContent = 'html{scrollbar-width:none !important}html::-webkit-scrollbar{display:none !important;width:0 !important}';
-                      (document.head || document.documentElement).appendChild(early);
-                    }
-                  });
-                  // After the page has been put together (and the framework has taken it over), so the added node is never in its way.
-                  // (a document that is already complete — the launcher runs this again on a page loaded before it was registered — starts at once)
-                  if (document.readyState === 'complete') { setTimeout(start, 300); }
-                  else { window.addEventListener('load', function () { setTimeout(start, 1200); }); }
-                })();
-                """
+                WebScrollbarScript.Source
             );
             // On the runtime's page, which carries the launcher's context cookie, the site's theme follows the
             // launcher's scheme.
