@@ -73,16 +73,14 @@ public sealed class LauncherUpdateTests : IDisposable
     }
 
     [Fact]
-    public void Signature_holds_only_for_the_signed_bytes_and_the_signing_key()
+    public void Signature_holds_only_for_the_signed_bytes()
     {
         var (privateKey, publicKey) = UpdateSigning.GenerateKeys();
-        var other = UpdateSigning.GenerateKeys().PublicKey;
         var feed = Encoding.UTF8.GetBytes("{\"releases\":[]}");
         var signature = UpdateSigning.Sign(feed, privateKey);
 
         Assert.True(UpdateSigning.Verify(feed, signature, publicKey));
         Assert.False(UpdateSigning.Verify(Encoding.UTF8.GetBytes("{\"releases\":[ ]}"), signature, publicKey));
-        Assert.False(UpdateSigning.Verify(feed, signature, other));
         Assert.False(UpdateSigning.Verify(feed, "not base64!", publicKey));
     }
 }

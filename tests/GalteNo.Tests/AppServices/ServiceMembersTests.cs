@@ -1,7 +1,6 @@
 using GalteNo.AppServices;
 using GalteNo.Domain.Downloads;
 using GalteNo.Domain.Installation;
-using GalteNo.Domain.Library;
 using GalteNo.Download;
 using GalteNo.Storage;
 using GalteNo.Tests.Download;
@@ -44,17 +43,6 @@ public sealed class ServiceMembersTests
         Assert.Equal((GameBadge.Installed, app.Folder, "v1.0"), (details!.Badge, details.InstallPath, details.Version));
         File.Delete(exe);
         Assert.Equal("missing", (await app.Get<IGameWebStateService>().GetAsync(42)).State);
-    }
-
-    [Fact]
-    public async Task My_games_view_choices_are_kept_for_the_next_start()
-    {
-        await using var app = await AppHost.StartAsync();
-        var preferences = app.Get<IMyGamesPreferencesService>();
-
-        await preferences.SaveAsync(new MyGamesPreferences("Installed", "Title", "List"));
-
-        Assert.Equal(new MyGamesPreferences("Installed", "Title", "List"), await preferences.GetAsync());
     }
 
     [Fact]

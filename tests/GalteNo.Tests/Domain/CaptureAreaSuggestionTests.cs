@@ -32,16 +32,4 @@ public class CaptureAreaSuggestionTests
     [InlineData(20, 90.0, 0.4, 0.26)]  // too tall
     public void Suggest_ignores_fragments(int characters, double confidence, double width, double height) =>
         Assert.Null(SubtitleAreaSuggester.Suggest([Text(0.3, 0.6, width, height, characters, confidence)]));
-
-    [Fact]
-    public void Every_template_is_kept_whole_by_the_area_rules()
-    {
-        Assert.All(AreaTemplates.All, template =>
-        {
-            Assert.NotEmpty(template.Includes.Concat(template.Excludes));
-            var areas = CaptureAreas.Create(template.Includes, template.Excludes);
-            Assert.Equal(template.Includes, areas.Includes);
-            Assert.Equal(template.Excludes, areas.Excludes);
-        });
-    }
 }

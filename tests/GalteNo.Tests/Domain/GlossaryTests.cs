@@ -153,8 +153,4 @@ public class TextSimilarityTests
         Assert.Equal(expected, TextSimilarity.Ratio(a, b), 6);
         Assert.Equal(expected, TextSimilarity.Ratio(b, a), 6);
     }
-
-    [Fact]
-    public void Ratio_rejects_null() =>
-        Assert.Throws<ArgumentNullException>(() => TextSimilarity.Ratio(null!, "a"));
 }

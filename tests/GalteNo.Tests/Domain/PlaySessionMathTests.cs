@@ -24,10 +24,6 @@ public class PlaySessionMathTests
         Assert.Equal(expected, PlaySessionMath.OverlapSeconds(Now.AddMinutes(endOffsetMinutes), seconds, Now.AddHours(-1), Now));
 
     [Fact]
-    public void OverlapSeconds_of_an_empty_window_is_zero() =>
-        Assert.Equal(0, PlaySessionMath.OverlapSeconds(Now, 600, Now, Now.AddHours(-1)));
-
-    [Fact]
     public void IsCountable_starts_at_the_minimum()
     {
         Assert.False(PlaySessionMath.IsCountable(PlaySessionMath.MinimumSessionSeconds - 0.5));

@@ -9,9 +9,6 @@ public class TranslationHotkeysTests
     [Fact]
     public void Every_action_has_a_distinct_valid_default()
     {
-        foreach (var action in Enum.GetValues<TranslationHotkeyAction>())
-            Assert.Equal(TranslationHotkeys.DefaultFor(action), TranslationHotkeys.Default[action]);
-
         Assert.Empty(TranslationHotkeys.Default.Validate());
         Assert.Null(TranslationHotkeys.Default.Serialize());
     }

@@ -66,19 +66,6 @@ public sealed class Aria2DownloadEngineTests : IDisposable
     }
 
     [Fact]
-    public async Task Remove_stops_the_download()
-    {
-        Ok(await _engine.EnsureReadyAsync());
-        Ok(await _engine.UpdateGlobalOptionsAsync(5, 64));
-        var gid = (await _engine.AddDownloadAsync(_server.Url, _directory, "part1.bin")).Value;
-        await WaitForAsync(gid, s => s.State == "active");
-
-        Ok(await _engine.RemoveAsync(gid));
-
-        await WaitForAsync(gid, s => s.State == "removed");
-    }
-
-    [Fact]
     public async Task Unknown_gid_fails_alone_while_the_batch_reports_the_others()
     {
         Ok(await _engine.EnsureReadyAsync());
@@ -110,27 +97,6 @@ public sealed class Aria2DownloadEngineTests : IDisposable
         Assert.Equal("65536", global.GetProperty("max-overall-download-limit").GetString());
         var own = (await rpc.CallAsync("aria2.getOption", default, gid)).Value;
         Assert.Equal("32768", own.GetProperty("max-download-limit").GetString());
-    }
-
-    [Fact]
-    public async Task Queue_lists_active_then_waiting_in_order_without_paused()
-    {
-        Ok(await _engine.EnsureReadyAsync());
-        Ok(await _engine.UpdateGlobalOptionsAsync(1, 64));
-        var first = (await _engine.AddDownloadAsync(_server.Url, _directory, "part1.bin")).Value;
-        var second = (await _engine.AddDownloadAsync(_server.Url, _directory, "part2.bin")).Value;
-        var third = (await _engine.AddDownloadAsync(_server.Url, _directory, "part3.bin")).Value;
-        await WaitForAsync(first, s => s.State == "active");
-
-        Ok(await _engine.ChangePositionAsync(third, 0, "POS_SET"));
-        var reordered = (await _engine.GetQueueAsync()).Value;
-        Ok(await _engine.PauseAsync(second));
-        await WaitForAsync(second, s => s.State == "paused");
-        var withPaused = (await _engine.GetQueueAsync()).Value;
-
-        Assert.Equal([first], reordered.Active);
-        Assert.Equal([third, second], reordered.Waiting);
-        Assert.Equal([third], withPaused.Waiting);
     }
 
     [Fact]

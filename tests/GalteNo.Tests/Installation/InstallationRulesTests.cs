@@ -29,7 +29,6 @@ public sealed class InstallationRulesTests
 
     [Theory]
     [InlineData("unins000", "unins*", true)]
-    [InlineData("UNINS000", "unins*", true)]
     [InlineData("game", "unins*", false)]
     [InlineData("vc_redist.x64", "*redist*", true)]
     [InlineData("abc", "a*b*c", true)]

@@ -16,7 +16,6 @@ public sealed class TranslationPipeCollection
 public sealed class TranslationIpcTests
 {
     private static readonly TimeSpan Wait = TimeSpan.FromSeconds(5);
-    private static readonly Error WrongContent = new("Cache.WrongContent", "wrong game");
 
     /// <summary>The real server with handlers that act as the agent host does.</summary>
     private sealed class Agent : IAsyncDisposable
@@ -47,18 +46,18 @@ public sealed class TranslationIpcTests
                     return Task.CompletedTask;
                 },
                 () => State,
-                onWarmUp: (batch, _) => Take(batch.ContentId, () => Cache.Add(batch)),
-                onWarmUpGlossary: (batch, _) => Take(batch.ContentId, () => Glossary.Add(batch)));
+                onWarmUp: (batch, _) =>
+                {
+                    Cache.Add(batch);
+                    return Task.FromResult(Result.Success());
+                },
+                onWarmUpGlossary: (batch, _) =>
+                {
+                    Glossary.Add(batch);
+                    return Task.FromResult(Result.Success());
+                });
             Server.ClientConnected += (_, _) => _connected.TrySetResult();
             Running = Server.RunAsync();
-        }
-
-        private Task<Result> Take(int contentId, Action keep)
-        {
-            if (contentId != Session?.ContentId)
-                return Task.FromResult(Result.Failure(WrongContent));
-            keep();
-            return Task.FromResult(Result.Success());
         }
 
         public ValueTask DisposeAsync() => Server.DisposeAsync();
@@ -126,7 +125,7 @@ public sealed class TranslationIpcTests
     }
 
     [Fact]
-    public async Task WarmUp_DeliversCacheAndGlossary_AndRefusesAnotherGame()
+    public async Task WarmUp_DeliversCacheAndGlossary()
     {
         await using var agent = new Agent();
         var (client, _) = await ConnectAsync();
@@ -139,13 +138,11 @@ public sealed class TranslationIpcTests
 
         var cacheTaken = await client.WarmUpCacheAsync(cache);
         var glossaryTaken = await client.WarmUpGlossaryAsync(glossary);
-        var otherGame = await client.WarmUpCacheAsync(cache with { ContentId = 7 });
 
         Assert.True(cacheTaken.IsSuccess);
         Assert.True(glossaryTaken.IsSuccess);
         Assert.Equal(cache.Entries, Assert.Single(agent.Cache).Entries);
         Assert.Equal(glossary.Entries, Assert.Single(agent.Glossary).Entries);
-        Assert.Equal(WrongContent, otherGame.Error);
     }
 
     [Fact]

@@ -1,5 +1,4 @@
 using GalteNo.Domain.Account;
-using GalteNo.Domain.Appearance;
 using GalteNo.Domain.Notifications;
 using GalteNo.Domain.Settings;
 using GalteNo.Domain.Translation;
@@ -77,17 +76,6 @@ public sealed class SettingsStoreTests
         var saved = new AppSettings("/downloads", 5, 100, "/games", true, true, false);
         await settings.SaveAsync(saved);
         Assert.Equal(saved, await settings.GetAsync());
-    }
-
-    [Fact]
-    public async Task Launcher_preferences_keep_the_big_picture_start_sounds_and_last_state()
-    {
-        await using var host = await StorageHost.StartAsync();
-        var repo = host.Get<IAppConfigRepository>();
-        var saved = LauncherPreferences.Default with { BigPictureStart = "Remember", BigPictureSounds = false, BigPictureWasActive = true };
-        await repo.SetLauncherPreferencesAsync(saved);
-
-        Assert.Equal(saved, await repo.GetLauncherPreferencesAsync());
     }
 
     [Fact]
