@@ -1,7 +1,7 @@
 using System.Collections.Concurrent;
 using System.Net;
-using System.Reflection;
 using System.Text;
+using CommunityToolkit.Mvvm.Messaging;
 using GalteNo.Api.DependencyInjection;
 using GalteNo.AppServices;
 using GalteNo.AppServices.DependencyInjection;
@@ -12,6 +12,7 @@ using GalteNo.Infrastructure.DependencyInjection;
 using GalteNo.Installation.DependencyInjection;
 using GalteNo.Storage.DependencyInjection;
 using GalteNo.Tests.Storage;
+using GalteNo.UI.Services;
 using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
@@ -21,9 +22,8 @@ using Microsoft.Extensions.Http;
 namespace GalteNo.Tests.AppServices;
 
 /// <summary>
-/// The launcher's modules joined as App.xaml.cs joins them, on a migrated temp data folder. The
-/// site is answered by <see cref="Site"/>; the messenger and the notifier, which the launcher's
-/// UI supplies, are small working ones.
+/// The launcher's modules joined as App.xaml.cs joins them, with the UI's messenger and notifier,
+/// on a migrated temp data folder. The site is answered by <see cref="Site"/>.
 /// </summary>
 internal sealed class AppHost : HttpMessageHandler, IAsyncDisposable
 {
@@ -54,20 +54,16 @@ internal sealed class AppHost : HttpMessageHandler, IAsyncDisposable
         services.AddAppServicesModule(configuration);
         services.AddInfrastructureModule(configuration);
         services.AddSingleton<TimeProvider>(Clock);
-        services.AddSingleton<IAppMessenger>(Messenger);
-        services.AddSingleton(Notices);
+        services.AddSingleton<INotificationService, NotificationService>();
+        services.AddSingleton<IAppMessenger, AppMessenger>();
         services.ConfigureAll<HttpClientFactoryOptions>(o => o.HttpMessageHandlerBuilderActions.Add(b => b.PrimaryHandler = this));
         _services = services.BuildServiceProvider();
     }
 
     public string Folder { get; }
 
-    public TestMessenger Messenger { get; } = new();
-
     /// <summary>The system clock, moved on by a test where a rule needs more time than a test takes.</summary>
     public TestClock Clock { get; } = new();
-
-    public INotificationService Notices { get; } = NoticeRecorder.Create();
 
     /// <summary>The site's answer to a request; a throw is a dropped connection.</summary>
     public Func<HttpRequestMessage, HttpResponseMessage> Site { get; set; } = _ => Reply(200, "{}");
@@ -123,6 +119,8 @@ internal sealed class AppHost : HttpMessageHandler, IAsyncDisposable
     {
         Get<IAria2ProcessManager>().Stop();
         await _services.DisposeAsync();
+        // The launcher's messenger is process-wide: this host's services leave it with the host.
+        WeakReferenceMessenger.Default.Reset();
         SqliteConnection.ClearAllPools();
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", _previousDataHome);
         // A page's background step may still write into the folder as it goes; a leftover stays in the temp folder.
@@ -135,45 +133,4 @@ internal sealed class TestClock : TimeProvider
     public TimeSpan Offset { get; set; }
 
     public override DateTimeOffset GetUtcNow() => base.GetUtcNow() + Offset;
-}
-
-/// <summary>Delivers each message to the handlers subscribed for its type, as the launcher's messenger does.</summary>
-internal sealed class TestMessenger : IAppMessenger
-{
-    private readonly List<(object Recipient, Type Type, Delegate Handler)> _subscriptions = [];
-
-    public List<object> Published { get; } = [];
-
-    public void Publish<TMessage>(TMessage message) where TMessage : class
-    {
-        List<Delegate> handlers;
-        lock (_subscriptions)
-        {
-            Published.Add(message);
-            handlers = _subscriptions.Where(s => s.Type == typeof(TMessage)).Select(s => s.Handler).ToList();
-        }
-        foreach (var handler in handlers)
-            ((Action<TMessage>)handler)(message);
-    }
-
-    public void Subscribe<TMessage>(object recipient, Action<TMessage> handler) where TMessage : class
-    {
-        lock (_subscriptions) _subscriptions.Add((recipient, typeof(TMessage), handler));
-    }
-}
-
-/// <summary>Records the notices a service raises, by method name, as the launcher's notifier would show them.</summary>
-public class NoticeRecorder : DispatchProxy
-{
-    public ConcurrentQueue<string> Calls { get; } = new();
-
-    public static INotificationService Create() => DispatchProxy.Create<INotificationService, NoticeRecorder>();
-
-    public static ConcurrentQueue<string> Of(INotificationService notices) => ((NoticeRecorder)(object)notices).Calls;
-
-    protected override object? Invoke(MethodInfo? targetMethod, object?[]? args)
-    {
-        Calls.Enqueue(targetMethod!.Name);
-        return null;
-    }
 }

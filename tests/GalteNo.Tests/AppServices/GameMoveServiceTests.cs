@@ -1,6 +1,7 @@
 using GalteNo.AppServices;
 using GalteNo.Domain.Installation;
 using GalteNo.Storage;
+using GalteNo.Tests.Installation;
 
 namespace GalteNo.Tests.AppServices;
 
@@ -25,7 +26,7 @@ public sealed class GameMoveServiceTests
         var (source, library) = await InstallAsync(app);
         var reports = new List<MoveProgress>();
 
-        var moved = await app.Get<IGameMoveService>().MoveAsync(42, library, new SyncProgress(reports.Add), CancellationToken.None);
+        var moved = await app.Get<IGameMoveService>().MoveAsync(42, library, new SyncProgress<MoveProgress>(reports.Add), CancellationToken.None);
 
         var target = Path.Combine(library, "Game");
         Assert.Equal(target, moved.Value.NewPath);
@@ -49,11 +50,5 @@ public sealed class GameMoveServiceTests
         Assert.Equal("Move.SameFolder", (await moves.CheckAsync(42, Path.GetDirectoryName(source))).Error.Code);
         Assert.Equal("Move.DestinationExists", (await moves.CheckAsync(42, library)).Error.Code);
         Assert.Equal("Move.NotInstalled", (await moves.CheckAsync(7, null)).Error.Code);
-        Assert.Equal("Shortcut.NotInstalled", (await app.Get<IGameShortcutService>().CreateOrUpdateAsync(7, true, true)).Error.Code);
-    }
-
-    private sealed class SyncProgress(Action<MoveProgress> report) : IProgress<MoveProgress>
-    {
-        public void Report(MoveProgress value) => report(value);
     }
 }

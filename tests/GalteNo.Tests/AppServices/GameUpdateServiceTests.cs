@@ -21,7 +21,7 @@ public sealed class GameUpdateServiceTests
 
         Assert.Equal(1, await updates.RefreshAsync([42]));
         Assert.Equal("Game [v1.2]", (await updates.GetCachedLatestAsync([42]))[42]);
-        Assert.Contains(nameof(INotificationService.ShowGameUpdateAvailable), NoticeRecorder.Of(app.Notices));
+        Assert.Contains(app.Get<INotificationCenter>().Items, n => n.ExternalId == "update:42:Game [v1.2]");
 
         app.Site = _ => AppHost.Reply(200, Detail("Game [v1.3]"));
         Assert.Equal(0, await updates.RefreshAsync([42]));

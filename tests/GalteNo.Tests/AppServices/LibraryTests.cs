@@ -1,4 +1,5 @@
 using GalteNo.AppServices;
+using GalteNo.AppServices.Messages;
 
 namespace GalteNo.Tests.AppServices;
 
@@ -11,11 +12,13 @@ public sealed class LibraryTests
         await using var app = await AppHost.StartAsync();
         await app.SignInAsync();
         app.Site = request => AppHost.Reply(200, request.Method == HttpMethod.Get ? "[]" : "{}");
+        var announced = new List<FavoriteChangedMessage>();
+        app.Get<IAppMessenger>().Subscribe<FavoriteChangedMessage>(announced, announced.Add);
 
         Assert.True(await app.Get<IFavoritesService>().ToggleFavoriteAsync(42));
 
         Assert.True(await app.Get<IFavoritesService>().IsFavoriteAsync(42));
-        Assert.Contains(app.Messenger.Published, m => m is GalteNo.AppServices.Messages.FavoriteChangedMessage { ContentId: 42, IsFavorite: true });
+        Assert.Contains(announced, m => m is { ContentId: 42, IsFavorite: true });
         await AppHost.WaitUntilAsync(() => app.Requests.Any(r => r.Line == "PUT api/library/42/favorite"));
         var put = app.Requests.First(r => r.Line == "PUT api/library/42/favorite");
         Assert.Contains(AppHost.Token(DateTime.UtcNow).Split('.')[0], put.Cookie);

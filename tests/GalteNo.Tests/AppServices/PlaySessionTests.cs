@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using GalteNo.AppServices;
 using GalteNo.AppServices.Messages;
 using GalteNo.Domain.Installation;
@@ -20,11 +21,13 @@ public sealed class PlaySessionTests
         await app.Get<IInstalledGameRepository>().UpsertAsync(new InstalledGame(42, "Game", folder, script, folder, "1.0", "Main", DateTime.UtcNow));
         var sessions = app.Get<IPlaySessionService>();
         await sessions.InitializeAsync();
+        var changes = new ConcurrentQueue<PlaySessionChangedMessage>();
+        app.Get<IAppMessenger>().Subscribe<PlaySessionChangedMessage>(changes, changes.Enqueue);
 
         var play = await app.Get<ILibraryService>().PlayAsync(42);
         var runningWhilePlaying = sessions.GetRunningContentIds().Contains(42);
         app.Clock.Offset = TimeSpan.FromSeconds(40);
-        await AppHost.WaitUntilAsync(() => app.Messenger.Published.OfType<PlaySessionChangedMessage>().Any(m => !m.IsRunning));
+        await AppHost.WaitUntilAsync(() => changes.Any(m => !m.IsRunning));
 
         Assert.True(play.IsSuccess);
         Assert.True(runningWhilePlaying);

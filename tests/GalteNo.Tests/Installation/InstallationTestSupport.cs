@@ -33,6 +33,12 @@ internal sealed class TempFolder : IDisposable
     public void Dispose() => Directory.Delete(Path, recursive: true);
 }
 
+/// <summary>Reports on the calling thread, unlike Progress&lt;T&gt;.</summary>
+internal sealed class SyncProgress<T>(Action<T> report) : IProgress<T>
+{
+    public void Report(T value) => report(value);
+}
+
 internal static class CraftedFiles
 {
     /// <summary>

@@ -33,7 +33,7 @@ public sealed class PayloadTests : IDisposable
         using (var payload = new Payload(zip, manifest))
         {
             Assert.Equal(new PayloadManifest("1.4.2", 3, "GalteNo.exe"), payload.Manifest);
-            payload.ExtractTo(target, new SyncProgress(p => reports.Add(p.Item1)), CancellationToken.None);
+            payload.ExtractTo(target, new SyncProgress<Tuple<double, string>>(p => reports.Add(p.Item1)), CancellationToken.None);
         }
 
         Assert.Equal(3072, new FileInfo(Path.Combine(target, "GalteNo.exe")).Length);
@@ -50,10 +50,4 @@ public sealed class PayloadTests : IDisposable
     }
 
     public void Dispose() => _folder.Dispose();
-}
-
-/// <summary>Reports on the calling thread, unlike Progress&lt;T&gt;.</summary>
-internal sealed class SyncProgress(Action<Tuple<double, string>> report) : IProgress<Tuple<double, string>>
-{
-    public void Report(Tuple<double, string> value) => report(value);
 }

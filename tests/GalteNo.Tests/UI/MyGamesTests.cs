@@ -17,10 +17,10 @@ public sealed class MyGamesTests
         var navigation = new NavigationService(null!);
         var launch = new GameLaunchActions(app.Get<ILibraryService>(), app.Get<ITranslationSessionService>(),
             new TranslationGuidanceDialogService(app.Get<ITranslationSettingsService>()),
-            app.Get<IGameTranslationProfileService>(), app.Notices, app.Get<ITranslatorFeature>());
+            app.Get<IGameTranslationProfileService>(), app.Get<INotificationService>(), app.Get<ITranslatorFeature>());
         var management = new GameManagementActions(app.Get<IUninstallService>(), new UninstallConfirmationDialogService(),
-            app.Notices, app.Get<IGameShortcutService>(), app.Get<IShortcutPreferenceService>());
-        return new MyGamesViewModel(app.Get<ILibraryService>(), navigation, app.Messenger, app.Get<IGameLauncher>(), app.Notices,
+            app.Get<INotificationService>(), app.Get<IGameShortcutService>(), app.Get<IShortcutPreferenceService>());
+        return new MyGamesViewModel(app.Get<ILibraryService>(), navigation, app.Get<IAppMessenger>(), app.Get<IGameLauncher>(), app.Get<INotificationService>(),
             app.Get<IGameLifecycleService>(), app.Get<ITranslationSessionService>(), launch, app.Get<ITranslatorFeature>(),
             app.Get<IPlaySessionService>(), app.Get<IDownloadManagerService>(), app.Get<IInstalledGameStateChecker>(),
             app.Get<IFavoritesService>(), app.Get<IMyGamesPreferencesService>(), management, null!, app.Get<IInstallHealthService>(),
