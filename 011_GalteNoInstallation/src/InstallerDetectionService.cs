@@ -88,6 +88,6 @@ internal sealed class InstallerDetectionService : IInstallerDetectionService
 
     private static string? NullIfEmpty(string? value) => string.IsNullOrWhiteSpace(value) ? null : value;
 
-    private static Result<InstallerCandidate> NotFound() =>
-        Result.Failure<InstallerCandidate>(new Error("Installation.NoInstallerFound", "فایل نصب پیدا نشد."));
+    /// <summary>No installer is a success with no candidate: the caller then tries the disc images beside it.</summary>
+    private static Result<InstallerCandidate> NotFound() => Result.Success<InstallerCandidate>(null!);
 }

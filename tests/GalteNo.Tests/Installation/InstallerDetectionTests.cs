@@ -32,13 +32,14 @@ public sealed class InstallerDetectionTests : IDisposable
     [Theory]
     [InlineData("game.exe|readme.txt")]
     [InlineData("vc_redist.x64.exe|Redist/DXSETUP.exe|data.bin")]
-    public async Task Folder_without_an_installer_is_reported(string layout)
+    public async Task Folder_without_an_installer_gives_no_candidate(string layout)
     {
         Lay(layout);
 
         var result = await _services.GetRequiredService<IInstallerDetectionService>().DetectAsync(_folder.Path);
 
-        Assert.Equal("Installation.NoInstallerFound", result.Error.Code);
+        Assert.True(result.IsSuccess);
+        Assert.Null(result.Value);
     }
 
     [Fact]
