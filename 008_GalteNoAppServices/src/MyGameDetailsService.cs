@@ -73,6 +73,7 @@ internal sealed class MyGameDetailsService : IMyGameDetailsService
 	private readonly IGameLifecycleService _lifecycle;
 	private readonly IContentDetailCacheRepository? _detailCache;
 	private readonly IContentDetailService? _detailService;
+	private readonly IDownloadManagerService _downloads;
 
 	public MyGameDetailsService(
 		ILibraryService library,
@@ -82,7 +83,8 @@ internal sealed class MyGameDetailsService : IMyGameDetailsService
 		IInstalledGameStateChecker stateChecker,
 		IGameLifecycleService lifecycle,
 		IContentDetailCacheRepository? detailCache,
-		IContentDetailService? detailService)
+		IContentDetailService? detailService,
+		IDownloadManagerService downloads)
 	{
 		_library = library;
 		_cache = cache;
@@ -92,6 +94,7 @@ internal sealed class MyGameDetailsService : IMyGameDetailsService
 		_lifecycle = lifecycle;
 		_detailCache = detailCache;
 		_detailService = detailService;
+		_downloads = downloads;
 	}
 
 	/// <summary>
@@ -135,7 +138,8 @@ internal sealed class MyGameDetailsService : IMyGameDetailsService
 		GameFacts facts = new(contentId, title, running, installed is not null, executableMissing, installing,
 			ReadyToInstall: item.ReadyForManualInstallOperationId is not null,
 			IsDownloaded: item.CompletedPartsCount > 0,
-			IsDownloading: false,
+			IsDownloading: (await _downloads.GetAllAsync(cancellationToken).ConfigureAwait(false))
+				.Any(t => t.ContentId == contentId && t.Status is "Active" or "Queued"),
 			item.IsFavorite, item.TotalSizeBytes, item.LastDownloadedAtUtc, lastPlayed, playtime.TotalSeconds,
 			IsExternal: installed?.IsExternal ?? false);
 

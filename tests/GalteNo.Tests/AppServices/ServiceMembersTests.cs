@@ -47,6 +47,16 @@ public sealed class ServiceMembersTests
     }
 
     [Fact]
+    public async Task A_queued_download_reads_as_downloading_in_the_games_details()
+    {
+        await using var app = await AppHost.StartAsync();
+        await app.Get<IDownloadTaskRepository>().AddAsync(new DownloadTaskInfo(Guid.NewGuid(), 42, "Game", "Game [v1]", "Part 1", 1,
+            "https://example.invalid/Game.zip", app.Folder, "Game.zip", null, "Queued", DateTime.UtcNow));
+
+        Assert.Equal(GameBadge.Downloading, (await app.Get<IMyGameDetailsService>().GetAsync(42))!.Badge);
+    }
+
+    [Fact]
     public async Task My_games_view_choices_are_kept_for_the_next_start()
     {
         await using var app = await AppHost.StartAsync();
