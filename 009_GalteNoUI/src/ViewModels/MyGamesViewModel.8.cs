@@ -239,7 +239,7 @@ public sealed partial class MyGamesViewModel : ObservableObject
     [RelayCommand]
     private void ToggleSortExpanded() => IsSortExpanded = !IsSortExpanded;
 
-    public MyGamesViewModel(ILibraryService libraryService, INavigationService navigationService, IAppMessenger messenger, IGameLauncher gameLauncher, INotificationService notificationService, IGameLifecycleService gameLifecycleService, ITranslationSessionService translationSessionService, IGameLaunchActions launch, ITranslatorFeature translatorFeature, IPlaySessionService playSessions, IDownloadManagerService downloadManager, IInstalledGameStateChecker stateChecker, IFavoritesService favorites, IMyGamesPreferencesService config, IGameManagementActions management, IExternalGameDialogService externalGames, IInstallHealthService health, IMyGamesStateService stateService, IGameUpdateService updates, ILibraryFoldersService libraries, IGameMoveService move, IGameLocationDialogService locationDialogs, IInstallCheckDialogService installCheck, DownloadsViewModel downloadsViewModel, ISiteLibraryService siteLibrary, IDashboardService dashboard)
+    public MyGamesViewModel(ILibraryService libraryService, INavigationService navigationService, IAppMessenger messenger, IGameLauncher gameLauncher, INotificationService notificationService, IGameLifecycleService gameLifecycleService, ITranslationSessionService translationSessionService, IGameLaunchActions launch, ITranslatorFeature translatorFeature, IPlaySessionService playSessions, IDownloadManagerService downloadManager, IInstalledGameStateChecker stateChecker, IFavoritesService favorites, IMyGamesPreferencesService config, IGameManagementActions management, IExternalGameDialogService externalGames, IInstallHealthService health, IMyGamesStateService stateService, IGameUpdateService updates, ILibraryFoldersService libraries, IGameMoveService move, IGameLocationDialogService locationDialogs, IInstallCheckDialogService installCheck, DownloadsViewModel downloadsViewModel, ISiteLibraryService siteLibrary, IDashboardService dashboard, ICollectionsSyncService collections)
     {
         _siteLibrary = siteLibrary;
         _dashboard = dashboard;
@@ -280,6 +280,7 @@ public sealed partial class MyGamesViewModel : ObservableObject
         // Site library changes can be raised off the UI thread, so the reload is marshalled to the
         // dispatcher; with no running application it is skipped.
         _siteLibrary.Changed += (_, _) => _ = Application.Current?.Dispatcher.InvokeAsync(InitializeAsync);
+        collections.Pulled += (_, _) => _ = Application.Current?.Dispatcher.InvokeAsync(InitializeAsync);
         _gameLauncher.ProcessExited += (_, args) => OnGameProcessExited(args.ContentId);
     }
 

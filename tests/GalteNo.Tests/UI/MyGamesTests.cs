@@ -25,7 +25,7 @@ public sealed class MyGamesTests
             app.Get<IPlaySessionService>(), app.Get<IDownloadManagerService>(), app.Get<IInstalledGameStateChecker>(),
             app.Get<IFavoritesService>(), app.Get<IMyGamesPreferencesService>(), management, null!, app.Get<IInstallHealthService>(),
             app.Get<IMyGamesStateService>(), app.Get<IGameUpdateService>(), app.Get<ILibraryFoldersService>(), app.Get<IGameMoveService>(),
-            null!, null!, null!, app.Get<ISiteLibraryService>(), app.Get<IDashboardService>());
+            null!, null!, null!, app.Get<ISiteLibraryService>(), app.Get<IDashboardService>(), app.Get<ICollectionsSyncService>());
     }
 
     private static async Task InstallAsync(AppHost app, int id, string title, int daysAgo)
