@@ -530,7 +530,7 @@ internal sealed class DashboardService(
                 OriginalTitle: string.IsNullOrWhiteSpace(detailed?.Title) ? game?.ContentTitle : detailed.Title,
                 PersianName: string.IsNullOrWhiteSpace(detailed?.PersianTitle) ? null : detailed.PersianTitle,
                 ReleaseYear: detailed?.ReleaseYear,
-                AddedAtUtc: game?.InstalledAtUtc);
+                AddedAtUtc: game?.InstalledAtUtc ?? CompletedDownloads.Where(t => t.ContentId == contentId).Max(t => (DateTime?)t.CreatedAtUtc));
         }
     }
 }
