@@ -78,7 +78,7 @@ internal sealed class GameMoveService(
                 }
 
                 if (new FileInfo(target).Length != file.Length)
-                    throw new IOException("Copy is incomplete: " + file.FullName);
+                    throw new IOException("فایل ناقص کپی شد: " + file.FullName);
             }
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or OperationCanceledException)
