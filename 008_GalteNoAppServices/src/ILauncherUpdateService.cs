@@ -76,6 +76,6 @@ public interface ILauncherUpdateService
     /// </summary>
     Task DownloadAsync(CancellationToken cancellationToken = default);
 
-    /// <summary>Runs the installer.</summary>
-    string StartInstall();
+    /// <summary>Runs the installer; null once it started, else why it could not.</summary>
+    string? StartInstall();
 }

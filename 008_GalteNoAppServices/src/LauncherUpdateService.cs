@@ -227,7 +227,7 @@ internal sealed class LauncherUpdateService : ILauncherUpdateService
     /// process to exit, swaps the program folder and starts the launcher again. Returns why it
     /// could not start, or null.
     /// </summary>
-    public string StartInstall()
+    public string? StartInstall()
     {
         if (Status != LauncherUpdateStatus.Ready || _staged is null)
             return "هنوز به‌روزرسانی‌ای آماده‌ی نصب نیست.";
@@ -247,7 +247,7 @@ internal sealed class LauncherUpdateService : ILauncherUpdateService
             foreach (var argument in new[] { "/apply", _staged, "/target", folder, "/wait", Environment.ProcessId.ToString(CultureInfo.InvariantCulture) })
                 start.ArgumentList.Add(argument);
             using var process = Process.Start(start);
-            return process is null ? "اجرای برنامه‌ی نصب ممکن نشد." : null!;
+            return process is null ? "اجرای برنامه‌ی نصب ممکن نشد." : null;
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or System.ComponentModel.Win32Exception)
         {
