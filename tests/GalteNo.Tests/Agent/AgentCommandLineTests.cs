@@ -102,7 +102,7 @@ public sealed class AgentCommandLineTests : IDisposable
         Assert.Contains("OCR engine     : NO", output);
     }
 
-    private static (int Exit, string Output) Run(params string[] args)
+    internal static (int Exit, string Output) Run(params string[] args)
     {
         var main = typeof(AgentOptions).Assembly.GetType("GalteNo.TranslationAgent.Program")!
             .GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static)!;

@@ -3,8 +3,9 @@ using GalteNo.Tests.Installation;
 
 namespace GalteNo.Tests.Installer;
 
-/// <summary>Mode and options from the switches and from the exe's own name. One class, because
-/// the exe name is process-wide.</summary>
+/// <summary>Mode and options from the switches and from the exe's own name. One class, and one
+/// collection with the setup engine's test, because the exe name is process-wide.</summary>
+[Collection(nameof(SystemIntegration))]
 public sealed class SetupOptionsTests
 {
     private static SetupOptions As(string exeName, params string[] args)
