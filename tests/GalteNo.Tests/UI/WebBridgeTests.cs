@@ -41,10 +41,10 @@ public sealed class WebBridgeTests
         };
         var center = app.Get<INotificationCenter>();
         var page = new WebShellViewModel(app.Get<IConfiguration>(), app.Get<IContentDetailService>(), app.Get<IDownloadOrchestrator>(),
-            new NotificationService(center), app.Get<IHardwareDetectionService>(), app.Get<IHardwareBenchmarkMatcher>(),
+            app.Get<INotificationService>(), app.Get<IHardwareDetectionService>(), app.Get<IHardwareBenchmarkMatcher>(),
             new ConfirmIn(Path.Combine(app.Folder, "dl")), app.Get<ISettingsService>(), app.Get<IDiskSpaceService>(),
             app.Get<IConnectivityService>(), new NavigationService(null!), app.Get<IAccountSessionService>(), app.Get<IEntitledDownloadService>(),
-            null!, app.Get<IAppearanceService>(), app.Get<IGameWebStateService>(), null!, new AppMessenger(),
+            null!, app.Get<IAppearanceService>(), app.Get<IGameWebStateService>(), null!, app.Get<IAppMessenger>(),
             app.Get<IShortcutPreferenceService>(), app.Get<IDownloadFoldersService>(),
             new HardwareComparisonFactory(app.Get<IHardwareDetectionService>(), app.Get<IHardwareBenchmarkMatcher>(), app.Get<IDiskSpaceService>()));
 
