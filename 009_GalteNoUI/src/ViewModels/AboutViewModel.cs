@@ -156,7 +156,7 @@ public sealed partial class AboutViewModel : ObservableObject, IDisposable
     /// </summary>
     public bool CanCheck => _updates.Status is not (LauncherUpdateStatus.Checking or LauncherUpdateStatus.Downloading or LauncherUpdateStatus.Ready);
     /// <summary>
-    /// The "or" joins the two status patterns, so Error allows a retry only when an update is
+    /// The "or" joins the two status patterns, so Failed allows a retry only when an update is
     /// actually known.
     /// </summary>
     public bool CanDownload => HasUpdate && _updates.Status is LauncherUpdateStatus.Available or LauncherUpdateStatus.Failed;

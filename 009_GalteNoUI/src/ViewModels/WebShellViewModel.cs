@@ -250,7 +250,7 @@ public sealed partial class WebShellViewModel : ObservableObject
         if (next == ShellState.Offline)
         {
             // Only the Offline outcome is reported to the connectivity service; it returns before
-            // the Active bookkeeping runs.
+            // the Online bookkeeping runs.
             _connectivity.ReportNavigationFailure();
             return;
         }
@@ -369,7 +369,7 @@ public sealed partial class WebShellViewModel : ObservableObject
             return false;
         }
 
-        // Without a page shown yet, the state stays Loading rather than Active, so the content
+        // Without a page shown yet, the state stays Loading rather than Online, so the content
         // area is not treated as showing a live site.
         State = _hasLoadedPage ? ShellState.Online : ShellState.Loading;
         // Navigation to the native screen is queued on the dispatcher instead of run inside the
@@ -388,7 +388,7 @@ public sealed partial class WebShellViewModel : ObservableObject
             return false;
         }
 
-        // Same rule as the library intercept: Active only once a page has been shown.
+        // Same rule as the library intercept: Online only once a page has been shown.
         State = _hasLoadedPage ? ShellState.Online : ShellState.Loading;
         var dispatcher = System.Windows.Application.Current?.Dispatcher;
         // The sign-in is started through the dispatcher so the navigation event finishes first.

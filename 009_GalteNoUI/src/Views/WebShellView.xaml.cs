@@ -38,6 +38,7 @@ public partial class WebShellView : UserControl
             _subscribed.SessionCookieRequested -= OnSessionCookieRequested;
             _subscribed.ThemeModeChanged -= OnThemeModeChanged;
             _subscribed.WebMessageRequested -= OnWebMessageRequested;
+            _subscribed.PropertyChanged -= OnViewModelPropertyChanged;
         }
         _subscribed = e.NewValue as WebShellViewModel;
         if (_subscribed != null)
@@ -47,6 +48,16 @@ public partial class WebShellView : UserControl
             _subscribed.SessionCookieRequested += OnSessionCookieRequested;
             _subscribed.ThemeModeChanged += OnThemeModeChanged;
             _subscribed.WebMessageRequested += OnWebMessageRequested;
+            _subscribed.PropertyChanged += OnViewModelPropertyChanged;
+        }
+    }
+
+    // Each new address the view model asks for is loaded; a repeat of the same one comes through NavigateRequested.
+    private void OnViewModelPropertyChanged(object? sender, PropertyChangedEventArgs e)
+    {
+        if (e.PropertyName == nameof(WebShellViewModel.CurrentUrl) && sender is WebShellViewModel shell)
+        {
+            OnNavigateRequested(sender, shell.CurrentUrl);
         }
     }
 
@@ -132,6 +143,7 @@ public partial class WebShellView : UserControl
     private async void OnLoadedAsync(object sender, RoutedEventArgs e)
     {
         var shell = DataContext as WebShellViewModel;
+        var starting = WebView.CoreWebView2 == null;
         try
         {
             WebView.CreationProperties ??= new Microsoft.Web.WebView2.Wpf.CoreWebView2CreationProperties { UserDataFolder = WebViewPaths.UserDataFolder };
@@ -153,8 +165,8 @@ public partial class WebShellView : UserControl
         ApplyColorScheme();
         try
         {
-            // Runs on every new document: on pages that carry the launcher's context cookie the native scrollbar is
-            // hidden and a slim bar is drawn instead; a page without the cookie keeps the native bar.
+            // Runs on every new document: on the launcher's pages (its context cookie or ?launcher=1) the native scrollbar
+            // is hidden, and a slim bar is drawn instead once the cookie is there; other pages keep the native bar.
             await core.AddScriptToExecuteOnDocumentCreatedAsync(WebScrollbarScript.Source);
             // On the launcher's pages (those carrying its context cookie) the site's theme attribute follows the web
             // view's scheme, which follows the launcher.
@@ -205,6 +217,11 @@ public partial class WebShellView : UserControl
         core.ProcessFailed += OnProcessFailed;
         core.WebResourceResponseReceived -= OnWebResourceResponseReceived;
         core.WebResourceResponseReceived += OnWebResourceResponseReceived;
+        if (starting && shell != null)
+        {
+            // The page the view model holds (the start page, or one asked for before the web view was ready) loads first.
+            core.Navigate(shell.CurrentUrl);
+        }
     }
 
     private string? _lastNavigationUri;
@@ -264,7 +281,7 @@ public partial class WebShellView : UserControl
         {
             await core.ExecuteScriptAsync(
                 // The slim bar once the launcher's page is known from its cookie; a page that never carries the
-                // cookie shows no slim bar and keeps the native one.
+                // cookie shows no slim bar, and keeps the native one unless its address has ?launcher=1.
                 WebScrollbarScript.Source
             );
             // On the runtime's page, which carries the launcher's context cookie, the site's theme follows the
