@@ -16,6 +16,8 @@ public enum ControlAppearance { Primary, Secondary, Danger }
 
 public enum WindowBackdropType { None, Mica }
 
+public enum ElementPlacement { Left, Right }
+
 /// <summary>The launcher's main window base: a plain WPF window.</summary>
 public class FluentWindow : Window
 {
@@ -32,6 +34,10 @@ public class Button : System.Windows.Controls.Button
         nameof(Icon), typeof(IconElement), typeof(Button),
         new PropertyMetadata(null, (d, e) => ((Button)d).OnIconChanged((IconElement?)e.OldValue)));
 
+    // The side of the content the icon is meant for; the stand-in shows an icon only on a button without content.
+    public static readonly DependencyProperty IconPlacementProperty = DependencyProperty.Register(
+        nameof(IconPlacement), typeof(ElementPlacement), typeof(Button), new PropertyMetadata(ElementPlacement.Left));
+
     public ControlAppearance Appearance
     {
         get => (ControlAppearance)GetValue(AppearanceProperty);
@@ -42,6 +48,12 @@ public class Button : System.Windows.Controls.Button
     {
         get => (IconElement?)GetValue(IconProperty);
         set => SetValue(IconProperty, value);
+    }
+
+    public ElementPlacement IconPlacement
+    {
+        get => (ElementPlacement)GetValue(IconPlacementProperty);
+        set => SetValue(IconPlacementProperty, value);
     }
 
     // An icon shows as the content when the button has none of its own.

@@ -60,6 +60,13 @@ namespace GalteNo.UI.Views.Modal
             typeof(ModalWindow),
             new PropertyMetadata(string.Empty));
 
+        /// <summary>A dialog's own header, shown in place of the icon and title row when set.</summary>
+        public static readonly DependencyProperty HeaderProperty = DependencyProperty.Register(
+            nameof(Header),
+            typeof(object),
+            typeof(ModalWindow),
+            new PropertyMetadata(null));
+
         public static readonly DependencyProperty FooterProperty = DependencyProperty.Register(
             nameof(Footer),
             typeof(object),
@@ -172,6 +179,12 @@ namespace GalteNo.UI.Views.Modal
         {
             get => (string)GetValue(HeaderSubtitleProperty);
             set => SetValue(HeaderSubtitleProperty, value);
+        }
+
+        public object? Header
+        {
+            get => GetValue(HeaderProperty);
+            set => SetValue(HeaderProperty, value);
         }
 
         public object? Footer
