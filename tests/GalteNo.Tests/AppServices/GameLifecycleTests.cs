@@ -5,18 +5,42 @@ using GalteNo.Storage;
 
 namespace GalteNo.Tests.AppServices;
 
+/// <summary>Installing from a finished download: a one-part zip holding one file, on the real services.</summary>
 [Collection(Storage.StorageCollection.Name)]
 public sealed class GameLifecycleTests
 {
+    private static async Task<(IGameLifecycleService Lifecycle, string Box)> DownloadedAsync(AppHost app, string entry)
+    {
+        var box = Directory.CreateDirectory(Path.Combine(app.Folder, "dl", "Game", "Main")).FullName;
+        using (var archive = ZipFile.Open(Path.Combine(box, "game.zip"), ZipArchiveMode.Create))
+        using (var file = archive.CreateEntry(entry).Open())
+            file.Write([0x4D, 0x5A]);
+        await app.Get<IDownloadTaskRepository>().AddAsync(new DownloadTaskInfo(Guid.NewGuid(), 42, "Game", "Main", "p1", 0,
+            "http://dl/game.zip", box, "game.zip", null, "Complete", DateTime.UtcNow));
+        return (app.Get<IGameLifecycleService>(), box);
+    }
+
+    [Fact]
+    public async Task A_finished_download_is_checked_extracted_and_its_setup_left_for_a_manual_run()
+    {
+        await using var app = await AppHost.StartAsync();
+        var (lifecycle, box) = await DownloadedAsync(app, "Game/setup.exe");
+
+        Assert.True((await lifecycle.InstallFromDownloadAsync(42, Path.Combine(app.Folder, "games"))).IsSuccess);
+
+        // A plain setup.exe is not run by itself: the operation waits for the user to run it.
+        await AppHost.WaitUntilAsync(() => lifecycle.GetOperationsAsync().Result.Single().State == "ManualInstallationPending");
+        var operation = (await lifecycle.GetOperationsAsync()).Single();
+        Assert.Equal(("GenericExe", "Installer.UnknownFramework"), (operation.InstallerFrameworkType, operation.ErrorCode));
+        Assert.Equal(Path.Combine(box, "Extracted", "Game", "setup.exe"), operation.InstallerPath);
+        Assert.True(File.Exists(operation.InstallerPath));
+    }
+
     [Fact]
     public async Task An_archive_holding_only_a_disc_image_goes_on_to_mount_it()
     {
         await using var app = await AppHost.StartAsync();
-        using (var zip = ZipFile.Open(Path.Combine(app.Folder, "Game.zip"), ZipArchiveMode.Create))
-            zip.CreateEntry("Game/game.iso").Open().Dispose();
-        await app.Get<IDownloadTaskRepository>().AddAsync(new DownloadTaskInfo(Guid.NewGuid(), 42, "Game", "Game [v1]", "Part 1", 1,
-            "https://example.invalid/Game.zip", app.Folder, "Game.zip", null, "Complete", DateTime.UtcNow));
-        var lifecycle = app.Get<IGameLifecycleService>();
+        var (lifecycle, _) = await DownloadedAsync(app, "Game/game.iso");
 
         Assert.True((await lifecycle.InstallFromDownloadAsync(42)).IsSuccess);
 
