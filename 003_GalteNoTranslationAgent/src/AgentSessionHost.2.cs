@@ -374,6 +374,7 @@ internal sealed class AgentSessionHost : IAsyncDisposable
         {
             var ownerHandle = EnsurePickerOwner();
 
+            _hotkeys?.Dispose();
             _hotkeys = GlobalHotkeys.Register(ownerHandle, _bindings);
             _hotkeys.Pressed += (_, action) => OnHotkey(action);
 
