@@ -375,7 +375,15 @@ public sealed class GameWindowCaptureService : IAsyncDisposable
                     region = _region;
                 }
 
-                copied = CopyFrame(frame, region, areas);
+                try
+                {
+                    copied = CopyFrame(frame, region, areas);
+                }
+                catch
+                {
+                    _ocrGate.Release();
+                    throw;
+                }
             }
         }
 
@@ -385,7 +393,7 @@ public sealed class GameWindowCaptureService : IAsyncDisposable
         {
             try
             {
-                Recognize(copied.Value);
+                Recognize(copied);
             }
             finally
             {
@@ -488,9 +496,18 @@ public sealed class GameWindowCaptureService : IAsyncDisposable
         }
 
         var texture = D3D11Interop.GetUnderlyingTexture(frame.Surface);
+        var lockTaken = false;
 
         try
         {
+            // The device and staging texture are used under the state lock, so teardown cannot
+            // release them mid copy.
+            Monitor.Enter(_stateLock, ref lockTaken);
+            if (_framePool is null)
+            {
+                return Results.Result.Failure<CapturedFrame>(CaptureErrors.SetupFailed);
+            }
+
             var (textureWidth, textureHeight) = D3D11Interop.GetTextureSize(texture);
             if (textureWidth <= 0 || textureHeight <= 0)
             {
@@ -548,6 +565,8 @@ public sealed class GameWindowCaptureService : IAsyncDisposable
         }
         finally
         {
+            if (lockTaken) { Monitor.Exit(_stateLock); }
+
             // GetUnderlyingTexture hands back a reference that this method owns and releases here
             // on every path.
             D3D11Interop.SafeRelease(texture);
