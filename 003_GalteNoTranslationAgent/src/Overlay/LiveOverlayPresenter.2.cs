@@ -94,6 +94,8 @@ internal sealed class LiveOverlayPresenter : IDisposable
     private readonly string _fromLanguage;
     private readonly string _toLanguage;
     private long _drawnSequence;
+    /// <summary>Keeps a claim and its dispatcher post together, so posts queue in claim order.</summary>
+    private readonly object _drawGate = new();
     private long _draws;
     private long _staleDraws;
     private bool _disposed;
@@ -307,8 +309,11 @@ internal sealed class LiveOverlayPresenter : IDisposable
                 // Claiming raises the drawn sequence to this clear's number. Any older translation
                 // still in flight then fails its own claim in Draw and leaves the cleared box
                 // alone. The clear happens whatever the claim returns.
-                TryClaim(Interlocked.Increment(ref _renderSequence));
-                Marshal(() => _overlay.SetText(null));
+                lock (_drawGate)
+                {
+                    TryClaim(Interlocked.Increment(ref _renderSequence));
+                    Marshal(() => _overlay.SetText(null));
+                }
                 return;
             case RecognitionVerdict.Updated:
                 Render(result, filtered);
@@ -494,16 +499,19 @@ internal sealed class LiveOverlayPresenter : IDisposable
     {
         // Disposal is checked first, so a late draw after shutdown neither claims nor counts as
         // stale.
-        if (_disposed || !TryClaim(sequence)) return;
-        Interlocked.Increment(ref _draws);
-
-        if (filtered.Blocks.Count > 0)
+        lock (_drawGate)
         {
-            ShowBlocks(result, filtered.Blocks, perBlock);
-            return;
-        }
+            if (_disposed || !TryClaim(sequence)) return;
+            Interlocked.Increment(ref _draws);
 
-        Marshal(() => _overlay.SetText(single));
+            if (filtered.Blocks.Count > 0)
+            {
+                ShowBlocks(result, filtered.Blocks, perBlock);
+                return;
+            }
+
+            Marshal(() => _overlay.SetText(single));
+        }
     }
 
     /// <summary>
