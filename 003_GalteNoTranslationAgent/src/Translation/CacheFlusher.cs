@@ -56,7 +56,10 @@ internal sealed class CacheFlusher : IAsyncDisposable
             // The first flush happens only after one full interval; with the default that is 60 s
             // after Start.
             while (await timer.WaitForNextTickAsync(_stop.Token).ConfigureAwait(false))
-                await FlushAsync(_stop.Token).ConfigureAwait(false);
+            {
+                try { await FlushAsync(_stop.Token).ConfigureAwait(false); }
+                catch (Exception ex) when (ex is not OperationCanceledException) { } // entries were restored; the next pulse retries
+            }
         }
         catch (OperationCanceledException) { } // stopping
     }
@@ -92,7 +95,7 @@ internal sealed class CacheFlusher : IAsyncDisposable
                     {
                         ok = await _send(batch, cancellationToken).ConfigureAwait(false);
                     }
-                    catch (OperationCanceledException)
+                    catch
                     {
                         // The whole take is restored, not only the unsent groups, so groups
                         // already handed over in this round become dirty again and are sent twice;
