@@ -37,7 +37,10 @@ internal sealed class GlossaryFlusher : IAsyncDisposable
         try
         {
             while (await timer.WaitForNextTickAsync(_stop.Token).ConfigureAwait(false))
-                await FlushAsync(_stop.Token).ConfigureAwait(false);
+            {
+                try { await FlushAsync(_stop.Token).ConfigureAwait(false); }
+                catch (Exception e) when (e is not OperationCanceledException) { } // rows requeued; tried again next pulse
+            }
         }
         catch (OperationCanceledException) { } // stopping
     }
@@ -59,7 +62,7 @@ internal sealed class GlossaryFlusher : IAsyncDisposable
                     e.Term, e.Translation, (int)e.Kind, e.UserEdited, e.Uses, e.UpdatedUtc, e.Reviewed)).ToList());
                 bool ok;
                 try { ok = await _send(batch, cancellationToken).ConfigureAwait(false); }
-                catch (OperationCanceledException) { _store.Requeue(taken); throw; }
+                catch (Exception) { _store.Requeue(taken); throw; }
                 // A refusal stops this flush; the requeued rows go out on a later pulse, every 30
                 // s.
                 if (!ok) { _store.Requeue(taken); return false; }
