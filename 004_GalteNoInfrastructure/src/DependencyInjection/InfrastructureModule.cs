@@ -13,11 +13,14 @@ public static class InfrastructureModule
     {
         services.Configure<LorvedexOptions>(configuration.GetSection("Lorvedex"));
 
-        // PostConfigure runs after every Configure, so PublisherId is always 2067, whatever the
-        // "Lorvedex" section or the override file holds.
+        // PostConfigure runs after every Configure, so PublisherId falls back to 2067 only when
+        // neither the "Lorvedex" section nor the override file sets it.
         services.PostConfigure<LorvedexOptions>(options =>
         {
-            options.PublisherId = 2067;
+            if (options.PublisherId == default)
+            {
+                options.PublisherId = 2067;
+            }
         });
 
         services.Configure<PublicApiOptions>(configuration.GetSection("PublicApi"));
