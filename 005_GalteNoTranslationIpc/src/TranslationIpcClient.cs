@@ -236,6 +236,7 @@ public sealed class TranslationIpcClient : IAsyncDisposable
         }
         catch (InvalidDataException)
         {
+            _pipe?.Dispose();
         }
         finally
         {
