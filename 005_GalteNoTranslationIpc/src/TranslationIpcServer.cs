@@ -58,6 +58,9 @@ public sealed class TranslationIpcServer : IAsyncDisposable
 
     public async Task RunAsync(CancellationToken cancellationToken = default)
     {
+        if (_pipe is not null)
+            await _pipe.DisposeAsync().ConfigureAwait(false);
+
         // Byte mode is used, so message framing relies entirely on IpcChannel.
         _pipe = new NamedPipeServerStream(
             TranslationIpcNames.PipeName,
