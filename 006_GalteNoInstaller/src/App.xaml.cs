@@ -110,6 +110,7 @@ namespace GalteNo.Installer
         {
             // Folder is /D when given, otherwise /target.
             string target = Options.Folder ?? throw new InvalidOperationException("Updater.exe needs /target <folder>.");
+            WaitForParent();
 
             if (Relaunch.FromTemp(Options, target))
             {
