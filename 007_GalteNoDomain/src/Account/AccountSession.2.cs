@@ -1,12 +1,5 @@
 namespace GalteNo.Domain.Account;
 
-public enum AccountState
-{
-    SignedOut = 0,
-    SignedIn = 1,
-    Expired = 2
-}
-
 public sealed record AccountSession(
     string Token,
     int UserId,
