@@ -127,7 +127,7 @@ public static partial class GlossaryExtractor
         for (var i = 0; i < matches.Count && found.Count < MaxPerText; i++)
         {
             var match = matches[i];
-            if (!IsCapitalised(match.Value) || Stop.Contains(match.Value)) continue;
+            if (!IsCapitalised(match.Value) || IsStop(match.Value)) continue;
 
             // A name is a run of capitalised words separated by single spaces; a connector followed by another
             // capital ("Palace of Justice") is part of it.
@@ -143,7 +143,7 @@ public static partial class GlossaryExtractor
                 // one.
                 if (gap != " ") break;
 
-                if (IsCapitalised(matches[next].Value) && !Stop.Contains(matches[next].Value))
+                if (IsCapitalised(matches[next].Value) && !IsStop(matches[next].Value))
                 {
                     last = next;
                     next++;
@@ -151,7 +151,7 @@ public static partial class GlossaryExtractor
                 else if (Connectors.Contains(matches[next].Value)
                          && next + 1 < matches.Count
                          && IsCapitalised(matches[next + 1].Value)
-                         && !Stop.Contains(matches[next + 1].Value)
+                         && !IsStop(matches[next + 1].Value)
                          && line[matches[next].Index + matches[next].Length] == ' ')
                 {
                     // The connector and the following capital are taken together; a trailing
@@ -203,6 +203,9 @@ public static partial class GlossaryExtractor
                 term = term[..^suffix.Length];
         return term;
     }
+
+    /// <summary>Whether the word is a stock word, reading a typographic apostrophe as a straight one.</summary>
+    private static bool IsStop(string word) => Stop.Contains(word.Replace('’', '\''));
 
     /// <summary>A capital followed, somewhere in the word, by a lower-case letter.</summary>
     private static bool IsCapitalised(string word)
