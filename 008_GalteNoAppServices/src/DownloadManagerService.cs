@@ -55,8 +55,14 @@ internal sealed partial class DownloadManagerService : IDownloadManagerService
 
         var gids = pollable.Select(t => t.Aria2Gid!).ToList();
         var batchResult = await _engine.GetStatusBatchAsync(gids, cancellationToken).ConfigureAwait(false);
-        // A failed batch leaves this map empty, so every pollable task falls into the Interrupted
-        // branch below.
+        if (batchResult.IsFailure)
+        {
+            // A failed batch shows every task from the repository as-is and writes nothing back,
+            // so no task is marked interrupted.
+            return all.Select(t => ToView(t, null)).ToList();
+        }
+
+        // Only gids present in a successful batch reach this map.
         var statusByGid = batchResult.IsSuccess
             ? batchResult.Value.ToDictionary(r => r.Gid)
             : new Dictionary<string, BatchStatusResult>();
