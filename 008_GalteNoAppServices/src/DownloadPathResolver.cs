@@ -18,8 +18,8 @@ internal static class DownloadPathResolver
         // Invalid file-name characters become "_", then the edges are trimmed, e.g. "Game: Part 1
         // " gives "Game_ Part 1".
         var cleaned = new string(value.Select(c => invalidChars.Contains(c) ? '_' : c).ToArray()).Trim();
-        // A title that is empty after cleaning becomes "_" so Path.Combine never gets an empty
-        // segment.
-        return string.IsNullOrWhiteSpace(cleaned) ? "_" : cleaned;
+        // A title that is empty or only dots after cleaning becomes "_" so Path.Combine never gets an
+        // empty or relative segment.
+        return string.IsNullOrWhiteSpace(cleaned) || cleaned.All(c => c == '.' || c == ' ') ? "_" : cleaned;
     }
 }
