@@ -50,6 +50,7 @@ internal sealed class GameLifecycleService : IGameLifecycleService, IDisposable
     /// FinalizeInstalledAsync. The entry is removed there, so the extra notice shows at most once.
     /// </summary>
     private readonly ConcurrentDictionary<Guid, int> _replacedShortcuts = new();
+    private readonly ConcurrentDictionary<Guid, CancellationTokenSource> _runCancellations = new();
 
     public GameLifecycleService(IAppMessenger messenger, IDownloadTaskRepository downloadTaskRepository,
         IContentDetailCacheRepository contentDetailCacheRepository, IInstallationOperationRepository operationRepository,
@@ -163,6 +164,10 @@ internal sealed class GameLifecycleService : IGameLifecycleService, IDisposable
             return Result.Failure(new Error("Installation.AlreadyInstalled", "این بازی از قبل نصب شده — قابل لغو نیست."));
         }
 
+        if (_runCancellations.TryRemove(operationId, out var run))
+        {
+            try { run.Cancel(); } catch (ObjectDisposedException) { }
+        }
         await _operationRepository.DeleteAsync(operationId, cancellationToken).ConfigureAwait(false);
         _logger.LogInformation("Installation operation {Id} ({ContentTitle} / {BoxTitle}) cancelled/dismissed by the user.",
             operation.Id, operation.ContentTitle, operation.BoxTitle);
@@ -459,10 +464,24 @@ internal sealed class GameLifecycleService : IGameLifecycleService, IDisposable
     }
 
     private Task RunOperationAsync(InstallationOperation operation, CancellationToken cancellationToken)
-        => RunGuardedAsync(operation, () => ExecutePipelineAsync(operation, cancellationToken), cancellationToken);
+        => RunCancellableAsync(operation, ct => ExecutePipelineAsync(operation, ct), cancellationToken);
 
     private Task RunFromExecutableDiscoveryAsync(InstallationOperation operation, CancellationToken cancellationToken)
-        => RunGuardedAsync(operation, () => ResumeFromExecutableDiscoveryAsync(operation, cancellationToken), cancellationToken);
+        => RunCancellableAsync(operation, ct => ResumeFromExecutableDiscoveryAsync(operation, ct), cancellationToken);
+
+    private async Task RunCancellableAsync(InstallationOperation operation, Func<CancellationToken, Task> work, CancellationToken cancellationToken)
+    {
+        using var cts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
+        _runCancellations[operation.Id] = cts;
+        try
+        {
+            await RunGuardedAsync(operation, () => work(cts.Token), cts.Token).ConfigureAwait(false);
+        }
+        finally
+        {
+            _runCancellations.TryRemove(new KeyValuePair<Guid, CancellationTokenSource>(operation.Id, cts));
+        }
+    }
 
     private async Task RunGuardedAsync(InstallationOperation operation, Func<Task> work, CancellationToken cancellationToken)
     {
