@@ -358,9 +358,17 @@ internal sealed class SiteLibraryService : ISiteLibraryService, IDisposable
 
             // After sign-out, the mirror and the stored copy are both emptied, so the next user
             // never sees this library. The check skips a needless store write.
-            if (_entries.Count > 0)
+            await _gate.WaitAsync(_stop.Token).ConfigureAwait(false);
+            try
             {
-                await ApplyAsync([], _stop.Token).ConfigureAwait(false);
+                if (_entries.Count > 0)
+                {
+                    await ApplyAsync([], _stop.Token).ConfigureAwait(false);
+                }
+            }
+            finally
+            {
+                _gate.Release();
             }
         }
         catch (OperationCanceledException)
