@@ -257,6 +257,7 @@ public partial class App : System.Windows.Application
             _ = _host.Services.GetRequiredService<ILightContentSyncService>().RunAsync();
             _host.Services.GetRequiredService<IConnectivityService>().Start();
             _host.Services.GetRequiredService<IOrphanedTranslationAgentService>().Begin();
+            await _host.Services.GetRequiredService<ILorvedexAppsMigration>().RunAsync();
         }
         catch (Exception ex)
         {
@@ -265,10 +266,6 @@ public partial class App : System.Windows.Application
             Shutdown(-1);
             return;
         }
-
-        // Runs outside the try, so a failure here is not reported as a startup error and the
-        // splash stays open.
-        await _host.Services.GetRequiredService<ILorvedexAppsMigration>().RunAsync();
 
         if (!_host.Services.GetRequiredService<IFirstRunService>().IsConfigured)
         {
@@ -453,17 +450,17 @@ public partial class App : System.Windows.Application
     }
 
     /// <summary>
-    /// async void: base.OnExit runs only after the host stops, and the process may end before that
-    /// await completes.
+    /// The host is stopped synchronously, so base.OnExit runs only after the host has stopped
+    /// and been disposed.
     /// </summary>
-    protected override async void OnExit(ExitEventArgs e)
+    protected override void OnExit(ExitEventArgs e)
     {
         if (_host is not null)
         {
             // GetService, not GetRequiredService, so exit still proceeds if the aria2 manager is
             // not registered; it is stopped before the host shuts down.
             _host.Services.GetService<IAria2ProcessManager>()?.Stop();
-            await _host.StopAsync();
+            Task.Run(() => _host.StopAsync()).GetAwaiter().GetResult();
             _host.Dispose();
         }
         _singleInstance?.Dispose();
