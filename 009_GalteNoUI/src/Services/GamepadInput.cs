@@ -88,10 +88,10 @@ internal sealed class PadMapper
         if ((now.Buttons & PadButtons.DpadLeft) != 0) { return BpAction.Left; }
         if ((now.Buttons & PadButtons.DpadRight) != 0) { return BpAction.Right; }
 
-        if (Math.Abs(now.StickX) < StickPush && Math.Abs(now.StickY) < StickPush) { return null; }
+        if (Math.Abs((int)now.StickX) < StickPush && Math.Abs((int)now.StickY) < StickPush) { return null; }
         // Equal magnitudes go to the vertical axis. Positive Y is up, so X=20000, Y=-20000 gives
         // Down.
-        return Math.Abs(now.StickX) > Math.Abs(now.StickY)
+        return Math.Abs((int)now.StickX) > Math.Abs((int)now.StickY)
             ? now.StickX > 0 ? BpAction.Right : BpAction.Left
             : now.StickY > 0 ? BpAction.Up : BpAction.Down;
     }
