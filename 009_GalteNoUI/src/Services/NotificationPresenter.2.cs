@@ -120,7 +120,7 @@ namespace GalteNo.UI.Services
             _scrim = ScrimWindow.Cover(main, ClosePanel);
             _panel = new NotificationPanelWindow(new ViewModels.NotificationPanelViewModel(_center, this))
             {
-                Owner = _scrim ?? main
+                Owner = (Window?)_scrim ?? main
             };
             // The only place the fields are reset, so TogglePanel sees the panel as open until its
             // close animation ends.
