@@ -79,6 +79,7 @@ public static partial class HtmlToFlowDocumentBuilder
     private static void AddBold(Paragraph paragraph, string innerHtml, string? r, string? g, string? b)
     {
         var text = Decode(innerHtml);
+        if (paragraph.Inlines.Count == 0) { text = text.TrimStart(); }
         if (string.IsNullOrEmpty(text)) { return; }
 
         var bold = new Bold(new Run(text));
@@ -95,6 +96,7 @@ public static partial class HtmlToFlowDocumentBuilder
     private static void AddPlainText(Paragraph paragraph, string html)
     {
         var text = Decode(html);
+        if (paragraph.Inlines.Count == 0) { text = text.TrimStart(); }
         if (!string.IsNullOrEmpty(text)) { paragraph.Inlines.Add(new Run(text)); }
     }
 
@@ -103,7 +105,7 @@ public static partial class HtmlToFlowDocumentBuilder
     {
         var withoutTags = StrayTagRegex().Replace(html, string.Empty);
         var decoded = WebUtility.HtmlDecode(withoutTags);
-        return WhitespaceRegex().Replace(decoded, " ").Trim();
+        return WhitespaceRegex().Replace(decoded, " ");
     }
 
     [GeneratedRegex("<p[^>]*>(.*?)</p>", RegexOptions.Singleline | RegexOptions.IgnoreCase)]
