@@ -38,7 +38,7 @@ public sealed partial class AddExternalGameViewModel : ObservableObject
     [ObservableProperty]
     private string errorText = string.Empty;
 
-    [ObservableProperty][NotifyPropertyChangedFor(nameof(IsIdle))]
+    [ObservableProperty][NotifyPropertyChangedFor(nameof(IsIdle))][NotifyPropertyChangedFor(nameof(CanAdd))]
     private bool isBusy;
 
     [ObservableProperty][NotifyPropertyChangedFor(nameof(CanAdd))]
