@@ -138,8 +138,8 @@ public sealed class DownloadGroupCardViewModel : CommunityToolkit.Mvvm.Component
             if (_parts.Any(static p => p.Status == "Interrupted")) return "Interrupted";
             if (_parts.Any(static p => p.Status == "Paused")) return "Paused";
             // Reached only when no part is active, errored, interrupted or paused and not all are
-            // complete, so the first part's own status stands for the group.
-            return _parts[0].Status;
+            // complete, so the status of the first part that is not complete stands for the group.
+            return _parts.First(static p => p.Status != "Complete").Status;
         }
     }
 
