@@ -208,11 +208,13 @@ public sealed partial class GameAtmosphereViewModel : ObservableObject, IDisposa
             return;
         }
 
-        await _service.SaveAsync(_contentId, Description, Brief, _isThisGamesSession());
+        var description = Description;
+        var brief = Brief;
+        await _service.SaveAsync(_contentId, description, brief, _isThisGamesSession());
         // Stored trimmed because IsDirty compares trimmed text, so whitespace-only edits do not
         // count as changes.
-        _savedDescription = Description.Trim();
-        _savedBrief = Brief.Trim();
+        _savedDescription = description.Trim();
+        _savedBrief = brief.Trim();
         OnPropertyChanged(nameof(IsDirty));
         Message = (automatic ? "ذخیره\u200Cی خودکار · " : "ذخیره شد · ") + DateTime.Now.ToString("HH:mm:ss", CultureInfo.InvariantCulture);
     }
