@@ -48,6 +48,7 @@ public sealed partial class HardwareComparisonViewModel : ObservableObject
     [NotifyPropertyChangedFor(nameof(CanStartDownload))]
     [NotifyPropertyChangedFor(nameof(StorageRing))]
     [NotifyPropertyChangedFor(nameof(Cards))]
+    [NotifyPropertyChangedFor(nameof(SummaryText))]
     private string _selectedFolder = string.Empty;
 
     /// <summary>نام بازی‌ای که کاربر برای دانلودش تأیید کرده.</summary>
