@@ -104,7 +104,7 @@ public sealed class InstallationOperationCardViewModel : ObservableObject
 
     /// <summary>حالت‌های «در جریان»: بدون خطا و نه در حالت‌های پایانی یا منتظر کاربر.</summary>
     public bool IsInProgress
-        => !HasError && Operation.State is not ("Installed" or "ManualInstallationPending" or "ExecutableNotFound"
+        => !HasError && !IsFailed && Operation.State is not ("Installed" or "ManualInstallationPending" or "ExecutableNotFound"
             or "WaitingForInstall" or "ReadyForManualInstall");
 
     /// <summary>حالت‌هایی که فایل‌ها آماده‌ی نصب‌اند؛ دکمه‌های پوشه و آغاز نصب فقط در همین حالت.</summary>
