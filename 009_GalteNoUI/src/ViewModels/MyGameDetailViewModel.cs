@@ -206,7 +206,12 @@ public sealed partial class MyGameDetailViewModel : ObservableObject
     [ObservableProperty] private bool _isBusyInstalling;
     public bool CanPlay => IsInstalled && !IsRunning;
 
-    partial void OnIsInstalledChanged(bool value) => OnPropertyChanged(nameof(CanPlay));
+    partial void OnIsInstalledChanged(bool value)
+    {
+        OnPropertyChanged(nameof(CanPlay));
+        OnPropertyChanged(nameof(ShowPlayTranslated));
+        OnPropertyChanged(nameof(ShowTranslatorSettings));
+    }
 
     partial void OnIsRunningChanged(bool value) => OnPropertyChanged(nameof(CanPlay));
 
