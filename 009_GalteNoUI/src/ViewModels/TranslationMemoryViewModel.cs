@@ -91,6 +91,7 @@ public sealed partial class TranslationMemoryViewModel : ObservableObject, IDisp
     {
         // The query runs before Rows is cleared, so the old rows stay visible while it is in
         // flight.
+        await FlushAsync();
         var page = await _service.SearchAsync(_contentId, Search, 0, PageSize);
         Rows.Clear();
         foreach (var entry in page.Lines) Rows.Add(new MemoryLineViewModel(entry));
