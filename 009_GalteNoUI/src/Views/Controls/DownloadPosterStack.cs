@@ -289,6 +289,10 @@ public sealed class DownloadPosterStack : Grid
             if (!animate)
             {
                 // Initial layout: snap into place with no motion.
+                poster.Scale.BeginAnimation(ScaleTransform.ScaleXProperty, null);
+                poster.Scale.BeginAnimation(ScaleTransform.ScaleYProperty, null);
+                poster.Move.BeginAnimation(TranslateTransform.XProperty, null);
+                element.BeginAnimation(UIElement.OpacityProperty, null);
                 poster.Scale.ScaleX = poster.Scale.ScaleY = scale;
                 poster.Move.X = offsetX;
                 element.Opacity = opacity;
