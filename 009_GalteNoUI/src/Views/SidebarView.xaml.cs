@@ -49,6 +49,8 @@ public partial class SidebarView : UserControl
     /// tick it was away.
     /// </summary>
     private DateTime? _awaySince;
+    /// <summary>True when the toggle key opened the panel, so focus inside it keeps it open.</summary>
+    private bool _keyboardOpened;
 
     private readonly DispatcherTimer _leaveTimer = new()
     {
@@ -173,6 +175,7 @@ public partial class SidebarView : UserControl
         else
         {
             Open();
+            _keyboardOpened = true;
             Expanded.FocusFirstItem();
         }
     }
@@ -263,6 +266,7 @@ public partial class SidebarView : UserControl
         // Clearing _closing here stops the leave poll's next Close from being skipped.
         _closing = false;
         _awaySince = null;
+        _keyboardOpened = false;
         Animate(opening: true);
 
         // The popup sits over its own window, so while it is open the cursor
@@ -437,7 +441,7 @@ public partial class SidebarView : UserControl
     private void OnLeaveTimerTick(object? sender, EventArgs e)
     {
         // While Expanded.IsMenuOpen holds, the panel stays open even with the cursor off it.
-        if (Expanded.IsMouseOver || Expanded.IsMenuOpen || RailHost.IsMouseOver)
+        if (Expanded.IsMouseOver || Expanded.IsMenuOpen || RailHost.IsMouseOver || (_keyboardOpened && PopupRoot.IsKeyboardFocusWithin))
         {
             _awaySince = null;
             return;
