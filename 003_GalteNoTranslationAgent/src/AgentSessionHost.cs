@@ -340,6 +340,7 @@ internal sealed class AgentSessionHost : IAsyncDisposable
         await _application.Dispatcher.InvokeAsync(() =>
         {
             var owner = EnsurePickerOwner();
+            _hotkeys?.Dispose();
             _hotkeys = GlobalHotkeys.Register(owner, _bindings);
             _hotkeys.Pressed += (_, action) => OnHotkey(action);
             ShowHint(hasSavedRegion, _hotkeys);
