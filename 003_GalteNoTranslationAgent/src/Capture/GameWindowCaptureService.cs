@@ -410,7 +410,15 @@ public sealed partial class GameWindowCaptureService : IAsyncDisposable
                     region = _region;
                 }
 
-                copied = CopyFrame(frame, region, areas);
+                try
+                {
+                    copied = CopyFrame(frame, region, areas);
+                }
+                catch
+                {
+                    _ocrGate.Release();
+                    throw;
+                }
 
                 // This frame is being recognized, so the kept frame is stale.
                 lock (_gpuLock)
