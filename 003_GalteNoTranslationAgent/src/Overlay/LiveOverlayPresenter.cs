@@ -74,6 +74,9 @@ internal sealed class LiveOverlayPresenter : IDisposable
 
     private long _drawnSequence;
 
+    /// <summary>Keeps a claim and its dispatcher post together, so posts queue in claim order.</summary>
+    private readonly object _drawGate = new();
+
     private long _draws;
 
     private long _staleDraws;
@@ -413,8 +416,12 @@ internal sealed class LiveOverlayPresenter : IDisposable
                 // A clear takes its own sequence number, so a translation that started before the
                 // clear and finishes afterwards is refused by TryClaim and cannot redraw over the
                 // emptied overlay. The clear itself goes ahead whether or not the claim succeeds.
-                this.TryClaim(Interlocked.Increment(ref this._renderSequence));
-                this.Marshal(() => this._overlay.SetText(null));
+                lock (this._drawGate)
+                {
+                    this.TryClaim(Interlocked.Increment(ref this._renderSequence));
+                    this.Marshal(() => this._overlay.SetText(null));
+                }
+
                 return;
 
             case RecognitionVerdict.Updated:
@@ -619,19 +626,22 @@ internal sealed class LiveOverlayPresenter : IDisposable
         string single,
         long sequence)
     {
-        if (this._disposed || !this.TryClaim(sequence))
+        lock (this._drawGate)
         {
-            return;
-        }
+            if (this._disposed || !this.TryClaim(sequence))
+            {
+                return;
+            }
 
-        Interlocked.Increment(ref this._draws);
-        if (filtered.Blocks.Count > 0)
-        {
-            this.ShowBlocks(result, filtered.Blocks, perBlock);
-        }
-        else
-        {
-            this.Marshal(() => this._overlay.SetText(single));
+            Interlocked.Increment(ref this._draws);
+            if (filtered.Blocks.Count > 0)
+            {
+                this.ShowBlocks(result, filtered.Blocks, perBlock);
+            }
+            else
+            {
+                this.Marshal(() => this._overlay.SetText(single));
+            }
         }
     }
 
