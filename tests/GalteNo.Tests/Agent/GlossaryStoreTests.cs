@@ -36,18 +36,23 @@ public class GlossaryStoreTests
     }
 
     [Fact]
-    public async Task A_flush_sends_the_kind_as_its_number_and_requeues_refused_rows()
+    public async Task A_flush_sends_the_kind_as_its_number_and_requeues_refused_or_failed_rows()
     {
         var store = new GlossaryStore();
         store.Add(Entry("Lordaeron", kind: GlossaryKind.Interface));
         var sent = new List<GlossaryBatch>();
         var accept = false;
+        var fail = true;
         await using var flusher = new GlossaryFlusher(store, 7, (batch, _) =>
         {
+            if (fail) throw new IOException("pipe broken");
             sent.Add(batch);
             return Task.FromResult(accept);
         });
 
+        await Assert.ThrowsAsync<IOException>(() => flusher.FlushAsync());
+        Assert.Equal(1, store.DirtyCount);
+        fail = false;
         Assert.False(await flusher.FlushAsync());
         Assert.Equal(1, store.DirtyCount);
         accept = true;

@@ -97,5 +97,22 @@ public class TranslationCacheTests
         Assert.Equal((0, 2L), (cache.DirtyCount, flusher.Flushed));
     }
 
+    [Fact]
+    public async Task A_send_that_throws_keeps_the_entries_and_the_timer_keeps_flushing()
+    {
+        var cache = new InMemoryTranslationCache(10);
+        cache.Set(Key("a"), "A", "a");
+        var calls = 0;
+        await using var flusher = new CacheFlusher(cache, (_, _) =>
+            ++calls <= 2 ? throw new IOException("pipe broken") : Task.FromResult(true), TimeSpan.FromMilliseconds(20));
+
+        await Assert.ThrowsAsync<IOException>(() => flusher.FlushAsync());
+        Assert.Equal(1, cache.DirtyCount);
+
+        flusher.Start();
+        for (var i = 0; i < 250 && flusher.Flushed == 0; i++) await Task.Delay(20);
+        Assert.Equal((0, 1L), (cache.DirtyCount, flusher.Flushed));
+    }
+
     private static TranslationCacheKey Key(string text, string target = "fa") => TranslationCacheKey.For(7, "en", target, "p", text);
 }
