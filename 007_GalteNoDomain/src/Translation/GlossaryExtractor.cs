@@ -112,7 +112,7 @@ public static partial class GlossaryExtractor
         }
 
         // A single stock word of fewer than four letters ("Yes", "Oh") is not a label.
-        if (words.Length == 1 && Stop.Contains(term) && term.Length < 4) return null;
+        if (words.Length == 1 && IsStop(term) && term.Length < 4) return null;
         return term;
     }
 
