@@ -1,3 +1,4 @@
+using System.IO.Pipes;
 using System.Threading.Channels;
 using GalteNo.Common.Results;
 using GalteNo.Domain.Translation;
@@ -199,6 +200,25 @@ public sealed class TranslationIpcTests
         await agent.Running.WaitAsync(Wait);
         await agent.DisposeAsync();
         await disconnected.Task.WaitAsync(Wait);
+    }
+
+    [Fact]
+    public async Task MalformedFrame_EndsTheConnection_SoLaterRequestsFailInsteadOfHanging()
+    {
+        await using var server = new NamedPipeServerStream(TranslationIpcNames.PipeName, PipeDirection.InOut,
+            TranslationIpcNames.MaxServerInstances, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+        var accepted = server.WaitForConnectionAsync();
+        var (client, _) = await ConnectAsync();
+        await using var __ = client;
+        await accepted.WaitAsync(Wait);
+        var disconnected = new TaskCompletionSource();
+        client.Disconnected += (_, _) => disconnected.TrySetResult();
+
+        await server.WriteAsync(new byte[4]);
+        await disconnected.Task.WaitAsync(Wait);
+        var state = await client.GetStateAsync().WaitAsync(Wait);
+
+        Assert.Equal(IpcErrors.NotConnected, state.Error);
     }
 
     [Fact]
