@@ -21,6 +21,8 @@ public class GlossaryExtractorTests
     [InlineData("We went to Anna's house, then Anna left.", "Name:Anna")]
     [InlineData("Then Al's cat ran off.", "")]
     [InlineData("STOP THAT NOW!", "")]
+    [InlineData("Yes, I’m Marcus.", "Name:Marcus")]
+    [InlineData("I’m", "")]
     public void Extract_finds_labels_and_names(string text, string expected)
     {
         var found = GlossaryExtractor.Extract(text).Select(c => $"{c.Kind}:{c.Term}");
