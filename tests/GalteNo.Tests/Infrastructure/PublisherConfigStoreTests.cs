@@ -1,7 +1,9 @@
+using GalteNo.Common.Configuration;
 using GalteNo.Infrastructure.DependencyInjection;
 using GalteNo.Infrastructure.PublisherConfig;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Options;
 
 namespace GalteNo.Tests.Infrastructure;
 
@@ -38,6 +40,9 @@ public sealed class PublisherConfigStoreTests
             Assert.StartsWith(home.FullName, PublisherConfigPaths.OverrideFilePath);
             var config = new ConfigurationBuilder().AddJsonFile(PublisherConfigPaths.OverrideFilePath).Build();
             Assert.Equal("1234", config["Lorvedex:PublisherId"]);
+            var options = new ServiceCollection().AddInfrastructureModule(config).BuildServiceProvider()
+                .GetRequiredService<IOptions<LorvedexOptions>>();
+            Assert.Equal(1234, options.Value.PublisherId);
         }
         finally
         {
