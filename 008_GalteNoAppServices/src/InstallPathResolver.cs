@@ -18,13 +18,13 @@ internal static class InstallPathResolver
 
     /// <summary>
     /// Invalid file-name characters become '_', then surrounding whitespace is trimmed; an
-    /// all-blank result falls back to "_" so the folder never equals the root.
+    /// all-blank or dots-only result falls back to "_" so the folder never equals or leaves the root.
     /// </summary>
     private static string Sanitize(string value)
     {
         char[] invalidChars = Path.GetInvalidFileNameChars();
         string cleaned = new(value.Select(c => invalidChars.Contains(c) ? '_' : c).ToArray());
         string finalName = cleaned.Trim();
-        return string.IsNullOrWhiteSpace(finalName) ? "_" : finalName;
+        return string.IsNullOrWhiteSpace(finalName) || finalName.All(c => c == '.' || c == ' ') ? "_" : finalName;
     }
 }
