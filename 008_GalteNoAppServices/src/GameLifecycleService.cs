@@ -997,14 +997,14 @@ internal sealed class GameLifecycleService : IGameLifecycleService, IDisposable
     /// </summary>
     internal static string ExtractionDestination(string sourceDirectory, InstallationOperation operation)
     {
-        // Replaces characters not allowed in file names with '_'. A result that is blank after
-        // trimming becomes "_", so the path segment is never empty.
+        // Replaces characters not allowed in file names with '_'. A result that is blank or only
+        // dots after trimming becomes "_", so the path segment is never empty or relative.
         static string Safe(string value)
         {
             var invalid = Path.GetInvalidFileNameChars();
             var chars = value.Select(c => invalid.Contains(c) ? '_' : c).ToArray();
             var result = new string(chars).Trim();
-            return string.IsNullOrWhiteSpace(result) ? "_" : result;
+            return string.IsNullOrWhiteSpace(result) || result.All(c => c == '.' || c == ' ') ? "_" : result;
         }
 
         if (!LorvedexAppsLayout.IsUnderRoot(sourceDirectory))
