@@ -48,6 +48,8 @@ internal sealed class AccountProfileService : IAccountProfileService
             return;
         }
 
+        // A sign-out or another sign-in while the request was out leaves this answer stale.
+        if (_session.Current != account) return;
         await _config.SetLastProfileAsync(fetched.Value.DisplayName, fetched.Value.AvatarUrl, account.UserId, cancellationToken)
             .ConfigureAwait(false);
         Set(fetched.Value);
