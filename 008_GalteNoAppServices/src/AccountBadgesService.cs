@@ -39,6 +39,8 @@ internal sealed class AccountBadgesService : IAccountBadgesService
                 return;
             }
 
+            // A sign-out or another sign-in while the request was out leaves this count stale.
+            if (_session.Current != account) return;
             count = result.Value;
         }
 
