@@ -45,4 +45,17 @@ public sealed class DownloadQueueTests
         Assert.Equal("Download.NotFound", (await queue.PauseAsync(p2)).Error.Code);
         await AppHost.WaitUntilAsync(() => app.Requests.Any(r => r.Line == "POST api/content/42/events"));
     }
+
+    [Fact]
+    public async Task A_title_of_dots_stays_inside_the_download_folder()
+    {
+        using var server = new LoopbackFileServer(1024);
+        await using var app = await AppHost.StartAsync();
+        var box = new DownloadBox { Title = "Main", IsPurchaseRequired = false, Links = [new DownloadLink { Title = "p1", SizeMb = 1, Url = server.Url }] };
+
+        Assert.True((await app.Get<IDownloadOrchestrator>().StartDownloadAsync(42, "..", box, null, Path.Combine(app.Folder, "dl"))).IsSuccess);
+
+        var task = Assert.Single(await app.Get<IDownloadManagerService>().GetAllAsync());
+        Assert.Equal(Path.Combine(app.Folder, "dl", "_", "Main"), task.DestinationDirectory);
+    }
 }

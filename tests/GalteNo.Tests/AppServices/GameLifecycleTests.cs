@@ -1,6 +1,7 @@
 using System.IO.Compression;
 using GalteNo.AppServices;
 using GalteNo.Domain.Downloads;
+using GalteNo.Installation;
 using GalteNo.Storage;
 
 namespace GalteNo.Tests.AppServices;
@@ -46,5 +47,29 @@ public sealed class GameLifecycleTests
 
         // Mounting needs Windows' PowerShell, so here the run ends at the mount, not at "no installer".
         await AppHost.WaitUntilAsync(() => lifecycle.GetOperationsAsync().Result.Single().State == "MountFailed");
+    }
+
+    [Fact]
+    public async Task Cancelling_a_running_install_stops_it_so_the_next_one_runs()
+    {
+        await using var app = await AppHost.StartAsync();
+        var (lifecycle, _) = await DownloadedAsync(app, "Game/setup.exe");
+        // Another prerequisite install holds the slot, so the run waits at its prerequisites.
+        var slot = await PrerequisiteInstallCoordinator.AcquireAsync(default);
+        try
+        {
+            Assert.True((await lifecycle.InstallFromDownloadAsync(42)).IsSuccess);
+            await AppHost.WaitUntilAsync(() => lifecycle.GetOperationsAsync().Result.Single().State == "PreparingPrerequisites");
+            Assert.True((await lifecycle.CancelAsync((await lifecycle.GetOperationsAsync()).Single().Id)).IsSuccess);
+
+            // Installs run one at a time: a new one gets going only once the cancelled run has ended.
+            Assert.True((await lifecycle.InstallFromDownloadAsync(42)).IsSuccess);
+            await AppHost.WaitUntilAsync(() => lifecycle.GetOperationsAsync().Result.Single().State == "PreparingPrerequisites");
+        }
+        finally
+        {
+            slot.Dispose();
+        }
+        await AppHost.WaitUntilAsync(() => lifecycle.GetOperationsAsync().Result.Single().State == "ManualInstallationPending");
     }
 }
