@@ -96,7 +96,7 @@ public static partial class HtmlToFlowDocumentBuilder
 
     private static void AddBold(Paragraph paragraph, string innerHtml, string? r, string? g, string? b)
     {
-        var text = Decode(innerHtml);
+        var text = paragraph.Inlines.Count == 0 ? Decode(innerHtml).TrimStart() : Decode(innerHtml);
         if (string.IsNullOrEmpty(text))
         {
             return;
@@ -114,7 +114,7 @@ public static partial class HtmlToFlowDocumentBuilder
 
     private static void AddPlainText(Paragraph paragraph, string html)
     {
-        var text = Decode(html);
+        var text = paragraph.Inlines.Count == 0 ? Decode(html).TrimStart() : Decode(html);
         if (!string.IsNullOrEmpty(text))
         {
             paragraph.Inlines.Add(new Run(text));
@@ -126,7 +126,7 @@ public static partial class HtmlToFlowDocumentBuilder
     /// rather than being stripped.
     /// </summary>
     private static string Decode(string html) =>
-        WhitespaceRegex().Replace(WebUtility.HtmlDecode(StrayTagRegex().Replace(html, string.Empty)), " ").Trim();
+        WhitespaceRegex().Replace(WebUtility.HtmlDecode(StrayTagRegex().Replace(html, string.Empty)), " ");
 
     [GeneratedRegex(@"<p[^>]*>(.*?)</p>", RegexOptions.IgnoreCase | RegexOptions.Singleline)]
     private static partial Regex ParagraphRegex();
