@@ -40,6 +40,7 @@ namespace GalteNo.UI.Views
         private int _animationVersion;
         private bool _closing;
         private DateTime? _awaySince;
+        private bool _keyboardOpened;
         private readonly GradientStop _revealSolid = new(Colors.White, 0);
         private readonly GradientStop _revealEdge = new(Color.FromArgb(0, 255, 255, 255), 0);
         /// <summary>
@@ -142,6 +143,7 @@ namespace GalteNo.UI.Views
             }
 
             Open();
+            _keyboardOpened = true;
             Expanded.FocusFirstItem();
         }
 
@@ -213,6 +215,7 @@ namespace GalteNo.UI.Views
 
             _closing = false;
             _awaySince = null;
+            _keyboardOpened = false;
             Animate(opening: true);
             _leaveTimer.Start();
         }
@@ -318,7 +321,7 @@ namespace GalteNo.UI.Views
         {
             // Submenu popups (status/theme/language) are independent top-level
             // popups: pointing at one leaves this panel but must not close it.
-            if (Expanded.IsMouseOver || Expanded.IsMenuOpen || RailHost.IsMouseOver)
+            if (Expanded.IsMouseOver || Expanded.IsMenuOpen || RailHost.IsMouseOver || (_keyboardOpened && PopupRoot.IsKeyboardFocusWithin))
             {
                 _awaySince = null;
                 return;
