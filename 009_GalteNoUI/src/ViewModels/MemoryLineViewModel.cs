@@ -39,11 +39,11 @@ public sealed partial class MemoryLineViewModel : ObservableObject
     public string Detail => (Line.UsageCount == 0 ? "—" : $"{Line.UsageCount:N0} بار")
                             + (IsManual ? " · ویرایش شما" : " · خودکار");
 
-    public void MarkSaved()
+    public void MarkSaved(string translation)
     {
         // Stored trimmed so IsDirty, which compares the trimmed text to _saved, reads false right
         // after saving even when the box still has surrounding spaces.
-        _saved = Translation.Trim();
+        _saved = translation.Trim();
         // Replaces the record with a copy marked Manual, so a saved edit shows as user-edited.
         Line = Line with { Translation = _saved, Origin = TranslationCacheOrigin.Manual };
         OnPropertyChanged(nameof(IsDirty));

@@ -61,11 +61,12 @@ public sealed partial class TranslationMemoryViewModel : ObservableObject, IDisp
             var saved = 0;
             foreach (var row in dirty)
             {
-                var result = await _service.EditAsync(row.Line, row.Translation);
+                var translation = row.Translation;
+                var result = await _service.EditAsync(row.Line, translation);
                 // A failed row stays dirty and is retried on the next flush. Only the last error
                 // is shown.
                 if (result.IsFailure) { StatusMessage = result.Error.Message; continue; }
-                row.MarkSaved();
+                row.MarkSaved(translation);
                 saved++;
             }
 
@@ -126,10 +127,11 @@ public sealed partial class TranslationMemoryViewModel : ObservableObject, IDisp
     private async Task SaveRowAsync(MemoryLineViewModel? row)
     {
         if (row is null || !row.IsDirty) return;
-        var result = await _service.EditAsync(row.Line, row.Translation);
+        var translation = row.Translation;
+        var result = await _service.EditAsync(row.Line, translation);
         if (result.IsFailure) { StatusMessage = result.Error.Message; return; }
         StatusMessage = "ترجمه‌ی شما ذخیره شد و همیشه برای این جمله استفاده می‌شود.";
-        row.MarkSaved();
+        row.MarkSaved(translation);
     }
 
     [RelayCommand]
