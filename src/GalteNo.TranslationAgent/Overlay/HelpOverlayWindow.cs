@@ -37,12 +37,11 @@ internal sealed class HelpOverlayWindow : Window
         SourceInitialized += (_, _) =>
         {
             var handle = new WindowInteropHelper(this).Handle;
-            // Index -20 is the extended window style; the existing bits are kept and the overlay
-            // bits OR-ed on.
-            var exStyle = OverlayNativeMethods.GetWindowLong(handle, -20);
+            // The existing extended style bits are kept and the overlay bits OR-ed on.
+            var exStyle = OverlayNativeMethods.GetWindowLong(handle, OverlayNativeMethods.GWL_EXSTYLE);
             OverlayNativeMethods.SetWindowLong(
-                handle, -20,
-                exStyle | 0x80000 | 0x80 | 0x20 | WsExNoActivate);
+                handle, OverlayNativeMethods.GWL_EXSTYLE,
+                exStyle | OverlayNativeMethods.WS_EX_LAYERED | OverlayNativeMethods.WS_EX_TOOLWINDOW | OverlayNativeMethods.WS_EX_TRANSPARENT | WsExNoActivate);
         };
         Loaded += (_, _) =>
         {
