@@ -205,8 +205,8 @@ public sealed class GameAtmosphereService(
         int contentId, string? description, string? brief, bool applyToSession, CancellationToken cancellationToken = default)
     {
         var atmosphere = new GameAtmosphere(
-            GameAtmosphere.Clean(description, 900),
-            GameAtmosphere.Clean(brief, 400),
+            GameAtmosphere.Clean(description, GameAtmosphere.MaxDescriptionLength),
+            GameAtmosphere.Clean(brief, GameAtmosphere.MaxBriefLength),
             true, clock.GetUtcNow().UtcDateTime);
         return StoreAsync(contentId, atmosphere, applyToSession, cancellationToken);
     }

@@ -205,8 +205,8 @@ public static class AtmospherePrompt
             }
             // These caps (900 and 400) are applied to whatever the model sends, whatever lengths
             // the system prompt asked for.
-            description = GameAtmosphere.Clean(Read("description") ?? string.Empty, 900);
-            brief = GameAtmosphere.Clean(Read("brief") ?? string.Empty, 400);
+            description = GameAtmosphere.Clean(Read("description") ?? string.Empty, GameAtmosphere.MaxDescriptionLength);
+            brief = GameAtmosphere.Clean(Read("brief") ?? string.Empty, GameAtmosphere.MaxBriefLength);
         }
         catch (JsonException)
         {
