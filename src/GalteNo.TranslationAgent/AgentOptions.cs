@@ -32,11 +32,11 @@ public sealed record AgentOptions(
     // (one unmappable glyph scored a whole readable line 14, then 75). Words are the thing
     // the confidence filter can actually act on.
     bool Words = true,
-    double MinConfidence = 78,
-    double KeepConfidence = 65,
-    double WordMinConfidence = 50,
-    double MinWordCoverage = 0.5,
-    double SameTextSimilarity = 0.6,
+    double MinConfidence = TranslationSettings.DefaultMinConfidence,
+    double KeepConfidence = TranslationSettings.DefaultKeepConfidence,
+    double WordMinConfidence = TranslationSettings.DefaultWordMinConfidence,
+    double MinWordCoverage = TranslationSettings.DefaultMinWordCoverage,
+    double SameTextSimilarity = TranslationSettings.DefaultSameTextSimilarity,
     float ZoomFactor = 1f,
     PreprocessMode Preprocess = PreprocessMode.Off,
     // The Windows recogniser by default (§O.6, measured): it is both ~five times faster and
@@ -346,14 +346,14 @@ public sealed record AgentOptions(
         var showOverlay = false;
         var layout = false;
         var words = true;
-        var minConfidence = 78.0;
-        var keepConfidence = 65.0;
+        var minConfidence = TranslationSettings.DefaultMinConfidence;
+        var keepConfidence = TranslationSettings.DefaultKeepConfidence;
         // Records whether --keep-confidence was given, so the cross-check after the loop applies
         // only to a user's value and never to the default.
         var keepExplicit = false;
-        var wordMinConfidence = 50.0;
-        var minWordCoverage = 0.5;
-        var sameTextSimilarity = 0.6;
+        var wordMinConfidence = TranslationSettings.DefaultWordMinConfidence;
+        var minWordCoverage = TranslationSettings.DefaultMinWordCoverage;
+        var sameTextSimilarity = TranslationSettings.DefaultSameTextSimilarity;
         var zoom = 1f;
         var preprocess = PreprocessMode.Off;
         var ocrEngine = TranslationOcrEngine.Windows;
@@ -660,7 +660,7 @@ public sealed record AgentOptions(
         // gives a keep of 50, not 65, so the pair never inverts.
         if (!keepExplicit)
         {
-            keepConfidence = Math.Min(65.0, minConfidence);
+            keepConfidence = Math.Min(TranslationSettings.DefaultKeepConfidence, minConfidence);
         }
 
         // Tuning switches alone select no action; at least one mode switch is required.
