@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using GalteNo.Common.Results;
+using GalteNo.Domain.Translation;
 
 namespace GalteNo.TranslationAgent.Ocr;
 
@@ -122,7 +123,7 @@ public sealed class RecognitionFilter
     /// <paramref name="engineReportsConfidence"/>. Exposed so the specification can drive each regime
     /// explicitly instead of inheriting whatever this machine happens to detect.
     /// </param>
-    public RecognitionFilter(double minConfidence, double keepConfidence, double wordMinConfidence = 50, double minWordCoverage = 0.50, double sameTextSimilarity = 0.6, bool engineReportsConfidence = true, int corroborationPasses = 0)
+    public RecognitionFilter(double minConfidence, double keepConfidence, double wordMinConfidence = TranslationSettings.DefaultWordMinConfidence, double minWordCoverage = TranslationSettings.DefaultMinWordCoverage, double sameTextSimilarity = TranslationSettings.DefaultSameTextSimilarity, bool engineReportsConfidence = true, int corroborationPasses = 0)
     {
         _engineReportsConfidence = engineReportsConfidence;
 
