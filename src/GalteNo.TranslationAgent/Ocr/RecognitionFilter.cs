@@ -717,7 +717,7 @@ public sealed class RecognitionFilter
                 // reading.
                 // The new block is copied first so its confidence and words come from this pass.
                 // Text and all four edges are then taken from the held line.
-                var steady = block with
+                return block with
                 {
                     Text = held.Text,
                     Left = held.Left,
@@ -725,7 +725,6 @@ public sealed class RecognitionFilter
                     Right = held.Right,
                     Bottom = held.Bottom,
                 };
-                return steady;
             }
 
             // The line moved beyond its threshold, so the new reading is used as it stands.
