@@ -125,7 +125,7 @@ internal sealed class BlockSmoother
                 && old.Confirmed
                 && old.Missed > 0
                 && (Overlap(old.Block, arrived.Block) >= SameSpotOverlap
-                    || (TextSimilarity.Ratio(old.Block.Text, arrived.Block.Text) >= 0.85
+                    || (TextSimilarity.Ratio(old.Block.Text, arrived.Block.Text) >= TwinTextRatio
                         && Near(old.Block, arrived.Block))));
         }
 
