@@ -37,12 +37,12 @@ internal static class GameWindowBorderless
 
         var monitor = GameWindowGeometry.TryGetPlacement(hwnd);
         Marshal.SetLastPInvokeError(0);
-        if (SetWindowLongPtrW(hwnd, StyleIndex, (nint)((long)style & ~(Chrome | ChromeButtons))) == 0 && Marshal.GetLastPInvokeError() != 0)
+        if (SetWindowLongPtrW(hwnd, StyleIndex, (nint)(style & ~(Chrome | ChromeButtons))) == 0 && Marshal.GetLastPInvokeError() != 0)
         {
             return Marshal.GetLastPInvokeError() == AccessDeniedError ? BorderlessOutcome.AccessDenied : BorderlessOutcome.NotApplicable;
         }
 
-        SetWindowLongPtrW(hwnd, ExStyleIndex, (nint)((long)exStyle & ~ExEdges));
+        SetWindowLongPtrW(hwnd, ExStyleIndex, (nint)(exStyle & ~ExEdges));
         saved = new BorderlessState(hwnd, style, exStyle, bounds);
         if (monitor is { } placement)
         {
@@ -61,7 +61,7 @@ internal static class GameWindowBorderless
     }
 
     /// <summary>Whether the game has put its frame back.</summary>
-    public static bool ChromeReturned(nint hwnd) => ((long)GetWindowLongPtrW(hwnd, StyleIndex) & Chrome) != 0;
+    public static bool ChromeReturned(nint hwnd) => (GetWindowLongPtrW(hwnd, StyleIndex) & Chrome) != 0;
 
     public static bool Restore(BorderlessState state)
     {
