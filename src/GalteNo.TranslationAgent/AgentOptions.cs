@@ -39,7 +39,7 @@ public sealed record AgentOptions(
     double SameTextSimilarity = TranslationSettings.DefaultSameTextSimilarity,
     float ZoomFactor = 1f,
     PreprocessMode Preprocess = PreprocessMode.Off,
-    // The Windows recogniser by default (§O.6, measured): it is both ~five times faster and
+    // The Windows recogniser by default (measured): it is both ~five times faster and
     // a better reader of small text, and it honestly reports no confidence — which now makes
     // the confidence half of the filter step aside for it instead of defaulting to zero.
     TranslationOcrEngine OcrEngine = TranslationOcrEngine.Windows,
@@ -59,8 +59,8 @@ public sealed record AgentOptions(
     // Each translation borrows the size and colour of the original text it replaces.
     // On by default; `--no-auto-text-style` turns it off.
     bool AutoTextStyle = true,
-    // Where each translation sits inside the box drawn over the text it replaces
-    // (§O.7.22). Named for the edge you SEE it against — WPF's own
+    // Where each translation sits inside the box drawn over the text it replaces.
+    // Named for the edge you SEE it against — WPF's own
     // alignment is relative to reading order, which is this inverted for Arabic script,
     // so it would have handed one and the same setting two opposite answers.
     TranslationTextAlignment TextAlignment = TranslationTextAlignment.Center,

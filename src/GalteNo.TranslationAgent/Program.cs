@@ -1196,7 +1196,7 @@ internal static class Program
 
         var exitCode = (int)AgentExitCode.Success;
 
-        // Owns the handle the Graphics Capture picker needs (§N.2.1).
+        // Owns the handle the Graphics Capture picker needs.
         var app = new Application { ShutdownMode = ShutdownMode.OnExplicitShutdown };
         var ownerWindow = new Window
         {
