@@ -375,7 +375,7 @@ internal sealed class DashboardService(
         {
             // The display title prefers the Persian title and falls back to the plain title;
             // suggestions are never marked installed, running or translated.
-            var context2 = new DashboardGame(
+            return new DashboardGame(
                 c.Id,
                 string.IsNullOrWhiteSpace(c.PersianTitle) ? c.Title : c.PersianTitle,
                 c.CoverImageUrl,
@@ -387,7 +387,6 @@ internal sealed class DashboardService(
                 OriginalTitle: c.Title,
                 PersianName: string.IsNullOrWhiteSpace(c.PersianTitle) ? null : c.PersianTitle,
                 ReleaseYear: c.ReleaseYear);
-            return context2;
         }).ToList();
     }
 
