@@ -463,7 +463,7 @@ internal sealed class PlaySessionService : IPlaySessionService, IDisposable
             .ToList();
 
         var total = 0d;
-        var daysPlayed = 0;
+        var sessionCount = 0;
         var longest = 0;
 
         foreach (var session in sessions)
@@ -477,7 +477,7 @@ internal sealed class PlaySessionService : IPlaySessionService, IDisposable
             // from those sessions alone.
             if (ended >= fromDay && ended <= toDay)
             {
-                daysPlayed++;
+                sessionCount++;
                 longest = Math.Max(longest, session.DurationSeconds);
             }
 
@@ -492,7 +492,7 @@ internal sealed class PlaySessionService : IPlaySessionService, IDisposable
             }
         }
 
-        return new PlayRangeSummary(total, daysPlayed, longest);
+        return new PlayRangeSummary(total, sessionCount, longest);
     }
 
     public IReadOnlySet<int> GetRunningContentIds()
