@@ -130,7 +130,7 @@ internal static class InstallHostClient
                     }
                 }
             }
-            catch (OperationCanceledException originalException)
+            catch (OperationCanceledException)
             {
                 // The sentinel lets the host terminate the installer.
                 await File.WriteAllTextAsync(cancelPath, "cancel", CancellationToken.None).ConfigureAwait(false);
