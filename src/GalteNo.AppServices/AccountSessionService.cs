@@ -6,7 +6,7 @@ using GalteNo.Storage;
 namespace GalteNo.AppServices;
 
 /// <summary>
-/// The machine's account session (Phase 13; ADR-0006). Holds at most one session, set at sign-in and cleared at
+/// The machine's account session. Holds at most one session, set at sign-in and cleared at
 /// sign-out or when the backend rejects it.
 ///
 /// Thread-safe. Every transition persists FIRST, then updates memory, then raises <see cref="Changed"/> — a subscriber
@@ -210,7 +210,7 @@ internal sealed class AccountSessionService : IAccountSessionService
 }
 
 /// <summary>
-/// Reads the values the host needs out of a bearer token, without verifying it (ADR-0006).
+/// Reads the values the host needs out of a bearer token, without verifying it.
 ///
 /// This is not validation: the host reads only what it must act on — who the session is for, and when it ends — and
 /// trusts the backend for everything else.

@@ -5,7 +5,7 @@ using GalteNo.Domain.Account;
 namespace GalteNo.AppServices;
 
 /// <summary>
-/// Mobile + OTP sign-in (Phase 13; ADR-0006).
+/// Mobile + OTP sign-in.
 ///
 /// <para>Stateless apart from the resend clock. The backend creates, finds, links and authenticates the account; and
 /// <see cref="IAccountSessionService"/> owns the session once sign-in succeeds, so the shell and every UI subscriber

@@ -37,7 +37,7 @@ public static class ThemeLogic
 }
 
 /// <summary>
-/// The appearance service (Phase 14). It persists the mode and raises <see cref="Changed"/> when the mode changes.
+/// The appearance service. It persists the mode and raises <see cref="Changed"/> when the mode changes.
 /// </summary>
 internal sealed class AppearanceService : IAppearanceService
 {

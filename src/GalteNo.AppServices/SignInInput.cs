@@ -4,7 +4,7 @@ using System.Text;
 namespace GalteNo.AppServices;
 
 /// <summary>
-/// Validation and normalisation for the account sign-in form (Phase 13; ADR-0006), kept free of <c>HttpClient</c> and
+/// Validation and normalisation for the account sign-in form, kept free of <c>HttpClient</c> and
 /// UI types so the app filters what it sends before it ever leaves the process.
 ///
 /// The backend is the authority and reports the real rate limit; the resend time here is only the client's own

@@ -14,7 +14,7 @@ public sealed record SharedTranslationApplied(int LinesAdded, int GlossaryAdded,
     bool AtmosphereApplied = false);
 
 /// <summary>
-/// Sharing service (§A.17). Taking inserts ONLY missing pairs and glossary
+/// Sharing service. Taking inserts ONLY missing pairs and glossary
 /// entries — a player's own (human or edited) ones are never overwritten — and
 /// the daily translation quota is never consumed.
 /// </summary>

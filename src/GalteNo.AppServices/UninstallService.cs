@@ -55,7 +55,7 @@ internal sealed class UninstallService : IUninstallService
     }
 
     /// <summary>
-    /// Removing a manually-added game (OD.3/OdT.4): forget the record, its
+    /// Removing a manually-added game: forget the record, its
     /// translation profile and its library cover; never touch the game files.
     /// </summary>
     private async Task<Result> RemoveExternalAsync(
@@ -90,7 +90,7 @@ internal sealed class UninstallService : IUninstallService
         return Result.Success();
     }
 
-    // PreviewAsync/UninstallGameAsync: SPEC Section C.16/§A.13 -- remove ONE
+    // PreviewAsync/UninstallGameAsync: remove ONE
     // installed game (contentId), leaving every other installed game intact.
     // Resolves that game's exact source box from the stored record and only
     // acts on matching records.
@@ -114,7 +114,7 @@ internal sealed class UninstallService : IUninstallService
     }
 
     /// <summary>
-    /// SPEC §A.13: orchestrates BOTH cases (runner runs the game's OWN
+    /// Orchestrates BOTH cases (runner runs the game's OWN
     /// registered uninstaller, or -- if its executable is already gone -- just
     /// deletes what's left). Then removes this game's installed-game record,
     /// its installation operation, and (optionally) its translation profile and
@@ -131,7 +131,7 @@ internal sealed class UninstallService : IUninstallService
         }
 
         // A manually-added game has no installer we own; removal leaves the
-        // files where the user keeps them (§C.55/OD.3) and forgets the record.
+        // files where the user keeps them and forgets the record.
         if (game.IsExternal)
         {
             // External games return here, before any state check, so their install folder is never
@@ -220,7 +220,7 @@ internal sealed class UninstallService : IUninstallService
             }
         }
 
-        // SPEC §A.13/Section C.16 point 2: delete staged downloads ONLY when
+        // Delete staged downloads ONLY when
         // explicitly asked (deleteDownloadFiles), or never when not. Both the
         // user-chosen (deleteDownloadFiles=false) and deleting (=true) paths are
         // reachable from the Uninstall action; see UninstallWorkflow.
@@ -271,7 +271,7 @@ internal sealed class UninstallService : IUninstallService
         // or not, this method only logs the result.
         _notificationService.ShowUninstallElevationRequired(contentTitle);
 
-        // SPEC §A.13/§12.7/Section C.17: deletion (by key path only, value
+        // Deletion (by key path only, value
         // content validated as orphaned AFTER elevation) runs under its own
         // elevation request -- may be declined (surfaced as a warning, never
         // blocks the uninstall itself), and reg.exe failure is NOT fatal.

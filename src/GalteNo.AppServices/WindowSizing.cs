@@ -1,7 +1,7 @@
 namespace GalteNo.AppServices;
 
 /// <summary>
-/// The usability floor for the host window (Phase 14).
+/// The usability floor for the host window.
 ///
 /// <para>The minimum is a share of the work area, never below <see cref="FloorWidth"/> × <see cref="FloorHeight"/>
 /// unless the work area itself is smaller.</para>
