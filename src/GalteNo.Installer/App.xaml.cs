@@ -76,8 +76,7 @@ namespace GalteNo.Installer
             if (Options.Silent)
             {
                 // This Progress has no handler, so reports from the silent run are dropped.
-                var noErrors = new System.Progress<Tuple<double, string>>();
-                UninstallEngine.Run(folder, noErrors);
+                UninstallEngine.Run(folder, new System.Progress<Tuple<double, string>>());
                 Shutdown(0);
                 return;
             }
