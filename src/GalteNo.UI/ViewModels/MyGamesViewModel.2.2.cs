@@ -583,8 +583,8 @@ public sealed partial class MyGamesViewModel : ObservableObject
             // Any id entering or leaving the progress map means an operation started or finished,
             // so the list is reloaded to pick up new install or download state; a tick where only
             // percentages change just updates the cards in place.
-            var finishedort = previous.Any(id => !now.ContainsKey(id)) || now.Keys.Any(id => !previous.Contains(id));
-            if (finishedort)
+            var operationsChanged = previous.Any(id => !now.ContainsKey(id)) || now.Keys.Any(id => !previous.Contains(id));
+            if (operationsChanged)
             {
                 await InitializeAsync();
             }
