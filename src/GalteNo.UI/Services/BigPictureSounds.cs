@@ -139,8 +139,8 @@ internal sealed class BigPictureSounds
 		// 120 ms is 5,292 samples, which is longer than Move's 2,205. In that case the fade covers
 		// the whole sound.
 		int fadeSamples = Math.Min(n, Rate * 120 / 1000);
-		using var ms2 = new MemoryStream();
-		using (var w = new BinaryWriter(ms2))
+		using var wav = new MemoryStream();
+		using (var w = new BinaryWriter(wav))
 		{
 			int dataBytes = n * 2;
 			w.Write("RIFF"u8.ToArray());
@@ -169,6 +169,6 @@ internal sealed class BigPictureSounds
 			w.Flush();
 		}
 
-		return ms2.ToArray();
+		return wav.ToArray();
 	}
 }
