@@ -16,7 +16,7 @@ public sealed class BigPictureKeyboard : UserControl
     private const string Space = "فاصله";
     private const string Clear = "پاک‌کردن";
     private const string Done = "تأیید";
-    private const string Language = "FA/EN";
+    private const string LanguageKey = "FA/EN";
 
     private static readonly string[][] Persian =
     [
@@ -24,7 +24,7 @@ public sealed class BigPictureKeyboard : UserControl
         ["ض", "ص", "ث", "ق", "ف", "غ", "ع", "ه", "خ", "ح", "ج", "چ"],
         ["ش", "س", "ی", "ب", "ل", "ا", "ت", "ن", "م", "ک", "گ"],
         ["ظ", "ط", "ز", "ر", "ذ", "د", "پ", "و", "ئ", "ژ", "ؤ"],
-        [Language, Space, Backspace, Clear, Done]
+        [LanguageKey, Space, Backspace, Clear, Done]
     ];
 
     private static readonly string[][] English =
@@ -33,7 +33,7 @@ public sealed class BigPictureKeyboard : UserControl
         ["q", "w", "e", "r", "t", "y", "u", "i", "o", "p"],
         ["a", "s", "d", "f", "g", "h", "j", "k", "l", "-"],
         ["z", "x", "c", "v", "b", "n", "m", ".", "'"],
-        [Language, Space, Backspace, Clear, Done]
+        [LanguageKey, Space, Backspace, Clear, Done]
     ];
 
     private readonly StackPanel _rows = new()
@@ -211,7 +211,7 @@ public sealed class BigPictureKeyboard : UserControl
 
         switch (key)
         {
-            case Language:
+            case LanguageKey:
                 _persian = !_persian;
                 // Clamp into the new layout before Build highlights. Example: column 11 on the
                 // 12-key Persian row becomes 9 on the 10-key English row.
@@ -276,7 +276,7 @@ public sealed class BigPictureKeyboard : UserControl
             foreach (var key in line)
             {
                 // Backspace is a single glyph, so it keeps the normal key width.
-                bool wide = key is Space or Clear or Done or Language;
+                bool wide = key is Space or Clear or Done or LanguageKey;
                 var text = new TextBlock
                 {
                     Text = key,
