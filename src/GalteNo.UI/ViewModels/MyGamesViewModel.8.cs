@@ -101,8 +101,8 @@ public sealed partial class MyGamesViewModel : ObservableObject
     /// Any text that does not parse as an integer, including the all-years entry, means no bound on
     /// that side of the range.
     /// </summary>
-    private int? YearFrom => int.TryParse(YearFromText, out int value) ? value : (int?)null;
-    private int? YearTo => int.TryParse(YearToText, out int value) ? value : (int?)null;
+    private int? YearFrom => int.TryParse(YearFromText, out int value) ? value : null;
+    private int? YearTo => int.TryParse(YearToText, out int value) ? value : null;
 
     private void FacetsChanged()
     {
