@@ -91,7 +91,7 @@ public sealed class BigPictureKeyboard : UserControl
         ((Border)Content).SetResourceReference(Border.BackgroundProperty, "EpicDarkBrush");
         ((Border)Content).SetResourceReference(Border.BorderBrushProperty, "BorderSubtleBrush");
         // Children[0] is the preview border added above.
-        if (((StackPanel)panel).Children[0] is Border previewBorder)
+        if (panel.Children[0] is Border previewBorder)
         {
             previewBorder.SetResourceReference(Border.BackgroundProperty, "EpicHoverBrush");
         }
