@@ -271,14 +271,13 @@ public sealed class BigPictureSearch : UserControl
         grid.Children.Add(cover);
         grid.Children.Add(title);
 
-        var panel = new Border
+        return new Border
         {
             Child = grid,
             CornerRadius = new CornerRadius(12),
             Padding = new Thickness(10),
             Margin = new Thickness(0, 6, 0, 0),
         };
-        return panel;
     }
 
     /// <summary>
