@@ -142,7 +142,7 @@ public sealed partial class MyGameDetailViewModel : ObservableObject
     }
 
     /// <summary>The Latin-digit year the term list and its picker use.</summary>
-    private string YearRaw => GalteNo.Common.Formatting.PersianFormat.Digits(YearText) is { Length: > 0 } digits
+    private string YearRaw => GalteNo.Common.Formatting.PersianFormat.Digits(YearText) is { Length: > 0 }
         ? ToLatinDigits(YearText)
         : YearText;
 
