@@ -236,7 +236,7 @@ public sealed partial class DashboardViewModel : ObservableObject
 
     private async Task<bool> LoadRecentAsync(DashboardSectionViewModel section, CancellationToken ct)
     {
-        var games = await _dashboard.GetRecentlyPlayedAsync(5, ct).ConfigureAwait(false);
+        var games = await _dashboard.GetRecentlyPlayedAsync(RecentCount, ct).ConfigureAwait(false);
         if (games.Count == 0) return false;
 
         section.Content = new GameRowViewModel(games.Select(g => Card(g, LastPlayedLine(g))));
