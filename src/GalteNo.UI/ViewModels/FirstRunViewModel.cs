@@ -8,7 +8,7 @@ using GalteNo.AppServices;
 
 namespace GalteNo.UI.ViewModels;
 
-// FR-029: collects the 4-digit Publisher ID, hands it to the first run service, then raises
+// Collects the 4-digit Publisher ID, hands it to the first run service, then raises
 // Completed.
 public sealed partial class FirstRunViewModel : ObservableObject
 {
