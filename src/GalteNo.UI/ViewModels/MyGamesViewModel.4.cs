@@ -1,7 +1,0 @@
-using CommunityToolkit.Mvvm.ComponentModel;
-
-namespace GalteNo.UI.ViewModels;
-
-public sealed partial class MyGamesViewModel : ObservableObject
-{
-}
