@@ -3,6 +3,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.DependencyInjection;
 using GalteNo.AppServices;
+using GalteNo.Domain.Translation;
 
 namespace GalteNo.UI.ViewModels;
 
@@ -48,7 +49,7 @@ public sealed partial class GameAtmosphereViewModel : ObservableObject, IDisposa
 
     public bool CanPrepare => !IsPreparing;
 
-    public string BriefCounter => $"{Brief.Trim().Length:N0} از {400:N0} نویسه";
+    public string BriefCounter => $"{Brief.Trim().Length:N0} از {GameAtmosphere.MaxBriefLength:N0} نویسه";
 
     [ObservableProperty] [NotifyPropertyChangedFor(nameof(IsDirty))]
     private string _description = string.Empty;
