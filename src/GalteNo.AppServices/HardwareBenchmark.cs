@@ -168,13 +168,6 @@ _cachedReference ??= await BuildReferenceAsync(cancellationToken).ConfigureAwait
             return 1.0; 
         }
 
-        // Containment scores 0.9, so "core i7-4770" inside "intel core i7-4770" outranks any token
-        // overlap.
-        if (a.Contains(b, StringComparison.Ordinal) || b.Contains(a, StringComparison.Ordinal))
-        {
-            return 0.9; 
-        }
-
         var tokensA = a.Split(' ', StringSplitOptions.RemoveEmptyEntries).ToHashSet();
         var tokensB = b.Split(' ', StringSplitOptions.RemoveEmptyEntries).ToHashSet();
 
@@ -192,6 +185,13 @@ _cachedReference ??= await BuildReferenceAsync(cancellationToken).ConfigureAwait
         if (distinguishingA.Count > 0 && distinguishingB.Count > 0 && !distinguishingA.Overlaps(distinguishingB))
         {
             return 0.0; 
+        }
+
+        // Containment scores 0.9, so "core i7-4770" inside "intel core i7-4770" outranks any token
+        // overlap; it comes after the veto, so "rx 570" inside "rx 5700" is no match.
+        if (a.Contains(b, StringComparison.Ordinal) || b.Contains(a, StringComparison.Ordinal))
+        {
+            return 0.9; 
         }
 
         var intersection = tokensA.Intersect(tokensB).Count();

@@ -43,7 +43,7 @@ internal sealed class MsiInstallerAdapter : IInstallerAdapter
         startInfo.ArgumentList.Add($"TARGETDIR={targetInstallDirectory}");
 
         return SilentInstallRunner.RunAsync(
-            startInfo, "msiexec.exe", "MSI", extractedDirectory,
+            startInfo, candidate.ExecutablePath, "MSI", extractedDirectory,
             targetInstallDirectory, _prerequisiteWatcherService, _browserWatcherService,
             _logger, progress, cancellationToken);
     }

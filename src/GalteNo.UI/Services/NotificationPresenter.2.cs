@@ -208,7 +208,7 @@ namespace GalteNo.UI.Services
                         {
                             _connectionLostSaid = true;
                             _center.Publish(new NotificationDraft(
-                                NotificationCategory.Downloads, NotificationSeverity.Warning,
+                                NotificationCategory.Download, NotificationSeverity.Warning,
                                 "اتصال اینترنت قطع شد",
                                 "دانلودها منتظر برقراری اتصال می‌مانند و خودشان ادامه پیدا می‌کنند.",
                                 Target: NotificationTarget.DownloadsTab));
@@ -218,7 +218,7 @@ namespace GalteNo.UI.Services
                     {
                         _connectionLostSaid = false;
                         _center.Publish(new NotificationDraft(
-                            NotificationCategory.Downloads, NotificationSeverity.Success,
+                            NotificationCategory.Download, NotificationSeverity.Success,
                             "اتصال اینترنت برقرار شد", "دانلودها ادامه پیدا می‌کنند.",
                             Target: NotificationTarget.DownloadsTab));
                     }

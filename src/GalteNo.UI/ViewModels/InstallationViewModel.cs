@@ -296,11 +296,10 @@ public sealed partial class InstallationViewModel : ObservableObject, IDisposabl
     {
         if (card is null) return;
         var result = await _gameLifecycleService.RetryAsync(card.Id);
-        // A failed retry leaves the error in StatusMessage. The refresh that follows calls
-        // UpdateEmptyMessage, which sets StatusMessage to null when any card is visible, so the
-        // error can be replaced straight away.
-        if (result.IsFailure) StatusMessage = "خطا: " + result.Error.Message;
+        // The error is set after the refresh, whose UpdateEmptyMessage sets StatusMessage to null
+        // when any card is visible and would otherwise clear it at once.
         await RefreshAsync();
+        if (result.IsFailure) StatusMessage = "خطا: " + result.Error.Message;
     }
 
     [RelayCommand]
@@ -398,8 +397,8 @@ public sealed partial class InstallationViewModel : ObservableObject, IDisposabl
     {
         if (card is null) return;
         var result = await _gameLifecycleService.RetryExecutableDiscoveryAsync(card.Id);
-        if (result.IsFailure) StatusMessage = "خطا: " + result.Error.Message;
         await RefreshAsync();
+        if (result.IsFailure) StatusMessage = "خطا: " + result.Error.Message;
     }
 
     [RelayCommand]
@@ -418,8 +417,8 @@ public sealed partial class InstallationViewModel : ObservableObject, IDisposabl
     {
         if (card is null) return;
         var result = await _gameLifecycleService.CancelAsync(card.Id);
-        if (result.IsFailure) StatusMessage = "خطا: " + result.Error.Message;
         await RefreshAsync();
+        if (result.IsFailure) StatusMessage = "خطا: " + result.Error.Message;
     }
 
     [RelayCommand]
@@ -427,8 +426,8 @@ public sealed partial class InstallationViewModel : ObservableObject, IDisposabl
     {
         if (card is null) return;
         var result = await _gameLifecycleService.StartInstallAsync(card.Id);
-        if (result.IsFailure) StatusMessage = "خطا: " + result.Error.Message;
         await RefreshAsync();
+        if (result.IsFailure) StatusMessage = "خطا: " + result.Error.Message;
     }
 
     [RelayCommand]

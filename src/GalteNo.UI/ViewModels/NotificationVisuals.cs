@@ -13,7 +13,7 @@ public static class NotificationVisuals
         => category switch
         {
             NotificationCategory.Download => "دانلود",
-            NotificationCategory.Installation => "نصب",
+            NotificationCategory.Install => "نصب",
             NotificationCategory.Game => "بازی",
             NotificationCategory.Account => "حساب",
             _ => "سیستم",
@@ -30,7 +30,7 @@ public static class NotificationVisuals
         return notification.Category switch
         {
             NotificationCategory.Download => SymbolRegular.ArrowDownload24,
-            NotificationCategory.Installation => SymbolRegular.BoxArrowDown24,
+            NotificationCategory.Install => SymbolRegular.BoxArrowDown24,
             NotificationCategory.Game => SymbolRegular.Games24,
             NotificationCategory.Account => SymbolRegular.Key24,
             _ => SymbolRegular.Info24,

@@ -18,5 +18,9 @@ public sealed class HardwareBenchmarkTests
         Assert.Equal(("Intel Core i5-4460", "NVIDIA GeForce GTX 1060"), (machine.Cpu!.MatchedModel, machine.Gpu!.MatchedModel));
         Assert.Equal(machine.Cpu.BenchmarkScore, minimum.Cpu!.BenchmarkScore);
         Assert.True(machine.Gpu.BenchmarkScore > minimum.Gpu!.BenchmarkScore);
+
+        // A model number that extends a shorter one in the catalog is another card: an RX 5700 is no RX 570.
+        var longerNumber = (await matcher.MatchAsync(null, "AMD Radeon RX 5700")).Value;
+        Assert.Equal("AMD Radeon RX 5700 XT", longerNumber.Gpu!.MatchedModel);
     }
 }
